@@ -1,0 +1,5 @@
+namespace FendaVio.App.Components;
+
+public class _Imports
+{
+}

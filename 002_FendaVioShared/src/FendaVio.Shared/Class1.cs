@@ -1,0 +1,5 @@
+namespace FendaVio.Shared;
+
+public class Class1
+{
+}
