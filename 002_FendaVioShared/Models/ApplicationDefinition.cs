@@ -27,6 +27,6 @@ public class ApplicationDefinition : ITenantEntity
 
     // Extended Properties
     public Guid? ParentId { get; set; } // For Sub-applications / Dashboard sections
-    public ApplicationType Type { get; set; } = ApplicationType.Link;
+    public ApplicationType Type { get; set; } = ApplicationType.External;
     public Guid? WorkflowDefinitionId { get; set; } // Associated BPMN process
 }

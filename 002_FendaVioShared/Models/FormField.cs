@@ -40,3 +40,25 @@ public class FormField
 
     public Dictionary<string, string> Properties { get; set; } = new();
 }
+
+public class SelectOption
+{
+    public string Value { get; set; } = string.Empty;
+    public string Label { get; set; } = string.Empty;
+}
+
+public class TableColumn
+{
+    public string Name { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Type { get; set; } = "Text"; // Text, Number, Date, Boolean
+    public bool EnableTime { get; set; }
+}
+
+public class DataSourceBinding
+{
+    public string SourceId { get; set; } = string.Empty;
+    public Dictionary<string, string> Parameters { get; set; } = new();
+    public string ValueField { get; set; } = string.Empty;
+    public string LabelField { get; set; } = string.Empty;
+}

@@ -1,0 +1,5 @@
+namespace FendaVio.Shared.Dtos;
+
+public class ContactMessageDto
+{
+}

@@ -1,0 +1,9 @@
+namespace FendaVio.Shared.Dtos;
+
+public class CreateTenantWithAdminRequest
+{
+}
+
+public class UpdateTenantWithAdminRequest
+{
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace FendaVio.Shared.Dtos;
+
+public class UserDto
+{
+    public string Id { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string FirstName { get; set; } = string.Empty;
+    public string LastName { get; set; } = string.Empty;
+    public string? PhoneNumber { get; set; }
+    public string? Title { get; set; }
+    public string? Department { get; set; }
+    public string? Position { get; set; }
+    public DateTime? BirthDate { get; set; }
+    public byte[]? ProfilePicture { get; set; }
+}

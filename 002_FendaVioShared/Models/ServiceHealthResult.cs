@@ -1,0 +1,5 @@
+namespace FendaVio.Shared.Models;
+
+public class ServiceHealthResult
+{
+}
