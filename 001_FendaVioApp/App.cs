@@ -1,0 +1,9 @@
+namespace FendaVio.App;
+
+public class App : Application
+{
+    public App()
+    {
+        MainPage = new MainPage();
+    }
+}
