@@ -18,4 +18,12 @@ namespace FendaVio.UI.Services
         public ToastType Type { get; set; }
         public DateTime Time { get; set; } = DateTime.Now;
     }
+
+    public enum ToastType
+    {
+        Success,
+        Error,
+        Warning,
+        Info
+    }
 }
