@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Identity;
 
 namespace FendaVio.Api;
 
-public sealed class Store
+public sealed partial class Store
 {
     // Fixed ids for the seed, so a token the app kept stays valid when the stand-in restarts.
     public static readonly Guid DemoTenantId = Guid.Parse("6f1c2d3e-0000-4000-8000-000000000001");
