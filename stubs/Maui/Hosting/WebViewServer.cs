@@ -1,5 +1,5 @@
 // Stand-in for .NET MAUI (MAUI cannot be built or run here): serves the app's BlazorWebView to a browser tab,
-// which plays the web view. One fallback endpoint answers the host page (the app's wwwroot/index.html with its
+// which plays the web view. Every page path answers the host page (the app's wwwroot/index.html with its
 // web-view script swapped for the server-side blazor.web.js) with the root components rendered in interactive
 // server mode, prerender off. Static files come from the static web assets (the app's wwwroot, _content/* of
 // the libraries, _framework/*). There is no endpoint authorization: routing and [Authorize] happen inside the
@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 
@@ -20,15 +19,20 @@ namespace Microsoft.Maui.Hosting;
 
 internal static class WebViewServer
 {
+    /// <summary>The host page cut into markup strings and root component types, in document order.</summary>
+    internal static IReadOnlyList<object> HostPage { get; private set; } = Array.Empty<object>();
+
     public static void Map(WebApplication app)
     {
-        var hostPage = BuildHostPage(app);
+        HostPage = BuildHostPage(app);
 
         app.UseAntiforgery();
         app.MapStaticAssets();
-        app.MapRazorComponents<WebViewHostPage>().AddInteractiveServerRenderMode();
         app.MapPost("/account/logout", LogoutAsync);
-        app.MapFallback(() => new RazorComponentResult<WebViewHostPage>(new { Parts = hostPage }));
+        // The one fallback: WebViewRoute's catch-all route renders WebViewHostPage for every page path. As a Razor
+        // components endpoint (a RazorComponentResult persists no component state) it hands the antiforgery token
+        // to the circuit, so MainLayout's sign-out form carries one.
+        app.MapRazorComponents<WebViewHostPage>().AddInteractiveServerRenderMode();
     }
 
     private static async Task<IResult> LogoutAsync(HttpContext context, IAntiforgery antiforgery)
@@ -40,7 +44,6 @@ internal static class WebViewServer
         return Results.Redirect("/login");
     }
 
-    /// <summary>The host page cut into markup strings and root component types, in document order.</summary>
     private static IReadOnlyList<object> BuildHostPage(WebApplication app)
     {
         var webView = (app.Services.GetRequiredService<Application>().MainPage as ContentPage)?.Content as BlazorWebView
