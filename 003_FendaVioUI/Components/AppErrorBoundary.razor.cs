@@ -25,7 +25,7 @@ public class AppErrorBoundary : ErrorBoundaryBase
     {
         if (CurrentException == null)
         {
-            __builder.AddContent(0, (object?)ChildContent);
+            __builder.AddContent(0, ChildContent);
             return;
         }
 
