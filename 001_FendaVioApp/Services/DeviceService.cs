@@ -35,6 +35,9 @@ public class DeviceService : IDeviceService
         return Task.FromResult<string?>(token);
     }
 
+    /// <summary>MauiProgram applies this culture at start.</summary>
+    public void SaveCulture(string culture) => Preferences.Default.Set("App-Culture", culture);
+
     public async Task OpenUrlAsync(string url)
     {
         if (url.StartsWith("data:", StringComparison.OrdinalIgnoreCase))

@@ -12,6 +12,7 @@ public class CultureSelector : ComponentBase
     [Inject] private IStringLocalizer<SharedResource> Loc { get; set; } = null!;
     [Inject] private NavigationManager Navigation { get; set; } = null!;
     [Inject] private IJSRuntime JSRuntime { get; set; } = null!;
+    [Inject] private FendaVio.UI.Services.IDeviceService DeviceService { get; set; } = null!;
 
     [Parameter] public string Class { get; set; } = "";
 
@@ -113,6 +114,10 @@ public class CultureSelector : ComponentBase
         // Persist in ASP.NET Core cookie
         var cookieValue = $"c={value}|uic={value}";
         await JSRuntime.InvokeVoidAsync("eval", $"document.cookie = '.AspNetCore.Culture={cookieValue}; path=/; max-age=31536000'");
+
+        // Apply to the app now and at its next start (it reads Preferences "App-Culture")
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo(value);
+        DeviceService.SaveCulture(value);
 
         // Realtime reload
         await JSRuntime.InvokeVoidAsync("eval", $"setTimeout(() => window.location.reload(), 150)");

@@ -18,5 +18,8 @@ namespace FendaVio.UI.Services
             if (string.IsNullOrEmpty(url)) return;
             await _jsRuntime.InvokeVoidAsync("open", url, "_blank");
         }
+
+        // The web reads the culture cookie that CultureSelector sets.
+        public void SaveCulture(string culture) { }
     }
 }

@@ -9,5 +9,6 @@ namespace FendaVio.UI.Services
         string DeviceName { get; }
         Task<string?> GetDeviceTokenAsync();
         Task OpenUrlAsync(string url);
+        void SaveCulture(string culture);
     }
 }
