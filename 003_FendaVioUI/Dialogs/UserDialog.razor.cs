@@ -137,16 +137,15 @@ public class UserDialog : ComponentBase, IAsyncDisposable
         builder.AddComponentParameter(55, "Accept", ".jpg, .jpeg, .png");
         builder.AddComponentParameter(56, "FilesChanged", EventCallback.Factory.Create<IBrowserFile>(this, HandleFileSelected));
         builder.AddComponentParameter(57, "Class", "w-full");
-        builder.AddAttribute(58, "ChildContent", (RenderFragment)(upload =>
+        builder.AddComponentParameter(58, "CustomContent", (RenderFragment<MudFileUpload<IBrowserFile>>)(fileUpload => upload =>
         {
-            upload.OpenElement(59, "ActivatorContent");
-            upload.OpenElement(60, "button");
-            upload.AddAttribute(61, "type", "button");
+            upload.OpenElement(59, "button");
+            upload.AddAttribute(60, "type", "button");
+            upload.AddAttribute(61, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, fileUpload.OpenFilePickerAsync));
             upload.AddAttribute(62, "class", "w-full inline-flex items-center justify-center gap-2 px-4 py-2.5 rounded-xl border border-primary/20 bg-primary/5 hover:bg-primary/10 text-primary text-xs font-bold transition-all duration-300 hover:scale-[1.02] active:scale-95 shadow-sm");
             upload.AddMarkupContent(63, "<span class=\"material-symbols-outlined text-[16px]\">cloud_upload</span>");
             upload.OpenElement(64, "span");
             upload.AddContent(65, Loc["Btn_UploadPhoto"].Value);
-            upload.CloseElement();
             upload.CloseElement();
             upload.CloseElement();
         }));

@@ -67,7 +67,7 @@ public class Definitions : ComponentBase
         builder.AddComponentParameter(23, "Elevation", 0);
         builder.AddComponentParameter(24, "Rounded", true);
         builder.AddComponentParameter(25, "ApplyEffectsToContainer", true);
-        builder.AddComponentParameter(26, "PanelClass", "p-6");
+        builder.AddComponentParameter(26, "TabPanelsClass", "p-6");
         builder.AddComponentParameter(27, "ActivePanelIndexChanged", EventCallback.Factory.Create<int>(this, OnTabChanged));
         builder.AddComponentParameter(28, "Class", "bg-transparent text-on-surface");
         builder.AddAttribute(29, "ChildContent", (RenderFragment)(tabs =>

@@ -120,14 +120,13 @@ public class Profile : ComponentBase, IAsyncDisposable
         builder.AddComponentParameter(59, "FilesChanged", EventCallback.Factory.Create<IBrowserFile>(this, UploadImage));
         builder.AddComponentParameter(60, "Accept", ".jpg, .jpeg, .png");
         builder.AddComponentParameter(61, "MaximumFileCount", 1);
-        builder.AddAttribute(62, "ChildContent", (RenderFragment)(upload =>
+        builder.AddComponentParameter(62, "CustomContent", (RenderFragment<MudFileUpload<IBrowserFile>>)(fileUpload => upload =>
         {
-            upload.OpenElement(63, "ActivatorContent");
-            upload.OpenElement(64, "button");
+            upload.OpenElement(63, "button");
+            upload.AddAttribute(64, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, fileUpload.OpenFilePickerAsync));
             upload.AddAttribute(65, "class", "inline-flex items-center justify-center w-8 h-8 rounded-lg bg-surface-container-lowest text-primary hover:bg-primary/10 transition-all border border-outline-variant/10 shadow-sm");
             upload.AddAttribute(66, "title", Loc["Profile_UploadPhoto"].Value);
             upload.AddMarkupContent(67, "<span class=\"material-symbols-outlined text-[18px]\">upload</span>");
-            upload.CloseElement();
             upload.CloseElement();
         }));
         builder.CloseComponent();

@@ -35,7 +35,7 @@ public sealed partial class Store
     {
         Tenants.Add(new Tenant { Id = DemoTenantId, Name = "FendaVio Demo", IsActive = true, MaxUsers = 50, CreatedAt = DateTime.UtcNow });
         foreach (var role in new[] { "SuperAdmin", "Admin", "User" })
-            Roles.Add(new RoleRecord { TenantId = DemoTenantId, Name = role });
+            Roles.Add(new RoleRecord { TenantId = DemoTenantId, Name = role, Permissions = role == "User" ? new() : Permissions.GetAllPermissions() });
         Branding[DemoTenantId] = new TenantBrandingDto { TenantId = DemoTenantId, LogoUrl = null };
 
         var admin = new UserRecord
@@ -67,6 +67,8 @@ public sealed class RoleRecord
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid TenantId { get; set; }
     public string Name { get; set; } = string.Empty;
+    /// <summary>The granted "Permissions.&lt;Group&gt;.&lt;Action&gt;" strings.</summary>
+    public List<string> Permissions { get; set; } = new();
 }
 
 public sealed class UserRecord
@@ -80,7 +82,25 @@ public sealed class UserRecord
     public bool IsActive { get; set; } = true;
     public List<string> Roles { get; set; } = new();
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    public string? RegistrationNumber { get; set; }
+    public DateTime? BirthDate { get; set; }
+    public string? PhoneNumber { get; set; }
+    /// <summary>Department, title and position hold the names of organization definitions.</summary>
+    public string? Department { get; set; }
+    public string? Title { get; set; }
+    public string? Position { get; set; }
+    /// <summary>The manager's user id.</summary>
+    public string? ManagerId { get; set; }
+    public byte[]? ProfilePicture { get; set; }
     public string FullName => $"{FirstName} {LastName}".Trim();
+
+    public UserDto ToDto() => new()
+    {
+        Id = Id.ToString(), Email = Email, UserName = Email, FirstName = FirstName, LastName = LastName,
+        RegistrationNumber = RegistrationNumber, BirthDate = BirthDate, PhoneNumber = PhoneNumber, Department = Department,
+        Title = Title, Position = Position, ManagerId = ManagerId, ProfilePicture = ProfilePicture,
+        Roles = Roles.ToList(), IsActive = IsActive,
+    };
 }
 
 /// <summary>A notification for one recipient (role notifications are fanned out to each member).</summary>
