@@ -337,7 +337,6 @@ public class Definitions : ComponentBase
             CloseOnEscapeKey = true,
             MaxWidth = MaxWidth.Large,
             FullWidth = true,
-            NoHeader = true
         };
 
         await DialogService.ShowAsync<DefinitionDialog>(string.Format((string)Loc["Definitions_NewDialogTitle"], GetTabName(type)), parameters, options);
@@ -370,7 +369,6 @@ public class Definitions : ComponentBase
             CloseOnEscapeKey = true,
             MaxWidth = MaxWidth.Large,
             FullWidth = true,
-            NoHeader = true
         };
 
         await DialogService.ShowAsync<DefinitionDialog>(string.Format((string)Loc["Definitions_EditDialogTitle"], GetTabName(def.Type)), parameters, options);

@@ -242,7 +242,7 @@ namespace FendaVio.UI.Pages.Users;
 
         private async Task OpenAddRoleDialog()
         {
-            var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.Small, FullWidth = true, NoHeader = true };
+            var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.Small, FullWidth = true };
             var dialog = await DialogService.ShowAsync<FendaVio.UI.Dialogs.AddRoleDialog>(Loc["Roles_AddRoleTitle"].ToString(), options);
             var result = await dialog.Result;
             if (result != null && !result.Canceled)

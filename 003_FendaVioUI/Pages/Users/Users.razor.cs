@@ -401,7 +401,7 @@ public class Users : ComponentBase
             ["OnSaved"] = EventCallback.Factory.Create(this, LoadData)
         };
 
-        var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.ExtraLarge, FullWidth = true, NoHeader = true };
+        var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.ExtraLarge, FullWidth = true };
         await DialogService.ShowAsync<UserDialog>(Loc["Users_CreateDialogTitle"].ToString(), parameters, options);
     }
 
@@ -433,7 +433,7 @@ public class Users : ComponentBase
             ["OnSaved"] = EventCallback.Factory.Create(this, LoadData)
         };
 
-        var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.ExtraLarge, FullWidth = true, NoHeader = true };
+        var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.ExtraLarge, FullWidth = true };
         await DialogService.ShowAsync<UserDialog>(Loc["Users_EditDialogTitle"].ToString(), parameters, options);
     }
 
