@@ -90,12 +90,14 @@ public static class IdentityEndpoints
     }
 
     /// <summary>The caller's tenant's branding; without a (valid) token the default tenant's.</summary>
-    private static TenantBrandingDto Branding(ClaimsPrincipal user, Store store)
+    private static TenantBrandingDto Branding(ClaimsPrincipal user, Store store, HttpRequest http)
     {
         lock (store.Sync)
         {
             var tenantId = user.Identity?.IsAuthenticated == true ? user.TenantId() : store.DefaultTenantId;
-            return store.Branding.GetValueOrDefault(tenantId) ?? new TenantBrandingDto { TenantId = tenantId };
+            var branding = store.Branding.GetValueOrDefault(tenantId) ?? new TenantBrandingDto { TenantId = tenantId };
+            branding.LogoUrl = TenantEndpoints.LogoUrl(store, tenantId, http);
+            return branding;
         }
     }
 

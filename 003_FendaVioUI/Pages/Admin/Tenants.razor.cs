@@ -285,7 +285,8 @@ public class Tenants : ComponentBase
             Id = tenant.Id,
             Name = tenant.Name,
             IsActive = tenant.IsActive,
-            CreatedAt = tenant.CreatedAt
+            CreatedAt = tenant.CreatedAt,
+            MaxUsers = tenant.MaxUsers
         };
         IsEditMode = true;
         ShowDialog = true;

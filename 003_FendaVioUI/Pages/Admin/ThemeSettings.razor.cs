@@ -190,7 +190,7 @@ namespace FendaVio.UI.Pages.Admin
 
                 if (response.IsSuccessStatusCode)
                 {
-                    LayoutService.LogoUrl = $"/api/identity/branding/logo/{_currentTenantId}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+                    LayoutService.LogoUrl = new Uri(client.BaseAddress!, $"api/identity/branding/logo/{_currentTenantId}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}").ToString();
                     Snackbar.Add(Loc["ThemeSettings_LogoUploaded"], Severity.Success);
                 }
                 else

@@ -285,5 +285,9 @@ public class SaasDashboard : ComponentBase
                 Snackbar.Add(Loc["SaasDashboard_UpdateFailed"], Severity.Error);
             }
         }
+        else
+        {
+            await LoadData();
+        }
     }
 }
