@@ -35,5 +35,6 @@ app.MapApplicationEndpoints();
 app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
 app.MapTenantEndpoints();
+app.MapUserEndpoints();
 
 app.Run();
