@@ -34,6 +34,7 @@ app.MapNotificationEndpoints();
 app.MapApplicationEndpoints();
 app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
+app.MapTenantEndpoints();
 app.MapUserEndpoints();
 
 app.Run();
