@@ -47,6 +47,9 @@ public static class MauiProgram
         builder.Services.AddScoped<IDeviceService, DeviceService>();
         builder.Services.AddScoped<IAuditReaderService, AuditReaderService>();
         builder.Services.AddScoped<ISettingsService, SettingsService>();
+        builder.Services.AddScoped<ISettingsRepository, SettingsRepository>();
+        builder.Services.AddScoped<ITenantService, TenantService>();
+        builder.Services.AddDistributedMemoryCache();
 
         // Register the message handlers
         builder.Services.AddScoped<AuthorizationHeaderHandler>();

@@ -62,7 +62,7 @@ public class AIAssistantDrawer : ComponentBase
         builder.AddComponentParameter(5, "Class", "ai-drawer-glass");
         builder.AddComponentParameter(6, "Style", "max-width: 100vw;");
         builder.AddComponentParameter(7, "Open", Open);
-        builder.AddComponentParameter(8, "OpenChanged", EventCallback.Factory.Create<bool>(this, (bool value) => Open = value));
+        builder.AddComponentParameter(8, "OpenChanged", EventCallback.Factory.Create<bool>(this, async (bool value) => { Open = value; await OpenChanged.InvokeAsync(value); }));
         builder.AddAttribute(9, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenElement(10, "div");
@@ -120,7 +120,7 @@ public class AIAssistantDrawer : ComponentBase
                 status.AddComponentParameter(48, "Icon", Icons.Material.Filled.Refresh);
                 status.AddComponentParameter(49, "Size", Size.Small);
                 status.AddComponentParameter(50, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadIndexStatus));
-                status.AddComponentParameter(51, "Title", Loc["AIAssistant_UpdateStatus"]);
+                status.AddAttribute(51, "title", Loc["AIAssistant_UpdateStatus"].Value);
                 status.AddComponentParameter(52, "Class", "p-1 hover:bg-primary/10");
                 status.CloseComponent();
                 status.OpenComponent<MudButton>(53);
