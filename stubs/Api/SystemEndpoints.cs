@@ -114,7 +114,7 @@ public static class SystemEndpoints
             var baseUrl = Pick(request.BaseUrl, "Ai:BaseUrl", "http://10.47.0.2:11434");
             var model = Pick(request.Model == "custom" ? null : request.Model, "Ai:DefaultModel", "llama3.2");
             if (provider == "OpenAI-Compatible" && string.IsNullOrWhiteSpace(Pick(request.ApiKey, "Ai:ApiKey", "")))
-                return Results.Text("The OpenAI-compatible provider needs an API key.", statusCode: 401);
+                return Results.Text("The OpenAI-compatible provider needs an API key.", statusCode: 400);
 
             var prompt = request.Prompt.Trim();
             var lines = new List<string>
