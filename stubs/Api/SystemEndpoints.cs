@@ -129,7 +129,7 @@ public static class SystemEndpoints
             if (request.Files is { Count: > 0 } files)
                 lines.Add("Attached files: " + string.Join(", ", files.Select(f => f.FileName)));
 
-            var words = prompt.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim('?', '.', ',', '!')).Where(w => w.Length > 3).ToList();
+            var words = prompt.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim('?', '.', ',', '!').TrimEnd('s')).Where(w => w.Length > 3).ToList();
             var matches = (store.AiKnowledge.GetValueOrDefault(tenantId) ?? new())
                 .Where(t => words.Any(w => t.Contains(w, StringComparison.OrdinalIgnoreCase))).Take(3).ToList();
             if (matches.Count > 0)
