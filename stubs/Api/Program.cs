@@ -36,5 +36,6 @@ app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
 app.MapTenantEndpoints();
 app.MapUserEndpoints();
+app.MapSystemEndpoints();
 
 app.Run();
