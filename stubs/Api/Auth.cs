@@ -1,7 +1,9 @@
 // Stand-in for the FendaVio backend API: the real backend is not part of this repository.
-// Issues the HMAC-signed JWT that sign-in answers and reads the caller's identity back from a validated token.
+// Issues the HMAC-signed JWT that sign-in answers, accepts personal API tokens in its place, and reads the caller's
+// identity back from a validated token.
 using System.Security.Claims;
 using System.Text;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 
@@ -47,17 +49,7 @@ public sealed class TokenService(JwtSettings settings)
 {
     public (string Token, DateTime ExpiresAt) Issue(UserRecord user, string tenantName)
     {
-        var claims = new List<Claim>
-        {
-            new(ClaimTypes.Name, user.Email),
-            new(ClaimTypes.Email, user.Email),
-            new(ClaimTypes.NameIdentifier, user.Id.ToString()),
-            new("TenantId", user.TenantId.ToString()),
-            new("TenantName", tenantName),
-            new("FullName", user.FullName),
-        };
-        claims.AddRange(user.Roles.Select(r => new Claim(ClaimTypes.Role, r)));
-
+        var claims = Claims(user, tenantName);
         var expires = DateTime.UtcNow.AddHours(settings.LifetimeHours);
         var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
         {
@@ -68,6 +60,55 @@ public sealed class TokenService(JwtSettings settings)
             SigningCredentials = new SigningCredentials(settings.SigningKey, SecurityAlgorithms.HmacSha256),
         });
         return (token, expires);
+    }
+
+    /// <summary>The caller's claims, as a sign-in token carries them (an API token stands for its user with the same).</summary>
+    public static List<Claim> Claims(UserRecord user, string tenantName)
+    {
+        var claims = new List<Claim>
+        {
+            new(ClaimTypes.Name, user.Email),
+            new(ClaimTypes.Email, user.Email),
+            new(ClaimTypes.NameIdentifier, user.Id.ToString()),
+            new("TenantId", user.TenantId.ToString()),
+            new("TenantName", tenantName),
+            new("FullName", user.FullName),
+        };
+        claims.AddRange(user.Roles.Select(r => new Claim(ClaimTypes.Role, r)));
+        return claims;
+    }
+}
+
+/// <summary>
+/// A personal API token from /api/apitokens, sent as a bearer token, authenticates as its user and updates its
+/// last use; a revoked (deleted), expired or unknown one, or one whose user or tenant is inactive, is refused (401).
+/// </summary>
+public static class ApiTokenAuthentication
+{
+    public static Task OnMessageReceived(MessageReceivedContext context)
+    {
+        var header = context.Request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || !header[7..].Trim().StartsWith(ApiTokenRecord.TokenStart))
+            return Task.CompletedTask;
+
+        var store = context.HttpContext.RequestServices.GetRequiredService<Store>();
+        lock (store.Sync)
+        {
+            var token = store.FindApiToken(header[7..].Trim());
+            var user = token is null ? null : store.Users.FirstOrDefault(u => u.Id == token.UserId && u.TenantId == token.TenantId);
+            var tenant = user is null ? null : store.FindTenant(user.TenantId);
+            if (token is null || user is null || !user.IsActive || tenant is null || !tenant.IsActive)
+                context.Fail("The API token is not valid.");
+            else if (token.ExpiresAt < DateTime.UtcNow)
+                context.Fail("The API token has expired.");
+            else
+            {
+                token.LastUsedAt = DateTime.UtcNow;
+                context.Principal = new ClaimsPrincipal(new ClaimsIdentity(TokenService.Claims(user, tenant.Name), "ApiToken", ClaimTypes.Name, ClaimTypes.Role));
+                context.Success();
+            }
+        }
+        return Task.CompletedTask;
     }
 }
 

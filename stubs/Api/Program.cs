@@ -16,6 +16,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     {
         o.MapInboundClaims = false;
         o.TokenValidationParameters = jwt.ValidationParameters();
+        o.Events = new JwtBearerEvents { OnMessageReceived = ApiTokenAuthentication.OnMessageReceived };
     });
 // Every endpoint needs a signed-in caller unless it says AllowAnonymous.
 builder.Services.AddAuthorization(o =>
@@ -34,5 +35,6 @@ app.MapNotificationEndpoints();
 app.MapApplicationEndpoints();
 app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
+app.MapIntegrationEndpoints();
 
 app.Run();
