@@ -16,6 +16,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     {
         o.MapInboundClaims = false;
         o.TokenValidationParameters = jwt.ValidationParameters();
+        o.Events = new JwtBearerEvents { OnMessageReceived = ApiTokenAuthentication.OnMessageReceived };
     });
 // Every endpoint needs a signed-in caller unless it says AllowAnonymous.
 builder.Services.AddAuthorization(o =>
@@ -37,5 +38,6 @@ app.MapEmailLogEndpoints();
 app.MapTenantEndpoints();
 app.MapUserEndpoints();
 app.MapSystemEndpoints();
+app.MapIntegrationEndpoints();
 
 app.Run();
