@@ -34,5 +34,6 @@ app.MapNotificationEndpoints();
 app.MapApplicationEndpoints();
 app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
+app.MapDesignerEndpoints();
 
 app.Run();
