@@ -16,7 +16,6 @@ using System.Net.Http.Json;
 using MudBlazor;
 using FendaVio.Shared.Resources;
 using Microsoft.Extensions.Localization;
-using FendaVio.UI.Resources;
 
 namespace FendaVio.UI.Components.Workflow;
 

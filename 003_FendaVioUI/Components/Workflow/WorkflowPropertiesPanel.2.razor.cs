@@ -6,7 +6,6 @@ using FendaVio.Shared.Models;
 using System.Net.Http.Json;
 using FendaVio.Shared.Resources;
 using Microsoft.Extensions.Localization;
-using FendaVio.UI.Resources;
 
 namespace FendaVio.UI.Components.Workflow;
 
@@ -14,14 +13,9 @@ public partial class WorkflowPropertiesPanel : ComponentBase
 {
     [Inject] private IStringLocalizer<SharedResource> Loc { get; set; } = default!;
     
-    private List<FormField> FormFields = new();
-    private List<FormView> FormViews = new();
     private MudBlazor.DialogOptions FormDesignerOptions = new() { MaxWidth = MudBlazor.MaxWidth.ExtraLarge, FullWidth = true, CloseButton = true };
     
     // Data Source Support
-    private List<DataSourceDefinition> _dataSources = new();
-    private List<string> _departments = new();
-    private List<string> _positions = new();
 
     public class ValidateScriptResponse
     {

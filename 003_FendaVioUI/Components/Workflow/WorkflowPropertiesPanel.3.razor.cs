@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
-using FendaVio.UI.Resources;
 using MudBlazor;
 using Blazor.Diagrams.Core.Models;
 using Blazor.Diagrams.Core;

@@ -40,6 +40,7 @@ public class WorkflowDesign : ComponentBase
     };
 
     [Parameter] public Guid? WorkflowId { get; set; }
+    [SupplyParameterFromQuery(Name = "readonly")] public bool ReadOnly { get; set; }
     
     // Template Save
     private bool ShowTemplateModal = false;
@@ -73,11 +74,11 @@ public class WorkflowDesign : ComponentBase
     private HashSet<string> UserPermissions = new();
     private string CurrentUserEmail = "";
     
-    private bool CanEdit => 
+    private bool CanEdit => !ReadOnly && (
         (CurrentUser?.IsInRole("Admin") ?? false) || 
         (CurrentUser?.IsInRole("SuperAdmin") ?? false) || 
         UserPermissions.Contains("Permissions.Workflows.Edit") ||
-        UserPermissions.Contains("Permissions.Workflows.Create");
+        UserPermissions.Contains("Permissions.Workflows.Create"));
 
 
     protected override async Task OnInitializedAsync()
@@ -122,6 +123,7 @@ public class WorkflowDesign : ComponentBase
              if (wfDef != null)
              {
                  WorkflowName = wfDef.Name;
+                 WorkflowDescription = wfDef.Description ?? "";
                  LoadGraphFromJson(wfDef.DefinitionJson);
              }
         }
@@ -202,6 +204,7 @@ public class WorkflowDesign : ComponentBase
                     
                     foreach (var kvp in nodeData.Properties)
                     {
+                        if (IsTypedProperty(typeStr, kvp.Key)) continue; // held by the typed dictionaries below
                         NodeProperties[node.Id][kvp.Key] = kvp.Value;
                     }
 
@@ -361,6 +364,17 @@ public class WorkflowDesign : ComponentBase
         }
     }
 
+
+    // Keys that the typed dictionaries (NodeDurations, NodeSlas, SubWorkflowIds, NodeHttpProperties) edit; saving
+    // writes NodeProperties over them, so a copy kept there would bring the loaded value back.
+    private static bool IsTypedProperty(string type, string key) => type switch
+    {
+        "Timer" => key == "Duration",
+        "User Task" or "Approval" => key == "SlaMinutes",
+        "Sub-workflow" => key == "WorkflowId",
+        "HTTP Request" => key is "Url" or "Method" or "Timeout" or "ContentType" or "Body",
+        _ => false
+    };
 
     private async Task GetCurrentUser()
     {
@@ -910,6 +924,7 @@ public class WorkflowDesign : ComponentBase
         builder.OpenElement(55, "main");
         builder.AddAttribute(56, "class", "flex-1 relative bg-surface overflow-hidden kinetic-grid");
         builder.OpenComponent<WorkflowDesigner>(57);
+        builder.AddComponentParameter(155, "ReadOnly", ReadOnly);
         builder.AddComponentReferenceCapture(58, reference => _designer = (WorkflowDesigner)reference);
         builder.CloseComponent();
 
