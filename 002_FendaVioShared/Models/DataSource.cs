@@ -11,14 +11,4 @@ namespace FendaVio.Shared.Models
         PostgreSQL,
         RestApi
     }
-
-    public class DataSourceDefinition
-    {
-        public string Id { get; set; } = string.Empty;
-        public string Name { get; set; } = string.Empty;
-        public DataSourceType Type { get; set; }
-        public string ConnectionString { get; set; } = string.Empty;
-        public string QueryOrPath { get; set; } = string.Empty;
-        public string ConfigurationJson { get; set; } = string.Empty;
-    }
 }
