@@ -21,25 +21,25 @@ public static class DesignerEndpoints
         {
             var tenantId = user.TenantId();
             lock (store.Sync)
-                return store.Definitions.Where(d => d.TenantId == tenantId)
+                return store.WorkflowDefinitions.Where(d => d.TenantId == tenantId)
                     .OrderBy(d => d.CreatedAt).Select(d => d.ToDto()).ToList();
         });
 
         definitions.MapGet("{id:guid}", (Guid id, ClaimsPrincipal user, Store store) =>
         {
             lock (store.Sync)
-                return store.FindDefinition(user.TenantId(), id) is { } d ? Results.Ok(d.ToDto()) : Results.NotFound();
+                return store.FindWorkflowDefinition(user.TenantId(), id) is { } d ? Results.Ok(d.ToDto()) : Results.NotFound();
         });
 
         definitions.MapPost("", (CreateWorkflowDefinitionRequest request, ClaimsPrincipal user, Store store) =>
         {
             if (string.IsNullOrWhiteSpace(request.Name)) return Results.Text("Name is required.", statusCode: 400);
-            var record = new DefinitionRecord
+            var record = new WorkflowDefinitionRecord
             {
                 TenantId = user.TenantId(), Name = request.Name.Trim(), Description = request.Description,
                 DefinitionJson = request.DefinitionJson ?? string.Empty,
             };
-            lock (store.Sync) store.Definitions.Add(record);
+            lock (store.Sync) store.WorkflowDefinitions.Add(record);
             return Results.Ok(record.Id);
         });
 
@@ -48,7 +48,7 @@ public static class DesignerEndpoints
             if (string.IsNullOrWhiteSpace(request.Name)) return Results.Text("Name is required.", statusCode: 400);
             lock (store.Sync)
             {
-                if (store.FindDefinition(user.TenantId(), id) is not { } d) return Results.NotFound();
+                if (store.FindWorkflowDefinition(user.TenantId(), id) is not { } d) return Results.NotFound();
                 if (store.DefinitionInUse(id)) return Results.Text(InUseText, statusCode: 409);
                 d.Name = request.Name.Trim();
                 d.Description = request.Description;
@@ -62,7 +62,7 @@ public static class DesignerEndpoints
         {
             lock (store.Sync)
             {
-                if (store.FindDefinition(user.TenantId(), id) is not { } d) return Results.NotFound();
+                if (store.FindWorkflowDefinition(user.TenantId(), id) is not { } d) return Results.NotFound();
                 var name = string.IsNullOrWhiteSpace(request.Name) ? d.Name : request.Name.Trim();
                 return Results.Ok(store.AddVersion(d, name, request.Description, request.DefinitionJson ?? d.DefinitionJson).Id);
             }
@@ -72,7 +72,7 @@ public static class DesignerEndpoints
         {
             lock (store.Sync)
             {
-                if (store.FindDefinition(user.TenantId(), id) is not { } d) return Results.NotFound();
+                if (store.FindWorkflowDefinition(user.TenantId(), id) is not { } d) return Results.NotFound();
                 d.IsActive = !d.IsActive;
                 return Results.Ok(d.IsActive);
             }
@@ -82,9 +82,9 @@ public static class DesignerEndpoints
         {
             lock (store.Sync)
             {
-                if (store.FindDefinition(user.TenantId(), id) is not { } d) return Results.Text("Workflow definition not found.", statusCode: 404);
+                if (store.FindWorkflowDefinition(user.TenantId(), id) is not { } d) return Results.Text("Workflow definition not found.", statusCode: 404);
                 if (store.DefinitionInUse(id)) return Results.Text("This version is used by workflow instances and cannot be deleted.", statusCode: 409);
-                store.Definitions.Remove(d);
+                store.WorkflowDefinitions.Remove(d);
                 return Results.NoContent();
             }
         });

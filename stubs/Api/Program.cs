@@ -37,5 +37,6 @@ app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
 app.MapDesignerEndpoints();
 app.MapIntegrationEndpoints();
+app.MapUserEndpoints();
 
 app.Run();

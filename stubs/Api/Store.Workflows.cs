@@ -9,24 +9,24 @@ namespace FendaVio.Api;
 
 public sealed partial class Store
 {
-    public List<DefinitionRecord> Definitions { get; } = new();
+    public List<WorkflowDefinitionRecord> WorkflowDefinitions { get; } = new();
     public List<TemplateRecord> Templates { get; } = new() { SystemTemplate() };
 
     /// <summary>A definition that instances use cannot be changed in place: it is saved as a new version instead.</summary>
     public bool DefinitionInUse(Guid definitionId) => Instances.Any(i => i.DefinitionId == definitionId);
 
-    public DefinitionRecord? FindDefinition(Guid tenantId, Guid id) =>
-        Definitions.FirstOrDefault(d => d.TenantId == tenantId && d.Id == id);
+    public WorkflowDefinitionRecord? FindWorkflowDefinition(Guid tenantId, Guid id) =>
+        WorkflowDefinitions.FirstOrDefault(d => d.TenantId == tenantId && d.Id == id);
 
     /// <summary>Adds the next version of the definition's family (same root), active, and answers it.</summary>
-    public DefinitionRecord AddVersion(DefinitionRecord of, string name, string? description, string json)
+    public WorkflowDefinitionRecord AddVersion(WorkflowDefinitionRecord of, string name, string? description, string json)
     {
-        var version = new DefinitionRecord
+        var version = new WorkflowDefinitionRecord
         {
             TenantId = of.TenantId, RootId = of.Root, Name = name, Description = description, DefinitionJson = json,
-            Version = Definitions.Where(d => d.TenantId == of.TenantId && d.Root == of.Root).Max(d => d.Version) + 1,
+            Version = WorkflowDefinitions.Where(d => d.TenantId == of.TenantId && d.Root == of.Root).Max(d => d.Version) + 1,
         };
-        Definitions.Add(version);
+        WorkflowDefinitions.Add(version);
         return version;
     }
 
@@ -68,7 +68,7 @@ public sealed partial class Store
 }
 
 /// <summary>One version of a workflow design. Versions of one workflow share Root (the first version's id).</summary>
-public sealed class DefinitionRecord
+public sealed class WorkflowDefinitionRecord
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid TenantId { get; set; }
