@@ -39,5 +39,6 @@ app.MapTenantEndpoints();
 app.MapUserEndpoints();
 app.MapSystemEndpoints();
 app.MapIntegrationEndpoints();
+app.MapDesignerEndpoints();
 
 app.Run();
