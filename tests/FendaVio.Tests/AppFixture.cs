@@ -47,6 +47,7 @@ public sealed class AppFixture : IAsyncLifetime
     /// <summary>A bUnit context whose services fall back on the app's, within one app scope, as a page has them.</summary>
     public BunitContext CreateContext()
     {
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10); // pages wait on the API stand-in
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         var scope = App.Services.CreateScope().ServiceProvider;
