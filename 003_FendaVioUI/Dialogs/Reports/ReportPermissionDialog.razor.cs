@@ -8,6 +8,7 @@ using FendaVio.Shared.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http.Json;
 
 namespace FendaVio.UI.Dialogs.Reports
 {
@@ -16,6 +17,8 @@ namespace FendaVio.UI.Dialogs.Reports
     {
         [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = default!;
         [Inject] private Microsoft.Extensions.Localization.IStringLocalizer<FendaVio.Shared.Resources.SharedResource> Loc { get; set; } = default!;
+        [Inject] private IHttpClientFactory ClientFactory { get; set; } = default!;
+        [Inject] private ISnackbar Snackbar { get; set; } = default!;
         
         [Parameter] public Guid ReportId { get; set; }
         
@@ -181,8 +184,11 @@ namespace FendaVio.UI.Dialogs.Reports
             builder.CloseElement();
         }
 
-        protected override void OnInitialized()
+        protected override async Task OnInitializedAsync()
         {
+            var client = ClientFactory.CreateClient("reporting");
+            IsChecked = (await client.GetFromJsonAsync<CustomReportDto>($"/api/customreports/{ReportId}"))?.IsPublished ?? false;
+            Permissions = await client.GetFromJsonAsync<List<CustomReportPermissionDto>>($"/api/customreports/{ReportId}/permissions") ?? new();
         }
 
         private void AddPermission()
@@ -206,8 +212,14 @@ namespace FendaVio.UI.Dialogs.Reports
             Permissions.Remove(perm);
         }
         
-        private void Submit()
+        private async Task Submit()
         {
+            var response = await ClientFactory.CreateClient("reporting").PutAsJsonAsync($"/api/customreports/{ReportId}/permissions?isPublished={IsChecked}", Permissions);
+            if (!response.IsSuccessStatusCode)
+            {
+                Snackbar.Add($"{Loc["AppRepDes_SaveErr"]} {await response.Content.ReadAsStringAsync()}", Severity.Error);
+                return;
+            }
             MudDialog.Close(DialogResult.Ok(true));
         }
 

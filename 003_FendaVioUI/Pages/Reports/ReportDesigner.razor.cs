@@ -79,6 +79,9 @@ public partial class ReportDesigner : ComponentBase
                     report.DataSourceType = existingReport.DataSourceType;
                     report.WorkflowDefinitionId = existingReport.WorkflowDefinitionId;
                     report.VisualType = existingReport.VisualType;
+                    report.FiltersJson = existingReport.FiltersJson;
+                    report.ChartConfigJson = existingReport.ChartConfigJson;
+                    report.IsPublished = existingReport.IsPublished;
                     
                     if (!string.IsNullOrEmpty(existingReport.SelectedFieldsJson))
                     {

@@ -168,7 +168,7 @@ namespace FendaVio.UI.Pages.Reports
                     builder.OpenComponent<MudChart<double>>(81);
                     builder.AddComponentParameter(82, "ChartType", ChartType.Bar);
                     builder.AddComponentParameter(83, "ChartSeries", _chartSeries);
-                    builder.AddComponentParameter(84, "XAxisLabels", _chartLabels);
+                    builder.AddComponentParameter(84, "ChartLabels", _chartLabels);
                     builder.AddComponentParameter(85, "Width", "100%");
                     builder.AddComponentParameter(86, "Height", "340px");
                     builder.AddComponentParameter(87, "Class", "bg-transparent text-on-surface");

@@ -174,7 +174,7 @@ public class UserPerformance : ComponentBase
             builder.OpenComponent<MudChart<double>>(3);
             builder.AddComponentParameter(4, "ChartType", chartType);
             builder.AddComponentParameter(5, "ChartSeries", series);
-            if (labels != null) builder.AddComponentParameter(6, "XAxisLabels", labels);
+            if (labels != null) builder.AddComponentParameter(6, "ChartLabels", labels);
             builder.AddComponentParameter(7, "Width", "100%");
             builder.AddComponentParameter(8, "Height", "300px");
             if (options != null) builder.AddComponentParameter(9, "ChartOptions", options);
