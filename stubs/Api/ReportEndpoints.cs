@@ -110,7 +110,7 @@ public static class ReportEndpoints
                     ActiveWorkflows = instances.Count(i => i.Status is "Running" or "Suspended"),
                     FailedWorkflows = instances.Count(i => i.Status == "Failed"),
                     PendingTasks = store.Tasks.Count(t => inScope(t.TenantId) && t.Status == "Pending"),
-                    AverageCompletionTimeHours = completed.Count == 0 ? 0 : Math.Round(completed.Average(i => Store.Hours(i.StartedAt, i.CompletedAt!.Value)), 2),
+                    AverageCompletionTimeHours = completed.Count == 0 ? 0 : completed.Average(i => Store.Hours(i.StartedAt, i.CompletedAt!.Value)),
                 };
             }
         });
@@ -143,8 +143,8 @@ public static class ReportEndpoints
                     return new WorkflowPerformanceDto
                     {
                         WorkflowName = g.Key, TotalInstances = g.Count(), CompletedInstances = g.Count(i => i.Status == "Completed"),
-                        SuccessRate = Math.Round(g.Count(i => i.Status == "Completed") * 100.0 / g.Count(), 1),
-                        AverageDurationHours = done.Count == 0 ? 0 : Math.Round(done.Average(i => Store.Hours(i.StartedAt, i.CompletedAt!.Value)), 2),
+                        SuccessRate = g.Count(i => i.Status == "Completed") * 100.0 / g.Count(),
+                        AverageDurationHours = done.Count == 0 ? 0 : done.Average(i => Store.Hours(i.StartedAt, i.CompletedAt!.Value)),
                     };
                 }).OrderByDescending(p => p.TotalInstances).ToList();
         });
@@ -163,7 +163,7 @@ public static class ReportEndpoints
                         return new SlaReportDto
                         {
                             WorkflowName = g.Key.Workflow, StepName = g.Key.Step, SampleCount = hours.Count,
-                            AverageDurationHours = Math.Round(hours.Average(), 2), MaxDurationHours = hours.Max(), MinDurationHours = hours.Min(),
+                            AverageDurationHours = hours.Average(), MaxDurationHours = hours.Max(), MinDurationHours = hours.Min(),
                         };
                     }).OrderByDescending(s => s.AverageDurationHours).ToList();
         });
@@ -182,7 +182,7 @@ public static class ReportEndpoints
                         {
                             FullName = store.DisplayName(g.Key.TenantId, g.Key.Email), UserName = g.Key.Email,
                             TotalTasksCompleted = g.Count(), TotalTasksApproved = 0, TotalTasksRejected = 0,
-                            AverageResponseTimeHours = Math.Round(hours.Average(), 2), MaxResponseTimeHours = hours.Max(),
+                            AverageResponseTimeHours = hours.Average(), MaxResponseTimeHours = hours.Max(),
                         };
                     }).OrderByDescending(u => u.TotalTasksCompleted).ToList();
         });

@@ -61,5 +61,5 @@ public sealed partial class Store
 
     public static DateTime Utc(DateTime value) => DateTime.SpecifyKind(value, DateTimeKind.Utc);
 
-    public static double Hours(DateTime from, DateTime to) => Math.Round((to - from).TotalHours, 2);
+    public static double Hours(DateTime from, DateTime to) => (to - from).TotalHours;
 }
