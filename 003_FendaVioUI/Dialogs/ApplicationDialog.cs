@@ -103,7 +103,7 @@ public class ApplicationDialog : ComponentBase
             typeBuilder.CloseComponent();
 
             typeBuilder.OpenComponent<MudSelectItem<ApplicationType>>(3);
-            typeBuilder.AddComponentParameter(4, "Value", ApplicationType.Workflow);
+            typeBuilder.AddComponentParameter(4, "Value", ApplicationType.WorkflowLinked);
             typeBuilder.AddAttribute(5, "ChildContent", (RenderFragment)(textBuilder => textBuilder.AddContent(0, Loc["AppDialog_TypeWf"].Value)));
             typeBuilder.CloseComponent();
 
@@ -115,7 +115,7 @@ public class ApplicationDialog : ComponentBase
         builder.CloseComponent();
 
         // Workflow selection
-        if (Application.Type == ApplicationType.Workflow)
+        if (Application.Type == ApplicationType.WorkflowLinked)
         {
             builder.OpenComponent<MudSelect<Guid?>>(10);
             builder.AddComponentParameter(11, "Label", Loc["AppDialog_SelectWf"].Value);

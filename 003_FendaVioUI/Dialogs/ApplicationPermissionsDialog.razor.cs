@@ -98,7 +98,7 @@ namespace FendaVio.UI.Dialogs
                 builder.AddComponentParameter(32, "Elevation", 0);
                 builder.AddComponentParameter(33, "Rounded", true);
                 builder.AddComponentParameter(34, "ApplyEffectsToContainer", true);
-                builder.AddComponentParameter(35, "PanelClass", "pt-4");
+                builder.AddComponentParameter(35, "TabPanelsClass", "pt-4");
                 builder.AddComponentParameter(36, "Class", "bg-transparent text-on-surface");
                 builder.AddAttribute(37, "ChildContent", (RenderFragment)BuildTabs);
                 builder.CloseComponent();

@@ -150,11 +150,23 @@ public sealed class InstanceRecord
     public DateTime? CurrentStepStartedAt { get; set; }
     public string DefinitionJson { get; set; } = string.Empty;
     public string ContextDataJson { get; set; } = "{}";
+    /// <summary>A sub-workflow's parent instance and the parent's Sub-workflow node that waits for it.</summary>
+    public Guid? ParentInstanceId { get; set; }
+    public string? ParentNodeId { get; set; }
+    /// <summary>Nodes waiting on a timer, a child instance or a resume (the engine's open branches besides tasks).</summary>
+    public HashSet<string> Waiting { get; } = new();
 
     public WorkflowInstanceDto ToDto() => new()
     {
         Id = Id, DefinitionName = DefinitionName, CurrentStep = CurrentStep, Status = Status, StartedAt = StartedAt,
         CompletedAt = CompletedAt, CurrentAssignee = CurrentAssignee, CurrentStepStartedAt = CurrentStepStartedAt,
+    };
+
+    public WorkflowInstanceDetailsDto ToDetailsDto() => new()
+    {
+        Id = Id, DefinitionName = DefinitionName, CurrentStep = CurrentStep, Status = Status, StartedAt = StartedAt,
+        CompletedAt = CompletedAt, CurrentAssignee = CurrentAssignee, CurrentStepStartedAt = CurrentStepStartedAt,
+        DefinitionJson = DefinitionJson, ContextDataJson = ContextDataJson,
     };
 }
 
@@ -170,7 +182,15 @@ public sealed class TaskRecord
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public DateTime? CompletedAt { get; set; }
     public string? NodeId { get; set; }
+    /// <summary>The node's title when the task was made (reports group by it).</summary>
+    public string StepName { get; set; } = string.Empty;
     public List<string>? AvailableOptions { get; set; }
+    /// <summary>CreatedAt + the node's SlaMinutes; past it a pending task is escalated.</summary>
+    public DateTime? DueAt { get; set; }
+    public string? CompletedBy { get; set; }
+    public string? Outcome { get; set; }
+    public bool? Approved { get; set; }
+    public string? Comment { get; set; }
 
     public UserTaskDto ToDto(InstanceRecord? instance) => new()
     {

@@ -100,7 +100,7 @@ public static class SystemEndpoints
     /// Provider, base URL, model and key come from the request when given (AiSettings tests unsaved values), else
     /// from the tenant's `Ai:*` settings; Model "custom" or empty means the default model.
     /// </summary>
-    private static IResult Process(AiPromptRequest request, ClaimsPrincipal user, Store store)
+    internal static IResult Process(AiPromptRequest request, ClaimsPrincipal user, Store store)
     {
         if (string.IsNullOrWhiteSpace(request.Prompt))
             return Results.Text("Prompt is required.", statusCode: 400);

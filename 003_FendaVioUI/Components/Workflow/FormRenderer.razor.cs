@@ -979,7 +979,7 @@ namespace FendaVio.UI.Components.Workflow
                         builder.AddComponentParameter(36, "Variant", Variant.Outlined);
                         builder.AddComponentParameter(37, "Margin", Margin.Dense);
                         builder.AddComponentParameter(38, "Lines", 5);
-                        builder.AddComponentParameter(39, "AutoGrow", "true");
+                        builder.AddComponentParameter(39, "Sizing", InputSizing.Auto);
                         builder.AddComponentParameter(40, "Value", GetString(field.Name));
                         builder.AddComponentParameter(41, "ValueChanged", EventCallback.Factory.Create<string>(this, v => SetValue(field.Name, v)));
                         builder.AddComponentParameter(42, "Immediate", true);
@@ -1526,9 +1526,10 @@ namespace FendaVio.UI.Components.Workflow
                 builder.OpenComponent<MudFileUpload<IReadOnlyList<IBrowserFile>>>(335);
                 builder.AddComponentParameter(336, "Accept", ".pdf,.doc,.docx,.jpg,.png,.jpeg,.xls,.xlsx");
                 builder.AddComponentParameter(337, "FilesChanged", EventCallback.Factory.Create<IReadOnlyList<IBrowserFile>>(this, files => HandleFileUploads(field.Name, files)));
-                builder.AddAttribute(338, "ChildContent", (RenderFragment)(contentBuilder =>
+                builder.AddAttribute(338, "CustomContent", (RenderFragment<MudFileUpload<IReadOnlyList<IBrowserFile>>>)(upload => contentBuilder =>
                 {
-                    contentBuilder.OpenElement(339, "ActivatorContent");
+                    contentBuilder.OpenElement(339, "div");
+                    contentBuilder.AddAttribute(372, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => upload.OpenFilePickerAsync()));
                     contentBuilder.AddMarkupContent(340, "<label class=\"w-full flex flex-col items-center justify-center border-2 border-dashed border-outline-variant/20 hover:border-primary/40 bg-surface-container-low/50 dark:bg-white/2 hover:bg-primary/5 dark:hover:bg-primary/5 rounded-2xl py-7 px-4 transition-all duration-300 cursor-pointer text-center group shadow-sm\"><div class=\"w-11 h-11 rounded-full bg-primary/10 flex items-center justify-center text-primary mb-3 group-hover:scale-110 transition-transform duration-300\"><span class=\"material-symbols-outlined text-[20px]\">cloud_upload</span></div>\r\n                                            <span class=\"text-xs font-bold text-on-surface\">Dosya Yüklemek İçin Seçin</span>\r\n                                            <span class=\"text-[10px] font-semibold text-on-surface-variant opacity-60 mt-1\">PDF, Word, Excel veya Görsel (Max. 10MB)</span></label>");
                     contentBuilder.CloseElement();
                 }));

@@ -45,15 +45,14 @@ public partial class Index
     {
         var parameters = new DialogParameters
         {
-            ["Application"] = new ApplicationDefinition()
+            ["Application"] = new ApplicationDefinition { Id = Guid.Empty }
         };
 
         var options = new DialogOptions
         {
             CloseOnEscapeKey = true,
             MaxWidth = MaxWidth.Small,
-            FullWidth = true,
-            NoHeader = true
+            FullWidth = true
         };
 
         var dialog = await DialogService.ShowAsync<ApplicationDialog>(Loc["AppIndex_BtnAdd"], parameters, options);
@@ -91,12 +90,12 @@ public partial class Index
         {
             CloseOnEscapeKey = true,
             MaxWidth = MaxWidth.Small,
-            FullWidth = true,
-            NoHeader = true
+            FullWidth = true
         };
 
         var dialog = await DialogService.ShowAsync<ApplicationDialog>(Loc["AppDialog_TitleEdit"], parameters, options);
         var result = await dialog.Result;
+        if (result is null || result.Canceled) await LoadApplications(); // the dialog edited the row itself
 
         if (result is not null && !result.Canceled)
         {
@@ -158,8 +157,7 @@ public partial class Index
         {
             CloseOnEscapeKey = true,
             MaxWidth = MaxWidth.Medium,
-            FullWidth = true,
-            NoHeader = true
+            FullWidth = true
         };
 
         await DialogService.ShowAsync<ApplicationPermissionsDialog>(Loc["AppPerms_Title"], parameters, options);

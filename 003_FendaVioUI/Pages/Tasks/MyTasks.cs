@@ -608,10 +608,10 @@ public class MyTasks : ComponentBase, IDisposable
         var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.Small };
         var parameters = new DialogParameters
         {
-            ["Title"] = approved ? Loc["Tasks_ApproveTask"] : Loc["Tasks_RejectTask"],
-            ["Content"] = approved ? Loc["Tasks_ApproveConfirm"] : Loc["Tasks_RejectConfirm"],
-            ["ConfirmText"] = approved ? Loc["Tasks_Approve"] : Loc["Tasks_Reject"],
-            ["CancelText"] = Loc["Tasks_Cancel"],
+            ["Title"] = (approved ? Loc["Tasks_ApproveTask"] : Loc["Tasks_RejectTask"]).Value,
+            ["Content"] = (approved ? Loc["Tasks_ApproveConfirm"] : Loc["Tasks_RejectConfirm"]).Value,
+            ["ConfirmText"] = (approved ? Loc["Tasks_Approve"] : Loc["Tasks_Reject"]).Value,
+            ["CancelText"] = Loc["Tasks_Cancel"].Value,
             ["Color"] = approved ? "Success" : "Error"
         };
 
@@ -625,7 +625,7 @@ public class MyTasks : ComponentBase, IDisposable
             {
                 var httpClient = ClientFactory.CreateClient("workflow");
                 var doneText = approved ? Loc["Tasks_ApprovedText"] : Loc["Tasks_RejectedText"];
-                var request = new { Approved = approved, Output = doneText, UserEmail = CurrentUserEmail, UserRoles = UserRoles };
+                var request = new { Approved = approved, Outcome = doneText.Value, UserEmail = CurrentUserEmail, UserRoles = UserRoles };
 
                 var response = await httpClient.PostAsJsonAsync($"/api/user-tasks/{taskId}/complete", request);
                 if (response.IsSuccessStatusCode)

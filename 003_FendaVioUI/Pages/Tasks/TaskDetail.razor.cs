@@ -634,6 +634,7 @@ public partial class TaskDetail : ComponentBase
 
     private async Task ConfirmNavigation(LocationChangingContext context)
     {
+        if (!_isDirty) return; // completed: the lock is still registered until the next render
         var confirmed = await DialogService.ShowMessageBoxAsync(
             "Kaydedilmemiş Değişiklikler",
             "Yaptığınız değişiklikler kaydedilmedi. Formdan çıkmak istediğinize emin misiniz?",

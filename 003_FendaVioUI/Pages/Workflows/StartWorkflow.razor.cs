@@ -312,6 +312,7 @@ namespace FendaVio.UI.Pages.Workflows
 
         private async Task ConfirmNavigation(LocationChangingContext context)
         {
+            if (!_isDirty) return; // saved: the lock is still registered until the next render
             var result = await DialogService.ShowMessageBoxAsync(
                 Loc["StartWorkflow_UnsavedTitle"],
                 Loc["StartWorkflow_UnsavedConfirm"],
