@@ -10,8 +10,6 @@ namespace FendaVio.Api;
 public static class ReportEndpoints
 {
     // The details body as the page sends it; the dates keep their offset so the end date covers the caller's whole day.
-    private static readonly System.Text.Json.JsonSerializerOptions WebJson = new(System.Text.Json.JsonSerializerDefaults.Web);
-
     private sealed record DetailsFilter(DateTimeOffset? StartDate, DateTimeOffset? EndDate, string? Status,
         string? WorkflowDefinitionId, string? InitiatorUserId, Guid? TenantId);
 
@@ -149,39 +147,38 @@ public static class ReportEndpoints
                 }).OrderByDescending(p => p.TotalInstances).ToList();
         });
 
-        // Completed tasks per workflow and step: how long they stayed open (created to completed), in hours.
+        // Tasks someone completed, per workflow and step: how long they stayed open (created to completed), in hours.
         reports.MapGet("sla", (Guid? tenantId, ClaimsPrincipal user, Store store) =>
         {
             var inScope = Scope(user, tenantId);
             lock (store.Sync)
-                return store.Tasks.Where(t => inScope(t.TenantId) && t.Status == "Completed" && t.CompletedAt.HasValue)
-                    .Select(t => (Task: t, Instance: store.Instances.FirstOrDefault(i => i.Id == t.WorkflowInstanceId)))
-                    .GroupBy(x => (Workflow: x.Instance?.DefinitionName ?? string.Empty, Step: StepName(x.Task, x.Instance)))
+                return Handled(store, inScope)
+                    .GroupBy(t => (Workflow: store.Instances.FirstOrDefault(i => i.Id == t.WorkflowInstanceId)?.DefinitionName ?? string.Empty, t.StepName))
                     .Select(g =>
                     {
-                        var hours = g.Select(x => Store.Hours(x.Task.CreatedAt, x.Task.CompletedAt!.Value)).ToList();
+                        var hours = g.Select(t => Store.Hours(t.CreatedAt, t.CompletedAt!.Value)).ToList();
                         return new SlaReportDto
                         {
-                            WorkflowName = g.Key.Workflow, StepName = g.Key.Step, SampleCount = hours.Count,
+                            WorkflowName = g.Key.Workflow, StepName = g.Key.StepName, SampleCount = hours.Count,
                             AverageDurationHours = hours.Average(), MaxDurationHours = hours.Max(), MinDurationHours = hours.Min(),
                         };
                     }).OrderByDescending(s => s.AverageDurationHours).ToList();
         });
 
-        // Per user who completed tasks: approvals, rejections, and response time (task created to completed).
+        // Per user who completed tasks: approvals, rejections (the task's Approved flag, as the engine sets it), and
+        // response time (task created to completed).
         reports.MapGet("user-performance", (Guid? tenantId, ClaimsPrincipal user, Store store) =>
         {
             var inScope = Scope(user, tenantId);
             lock (store.Sync)
-                return store.Tasks.Where(t => inScope(t.TenantId) && t.Status == "Completed" && t.CompletedAt.HasValue && t.AssignedTo.Contains('@'))
-                    .GroupBy(t => (t.TenantId, Email: t.AssignedTo.ToLowerInvariant()))
+                return Handled(store, inScope).GroupBy(t => (t.TenantId, Email: t.CompletedBy!.ToLowerInvariant()))
                     .Select(g =>
                     {
                         var hours = g.Select(t => Store.Hours(t.CreatedAt, t.CompletedAt!.Value)).ToList();
                         return new UserPerformanceDto
                         {
                             FullName = store.DisplayName(g.Key.TenantId, g.Key.Email), UserName = g.Key.Email,
-                            TotalTasksCompleted = g.Count(), TotalTasksApproved = 0, TotalTasksRejected = 0,
+                            TotalTasksCompleted = g.Count(), TotalTasksApproved = g.Count(t => t.Approved == true), TotalTasksRejected = g.Count(t => t.Approved == false),
                             AverageResponseTimeHours = hours.Average(), MaxResponseTimeHours = hours.Max(),
                         };
                     }).OrderByDescending(u => u.TotalTasksCompleted).ToList();
@@ -207,7 +204,8 @@ public static class ReportEndpoints
                     {
                         InstanceId = i.Id, WorkflowName = i.DefinitionName, InitiatorName = store.DisplayName(i.TenantId, i.InitiatorEmail),
                         StartedAt = Store.Utc(i.StartedAt), CompletedAt = i.CompletedAt is { } c ? Store.Utc(c) : null,
-                        Status = i.Status, CurrentStep = i.CurrentStep,
+                        Status = i.Status, // CurrentStep holds the node id: the open task's step name reads better
+                        CurrentStep = store.Tasks.FirstOrDefault(t => t.WorkflowInstanceId == i.Id && t.Status == "Pending")?.StepName ?? i.CurrentStep,
                     }).ToList();
             }
         });
@@ -241,12 +239,7 @@ public static class ReportEndpoints
         return user.IsInRole("SuperAdmin") ? t => tenantId is null || t == tenantId : t => t == own;
     }
 
-    /// <summary>The task's node title in the instance's definition, else the task's description.</summary>
-    private static string StepName(TaskRecord task, InstanceRecord? instance)
-    {
-        var title = instance is null || string.IsNullOrEmpty(task.NodeId) ? null
-            : System.Text.Json.JsonSerializer.Deserialize<FendaVio.Shared.Models.GraphData>(instance.DefinitionJson is { Length: > 0 } j ? j : "{}", WebJson)
-                ?.Nodes.FirstOrDefault(n => n.Id == task.NodeId)?.Title;
-        return string.IsNullOrWhiteSpace(title) ? task.Description : title;
-    }
+    /// <summary>The completed tasks of the scope that a user decided (not those a Terminate node closed).</summary>
+    private static IEnumerable<TaskRecord> Handled(Store store, Func<Guid, bool> inScope) =>
+        store.Tasks.Where(t => inScope(t.TenantId) && t.Status == "Completed" && t.CompletedAt.HasValue && !string.IsNullOrEmpty(t.CompletedBy));
 }

@@ -44,9 +44,9 @@ public partial class Dashboard
     private List<ChartSeries<double>> _donutSeries = new();
 
     private ChartOptions _chartOptions = new();
-    private ChartOptions _donutOptions = new()
+    private DonutChartOptions _donutOptions = new()
     {
-        ChartPalette = new[] { "#2196F3", "#4CAF50", "#F44336" }
+        ChartPalette = new[] { "#2196F3", "#4CAF50", "#F44336" }, AggregationOption = MudBlazor.Charts.AggregationOption.GroupByDataSet
     };
 
     protected override async Task OnInitializedAsync()

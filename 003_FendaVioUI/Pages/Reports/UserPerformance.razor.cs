@@ -37,7 +37,7 @@ public class UserPerformance : ComponentBase
     private List<ChartSeries<double>> _chartSeries = new();
     private string[] _chartLabels = Array.Empty<string>();
     private List<ChartSeries<double>> _pieSeries = new();
-    private ChartOptions _pieOptions = new ChartOptions { ChartPalette = new[] { "#4CAF50", "#F44336" } };
+    private DonutChartOptions _pieOptions = new DonutChartOptions { ChartPalette = new[] { "#4CAF50", "#F44336" }, AggregationOption = MudBlazor.Charts.AggregationOption.GroupByDataSet };
 
     private Tenant? SelectedTenant
     {
@@ -163,7 +163,7 @@ public class UserPerformance : ComponentBase
         builder.CloseRegion();
     }
 
-    private static void BuildChartCard(RenderTreeBuilder builder, string icon, string title, ChartType chartType, List<ChartSeries<double>> series, string[]? labels, ChartOptions? options)
+    private static void BuildChartCard(RenderTreeBuilder builder, string icon, string title, ChartType chartType, List<ChartSeries<double>> series, string[]? labels, MudBlazor.Charts.IChartOptions? options)
     {
         builder.OpenRegion(2);
         builder.OpenElement(0, "div");
