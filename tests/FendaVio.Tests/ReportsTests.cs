@@ -1,9 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using AngleSharp.Dom;
 using FendaVio.Shared.Dtos;
+using FendaVio.Shared.Models;
 using FendaVio.UI.Pages.Reports;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 
 namespace FendaVio.Tests;
@@ -47,6 +51,68 @@ public class ReportsTests(AppFixture app)
             Name = name, DataSourceType = ReportDataSourceType.Dataset, SelectedFieldsJson = "[\"Id\",\"CreatedAt\"]",
         })).Content.ReadFromJsonAsync<CustomReportDto>())!;
 
+    /// <summary>A new workflow: a start form with `amount`, one approval for `approver`, Onay/Red to End.</summary>
+    private static async Task<(Guid Id, string Name)> DefinitionAsync(HttpClient admin, string approver)
+    {
+        var name = "Purchase " + Guid.NewGuid().ToString("N")[..8];
+        var graph = new GraphData
+        {
+            Nodes =
+            {
+                new NodeData { Id = "start", Title = "Start", Type = "Start", Properties = new() { ["FormFields"] = "[{\"Name\":\"amount\",\"Label\":\"Amount\"}]" } },
+                new NodeData { Id = "approve", Title = "Manager approval", Type = "Approval", Approver = approver },
+                new NodeData { Id = "end", Title = "End", Type = "End" },
+            },
+            Links =
+            {
+                new LinkData { SourceId = "start", TargetId = "approve" },
+                new LinkData { SourceId = "approve", TargetId = "end", Label = "Onay" },
+                new LinkData { SourceId = "approve", TargetId = "end", Label = "Red" },
+            },
+        };
+        var response = await admin.PostAsJsonAsync("api/workflow-definitions", new { name, definitionJson = JsonSerializer.Serialize(graph) });
+        return (await response.Content.ReadFromJsonAsync<Guid>(), name);
+    }
+
+    private static async Task<Guid> StartAsync(HttpClient client, Guid definitionId, int amount)
+    {
+        var response = await client.PostAsJsonAsync("api/workflow-instances", new StartWorkflowRequest { DefinitionId = definitionId, Inputs = new() { ["amount"] = amount } });
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("instanceId").GetGuid();
+    }
+
+    /// <summary>The approver decides the pending task of the instance.</summary>
+    private static async Task DecideAsync(HttpClient approver, Guid instanceId, bool approve)
+    {
+        var task = (await approver.GetFromJsonAsync<List<UserTaskDto>>("api/user-tasks"))!.Single(t => t.WorkflowInstanceId == instanceId);
+        (await approver.PostAsJsonAsync($"api/user-tasks/{task.Id}/complete", new TaskCompletionRequest { Approved = approve, Outcome = approve ? "Onay" : "Red" })).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
+    public async Task Designer_saves_a_workflow_report_that_the_viewer_runs()
+    {
+        var (context, dialogs) = await OpenAsync();
+        await using var _ = context;
+        var admin = await app.AdminClientAsync();
+        var (definitionId, _) = await DefinitionAsync(admin, AppFixture.AdminEmail);
+        await StartAsync(admin, definitionId, 1500);
+        var name = "Amounts " + Guid.NewGuid().ToString("N")[..6];
+
+        var designer = context.Render<ReportDesigner>();
+        designer.WaitForElement("#wfDefinitionSelect");
+        await designer.InvokeAsync(() => designer.FindComponent<MudSelect<Guid?>>().Instance.ValueChanged.InvokeAsync(definitionId));
+        foreach (var field in new[] { "Başlangıç Tarihi", "Status", "Form: Amount" }) Click(designer, field);
+        designer.FindComponents<MudTextField<string>>().First(f => f.Instance.Label == "Report Name").Find("input").Change(name);
+        Click(designer, "Kaydet");
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        designer.WaitForAssertion(() => Assert.EndsWith("/reports/custom", navigation.Uri));
+
+        var reports = await admin.GetFromJsonAsync<List<CustomReportDto>>("api/customreports");
+        var report = reports!.Single(r => r.Name == name);
+        Assert.Equal(("[\"StartedAt\",\"Status\",\"Form.amount\"]", definitionId), (report.SelectedFieldsJson, report.WorkflowDefinitionId));
+        var viewer = context.Render<ReportViewer>(p => p.Add(v => v.Id, report.Id));
+        viewer.WaitForAssertion(() => Assert.Equal(new[] { "Aktif", "1500" }, viewer.FindAll("tbody tr td").Skip(1).Select(c => c.TextContent.Trim())));
+    }
+
     [Fact]
     public async Task Sharing_a_report_with_a_role_lists_it_for_members_who_cannot_delete_it()
     {
@@ -70,5 +136,80 @@ public class ReportsTests(AppFixture app)
         Assert.True(listed!.Single(r => r.Id == report.Id).IsPublished);
         Assert.Equal(HttpStatusCode.Forbidden, (await member.DeleteAsync($"api/customreports/{report.Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await member.PostAsJsonAsync($"api/customreports/{report.Id}/execute", new { })).StatusCode);
+    }
+
+    /// <summary>Three instances the approver decides (two approved, one rejected) and one left running.</summary>
+    private async Task<(string Workflow, string Approver)> DecidedSetAsync(HttpClient admin)
+    {
+        var (approver, client) = await MemberAsync(admin, "Approvers");
+        var (definitionId, workflow) = await DefinitionAsync(admin, approver);
+        var ids = new List<Guid>();
+        foreach (var amount in new[] { 100, 200, 300, 400 }) ids.Add(await StartAsync(admin, definitionId, amount));
+        await DecideAsync(client, ids[0], true);
+        await Task.Delay(1500); // the later decisions wait longer
+        await DecideAsync(client, ids[1], true);
+        await DecideAsync(client, ids[2], false);
+        return (workflow, approver);
+    }
+
+    [Fact]
+    public async Task Statistics_and_user_performance_count_the_decided_instances()
+    {
+        var (context, _) = await OpenAsync();
+        await using var _c = context;
+        var (workflow, approver) = await DecidedSetAsync(await app.AdminClientAsync());
+
+        var dashboard = context.Render<FendaVio.UI.Pages.Reports.Dashboard>();
+        dashboard.WaitForAssertion(() => Assert.Equal(new[] { workflow, "4", "3", "%75" },
+            dashboard.FindAll("tr").Single(r => r.TextContent.Contains(workflow)).QuerySelectorAll("td").Take(4).Select(c => c.TextContent.Trim())));
+        var users = context.Render<UserPerformance>();
+        users.WaitForAssertion(() => Assert.Equal(new[] { "Rita Report", approver, "3", "2", "1" },
+            users.FindAll("tr").Single(r => r.TextContent.Contains(approver)).QuerySelectorAll("td").Take(5).Select(c => c.TextContent.Trim())));
+    }
+
+    [Fact]
+    public async Task Sla_averages_the_times_tasks_stayed_open_per_step()
+    {
+        var admin = await app.AdminClientAsync();
+        var (workflow, _) = await DecidedSetAsync(admin);
+
+        var step = (await admin.GetFromJsonAsync<List<SlaReportDto>>("api/reports/sla"))!.Single(s => s.WorkflowName == workflow);
+        Assert.Equal(("Manager approval", 3), (step.StepName, step.SampleCount));
+        Assert.True(step.MaxDurationHours >= 1.5 / 3600 && step.MinDurationHours < step.AverageDurationHours && step.AverageDurationHours < step.MaxDurationHours);
+        var others = await admin.GetFromJsonAsync<List<SlaReportDto>>($"api/reports/sla?tenantId={Guid.NewGuid()}");
+        Assert.Empty(others!);
+    }
+
+    [Fact]
+    public async Task Details_filter_by_status_and_date_and_export_csv()
+    {
+        var (context, _) = await OpenAsync();
+        await using var _c = context;
+        var admin = await app.AdminClientAsync();
+        var (definitionId, workflow) = await DefinitionAsync(admin, AppFixture.AdminEmail);
+        var running = await StartAsync(admin, definitionId, 10);
+        await DecideAsync(admin, await StartAsync(admin, definitionId, 20), true);
+
+        var page = context.Render<DetailedReports>();
+        page.WaitForState(() => page.FindComponents<MudSelect<string>>().Count == 3);
+        var selects = page.FindComponents<MudSelect<string>>();
+        await page.InvokeAsync(() => selects[0].Instance.ValueChanged.InvokeAsync("Running"));
+        await page.InvokeAsync(() => selects[1].Instance.ValueChanged.InvokeAsync(definitionId.ToString()));
+        Click(page, "Filtrele");
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody tr"), r => r.TextContent.Contains(workflow)));
+        Click(page, "CSV İndir");
+
+        var script = context.JSInterop.Invocations["eval"].Last().Arguments[0]!.ToString()!;
+        var csv = Encoding.UTF8.GetString(Convert.FromBase64String(script.Split("base64,")[1].Split('\'')[0]));
+        Assert.Equal("Akış Adı;Başlatan;Başlama;Bitiş;Durum;Mevcut Adım", csv.Split('\n')[0].TrimEnd());
+        Assert.Contains($"{workflow};System Administrator;", csv);
+        Assert.EndsWith(";Running;Manager approval", csv.Split('\n')[1].TrimEnd());
+        // The end date covers its whole day: today's instance is in "today", not in a range ending yesterday.
+        async Task<List<DetailedReportItemDto>> Range(DateTime end) => (await (await admin.PostAsJsonAsync("api/reports/details",
+            new DetailedReportFilter { StartDate = DateTime.Today.AddDays(-1), EndDate = end, WorkflowDefinitionId = definitionId.ToString() }))
+            .Content.ReadFromJsonAsync<List<DetailedReportItemDto>>())!;
+        Assert.Equal(2, (await Range(DateTime.Today)).Count);
+        Assert.Empty(await Range(DateTime.Today.AddDays(-1)));
+        Assert.Contains(await Range(DateTime.Today), i => i.InstanceId == running && i.Status == "Running");
     }
 }
