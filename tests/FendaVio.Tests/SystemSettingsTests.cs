@@ -135,6 +135,22 @@ public class SystemSettingsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Email_log_lists_a_password_reset_and_shows_its_body()
+    {
+        using var anonymous = new HttpClient { BaseAddress = new Uri(app.ApiAddress) };
+        (await anonymous.PostAsJsonAsync("api/identity/forgot-password", new { Email = AppFixture.AdminEmail })).EnsureSuccessStatusCode();
+        await using var context = app.CreateContext();
+        await app.SignInAsync(context);
+        var dialogs = context.Render<MudDialogProvider>();
+        var page = context.Render<EmailLogs>();
+
+        page.WaitForAssertion(() => Assert.Contains("FendaVio password reset", page.Find("tbody tr").TextContent), Wait);
+        Assert.Contains(AppFixture.AdminEmail, page.Find("tbody tr").TextContent);
+        await page.Find("tbody tr button").ClickAsync(new());
+        dialogs.WaitForAssertion(() => Assert.Contains("reset-password?token=", dialogs.Find("a").GetAttribute("href")), Wait);
+    }
+
+    [Fact]
     public async Task Audit_log_pages_searches_and_shows_old_and_new_values()
     {
         var admin = await app.AdminClientAsync();
