@@ -38,7 +38,7 @@ public static class TenantEndpoints
             return store.Tenants.Where(t => IsSuperAdmin(user) || t.Id == user.TenantId()).OrderBy(t => t.CreatedAt).ToList();
     }
 
-    private static IResult CreateTenant(Tenant request, ClaimsPrincipal user, Store store)
+    private static IResult CreateTenant(Tenant request, HttpContext http, ClaimsPrincipal user, Store store)
     {
         if (!IsSuperAdmin(user)) return Results.Text("Only a SuperAdmin can create tenants.", statusCode: 403);
         if (string.IsNullOrWhiteSpace(request.Name)) return Results.Text("Name is required.", statusCode: 400);
@@ -56,12 +56,13 @@ public static class TenantEndpoints
             foreach (var role in new[] { "Admin", "User" })
                 store.Roles.Add(new RoleRecord { TenantId = tenant.Id, Name = role });
             store.Branding[tenant.Id] = new TenantBrandingDto { TenantId = tenant.Id };
+            store.WriteAudit(http, "Tenant", tenant.Id.ToString(), "Create", $"Tenant created: {tenant.Name}", null, tenant);
         }
         return Results.Created($"/api/identity/tenants/{tenant.Id}", tenant);
     }
 
     /// <summary>Name, status and user limit; only a SuperAdmin changes a tenant (an Admin cannot lift their own limit).</summary>
-    private static IResult UpdateTenant(Guid id, Tenant request, ClaimsPrincipal user, Store store)
+    private static IResult UpdateTenant(Guid id, Tenant request, HttpContext http, ClaimsPrincipal user, Store store)
     {
         if (!IsSuperAdmin(user)) return Results.Text("Only a SuperAdmin can change tenants.", statusCode: 403);
         if (string.IsNullOrWhiteSpace(request.Name)) return Results.Text("Name is required.", statusCode: 400);
@@ -75,27 +76,30 @@ public static class TenantEndpoints
                 return Results.Text($"A tenant named '{request.Name.Trim()}' already exists.", statusCode: 409);
             if (id == user.TenantId() && !request.IsActive)
                 return Results.Text("You cannot deactivate your own tenant.", statusCode: 409);
+            var old = new { tenant.Name, tenant.IsActive, tenant.MaxUsers };
             tenant.Name = request.Name.Trim();
             tenant.IsActive = request.IsActive;
             tenant.MaxUsers = request.MaxUsers;
+            store.WriteAudit(http, "Tenant", tenant.Id.ToString(), "Update", $"Tenant updated: {tenant.Name}", old, new { tenant.Name, tenant.IsActive, tenant.MaxUsers });
             return Results.Ok(tenant);
         }
     }
 
-    private static IResult DeleteTenant(Guid id, ClaimsPrincipal user, Store store)
+    private static IResult DeleteTenant(Guid id, HttpContext http, ClaimsPrincipal user, Store store)
     {
         if (!IsSuperAdmin(user)) return Results.Text("Only a SuperAdmin can delete tenants.", statusCode: 403);
         if (id == user.TenantId()) return Results.Text("You cannot delete your own tenant.", statusCode: 409);
         lock (store.Sync)
         {
-            if (store.FindTenant(id) is null) return Results.Text("Tenant not found.", statusCode: 404);
+            if (store.FindTenant(id) is not { } tenant) return Results.Text("Tenant not found.", statusCode: 404);
+            store.WriteAudit(http, "Tenant", id.ToString(), "Delete", $"Tenant deleted: {tenant.Name}", tenant, null);
             store.RemoveTenant(id);
         }
         return Results.NoContent();
     }
 
     /// <summary>The tenant defaults every user of the tenant gets; the logo is kept (the page sends LogoUrl null).</summary>
-    private static IResult SaveBranding(TenantBrandingDto request, ClaimsPrincipal user, Store store)
+    private static IResult SaveBranding(TenantBrandingDto request, HttpContext http, ClaimsPrincipal user, Store store)
     {
         var tenantId = request.TenantId == Guid.Empty ? user.TenantId() : request.TenantId;
         if (!CanManage(user, tenantId)) return Results.Text("You cannot change another tenant's branding.", statusCode: 403);
@@ -104,6 +108,7 @@ public static class TenantEndpoints
             if (store.FindTenant(tenantId) is null) return Results.Text("Tenant not found.", statusCode: 404);
             request.TenantId = tenantId;
             request.LogoUrl = null;
+            store.WriteAudit(http, "Tenant", tenantId.ToString(), "Update", "Tenant branding saved", store.Branding.GetValueOrDefault(tenantId), request);
             store.Branding[tenantId] = request;
         }
         return Results.Text("Branding saved.");
@@ -125,15 +130,20 @@ public static class TenantEndpoints
         {
             if (store.FindTenant(tenantId) is null) return Results.Text("Tenant not found.", statusCode: 404);
             store.Logos[tenantId] = new LogoRecord(ms.ToArray(), type, DateTime.UtcNow);
+            store.WriteAudit(http.HttpContext, "Tenant", tenantId.ToString(), "Update", $"Tenant logo uploaded: {file.FileName}");
         }
         return Results.Text("Logo uploaded.");
     }
 
-    private static IResult DeleteLogo(Guid tenantId, ClaimsPrincipal user, Store store)
+    private static IResult DeleteLogo(Guid tenantId, HttpContext http, ClaimsPrincipal user, Store store)
     {
         if (!CanManage(user, tenantId)) return Results.Text("You cannot change another tenant's logo.", statusCode: 403);
         lock (store.Sync)
-            return store.Logos.Remove(tenantId) ? Results.Text("Logo deleted.") : Results.Text("No logo to delete.", statusCode: 404);
+        {
+            if (!store.Logos.Remove(tenantId)) return Results.Text("No logo to delete.", statusCode: 404);
+            store.WriteAudit(http, "Tenant", tenantId.ToString(), "Update", "Tenant logo deleted");
+            return Results.Text("Logo deleted.");
+        }
     }
 
     /// <summary>Anonymous, so an &lt;img&gt; (which sends no bearer token) loads it.</summary>

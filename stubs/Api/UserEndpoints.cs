@@ -28,9 +28,9 @@ public static class UserEndpoints
         });
         users.MapPost("", CreateUser).RequireAuthorization(Policies.Admin);
         users.MapPut("{id:guid}", UpdateUser);
-        users.MapDelete("{id:guid}", (Guid id, ClaimsPrincipal user, Store store) => Change(store, user, id, u => store.Users.Remove(u)))
+        users.MapDelete("{id:guid}", (Guid id, HttpContext http, Store store) => Change(store, http, id, u => store.Users.Remove(u)))
             .RequireAuthorization(Policies.Admin);
-        users.MapPut("{id:guid}/toggle-status", (Guid id, ClaimsPrincipal user, Store store) => Change(store, user, id, u => u.IsActive = !u.IsActive))
+        users.MapPut("{id:guid}/toggle-status", (Guid id, HttpContext http, Store store) => Change(store, http, id, u => u.IsActive = !u.IsActive))
             .RequireAuthorization(Policies.Admin);
         users.MapPost("change-password", ChangePassword);
 
@@ -41,7 +41,7 @@ public static class UserEndpoints
                 return store.Roles.Where(r => r.TenantId == user.TenantId()).OrderBy(r => r.Name)
                     .Select(r => new RoleDto { Id = r.Id.ToString(), Name = r.Name }).ToList();
         });
-        roles.MapPost("", (RoleDto request, ClaimsPrincipal user, Store store) =>
+        roles.MapPost("", (RoleDto request, HttpContext http, ClaimsPrincipal user, Store store) =>
         {
             var name = request.Name?.Trim() ?? "";
             if (name.Length == 0) return Results.Text("Role name is required.", statusCode: 400);
@@ -50,6 +50,7 @@ public static class UserEndpoints
                 if (store.FindRole(user.TenantId(), name) is not null) return Results.Text($"Role '{name}' already exists.", statusCode: 400);
                 var role = new RoleRecord { TenantId = user.TenantId(), Name = name };
                 store.Roles.Add(role);
+                store.WriteAudit(http, "Role", role.Id.ToString(), "Create", $"Role created: {role.Name}", null, new { role.Name });
                 return Results.Ok(new RoleDto { Id = role.Id.ToString(), Name = role.Name });
             }
         }).RequireAuthorization(Policies.Admin);
@@ -60,11 +61,11 @@ public static class UserEndpoints
                     ? Results.Ok(store.Users.Where(u => u.TenantId == role.TenantId && u.Roles.Contains(role.Name)).Select(u => u.ToDto()).ToList())
                     : Results.Text("Role not found.", statusCode: 404);
         }).RequireAuthorization(Policies.Admin);
-        roles.MapPost("{name}/users", (string name, MemberRequest request, ClaimsPrincipal user, Store store) =>
-            Membership(store, user, name, request.Email ?? "", (member, role) => { if (!member.Roles.Contains(role)) member.Roles.Add(role); }))
+        roles.MapPost("{name}/users", (string name, MemberRequest request, HttpContext http, Store store) =>
+            Membership(store, http, name, request.Email ?? "", (member, role) => { if (!member.Roles.Contains(role)) member.Roles.Add(role); }))
             .RequireAuthorization(Policies.Admin);
-        roles.MapDelete("{name}/users/{email}", (string name, string email, ClaimsPrincipal user, Store store) =>
-            Membership(store, user, name, email, (member, role) => member.Roles.Remove(role)))
+        roles.MapDelete("{name}/users/{email}", (string name, string email, HttpContext http, Store store) =>
+            Membership(store, http, name, email, (member, role) => member.Roles.Remove(role)))
             .RequireAuthorization(Policies.Admin);
 
         var permissions = app.MapGroup("api/permissions");
@@ -79,13 +80,15 @@ public static class UserEndpoints
             lock (store.Sync)
                 return store.FindRole(user.TenantId(), role) is { } found ? Results.Ok(found.Permissions.ToList()) : Results.Text("Role not found.", statusCode: 404);
         }).RequireAuthorization(Policies.Admin);
-        permissions.MapPost("{role}", (string role, List<string> granted, ClaimsPrincipal user, Store store) =>
+        permissions.MapPost("{role}", (string role, List<string> granted, HttpContext http, ClaimsPrincipal user, Store store) =>
         {
             var unknown = granted.Except(Permissions.GetAllPermissions()).ToList();
             if (unknown.Count > 0) return Results.Text("Unknown permission: " + string.Join(", ", unknown), statusCode: 400);
             lock (store.Sync)
             {
                 if (store.FindRole(user.TenantId(), role) is not { } found) return Results.Text("Role not found.", statusCode: 404);
+                store.WriteAudit(http, "Role", found.Id.ToString(), "Update", $"Role permissions changed: {found.Name}",
+                    new { found.Permissions }, new { Permissions = granted.Distinct().ToList() });
                 found.Permissions = granted.Distinct().ToList();
                 return Results.Ok(found.Permissions);
             }
@@ -100,7 +103,7 @@ public static class UserEndpoints
                 return mine.OrderBy(d => d.Type).ThenBy(d => d.Name).Select(d => d.ToDto(mine)).ToList();
             }
         });
-        definitions.MapPost("", (OrganizationDefinitionDto request, ClaimsPrincipal user, Store store) =>
+        definitions.MapPost("", (OrganizationDefinitionDto request, HttpContext http, ClaimsPrincipal user, Store store) =>
         {
             lock (store.Sync)
             {
@@ -108,25 +111,31 @@ public static class UserEndpoints
                 if (SaveDefinition(store, record, request) is { } error) return error;
                 record.Id = store.NextDefinitionId();
                 store.Definitions.Add(record);
+                store.WriteAudit(http, "OrganizationDefinition", record.Id.ToString(), "Create", $"{record.Type} created: {record.Name}", null, record.ToDto(store.Definitions));
                 return Results.Ok(record.ToDto(store.Definitions));
             }
         }).RequireAuthorization(Policies.Admin);
-        definitions.MapPut("{id:int}", (int id, OrganizationDefinitionDto request, ClaimsPrincipal user, Store store) =>
+        definitions.MapPut("{id:int}", (int id, OrganizationDefinitionDto request, HttpContext http, ClaimsPrincipal user, Store store) =>
         {
             lock (store.Sync)
             {
                 if (store.Definitions.FirstOrDefault(d => d.Id == id && d.TenantId == user.TenantId()) is not { } record)
                     return Results.Text("Definition not found.", statusCode: 404);
-                return SaveDefinition(store, record, request) ?? Results.Ok(record.ToDto(store.Definitions));
+                var old = record.ToDto(store.Definitions);
+                if (SaveDefinition(store, record, request) is { } error) return error;
+                store.WriteAudit(http, "OrganizationDefinition", record.Id.ToString(), "Update", $"{record.Type} updated: {record.Name}", old, record.ToDto(store.Definitions));
+                return Results.Ok(record.ToDto(store.Definitions));
             }
         }).RequireAuthorization(Policies.Admin);
         // Children of a deleted definition lose their parent.
-        definitions.MapDelete("{id:int}", (int id, ClaimsPrincipal user, Store store) =>
+        definitions.MapDelete("{id:int}", (int id, HttpContext http, ClaimsPrincipal user, Store store) =>
         {
             lock (store.Sync)
             {
-                if (store.Definitions.RemoveAll(d => d.Id == id && d.TenantId == user.TenantId()) == 0)
+                if (store.Definitions.FirstOrDefault(d => d.Id == id && d.TenantId == user.TenantId()) is not { } record)
                     return Results.Text("Definition not found.", statusCode: 404);
+                store.WriteAudit(http, "OrganizationDefinition", id.ToString(), "Delete", $"{record.Type} deleted: {record.Name}", record.ToDto(store.Definitions), null);
+                store.Definitions.Remove(record);
                 store.Definitions.Where(d => d.ParentId == id).ToList().ForEach(d => d.ParentId = null);
                 return Results.Text("Definition deleted.");
             }
@@ -140,7 +149,7 @@ public static class UserEndpoints
         });
     }
 
-    private static IResult CreateUser(RegisterRequest request, ClaimsPrincipal user, Store store)
+    private static IResult CreateUser(RegisterRequest request, HttpContext http, ClaimsPrincipal user, Store store)
     {
         var errors = new List<object>();
         if (string.IsNullOrWhiteSpace(request.Email)) errors.Add(Error("InvalidEmail", "Email is required."));
@@ -166,13 +175,14 @@ public static class UserEndpoints
             };
             created.PasswordHash = store.Hasher.HashPassword(created, request.Password);
             store.Users.Add(created);
+            store.WriteAudit(http, "User", created.Id.ToString(), "Create", $"User created: {created.Email}", null, Audited(created));
             return Results.Ok(created.ToDto());
         }
     }
 
     /// <summary>A partial update (UserDialog sends every field, Profile a subset): a field left out keeps its value.
     /// Admins may edit anyone in the tenant, other users only themselves.</summary>
-    private static IResult UpdateUser(Guid id, JsonElement body, ClaimsPrincipal user, Store store)
+    private static IResult UpdateUser(Guid id, JsonElement body, HttpContext http, ClaimsPrincipal user, Store store)
     {
         if (body.ValueKind != JsonValueKind.Object) return Results.Text("A JSON object is required.", statusCode: 400);
         var fields = body.EnumerateObject().ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase);
@@ -187,6 +197,7 @@ public static class UserEndpoints
             if (target is null) return Results.Text("User not found.", statusCode: 404);
             if (target.Id != user.UserId() && !user.IsInRole("Admin") && !user.IsInRole("SuperAdmin"))
                 return Results.Text("You may only edit your own profile.", statusCode: 403);
+            var old = Audited(target);
             foreach (var name in fields.Keys)
                 switch (name.ToLowerInvariant())
                 {
@@ -201,11 +212,12 @@ public static class UserEndpoints
                     case "phonenumber": target.PhoneNumber = Value<string>(name); break;
                     case "profilepicture": target.ProfilePicture = Value<byte[]>(name); break;
                 }
+            store.WriteAudit(http, "User", target.Id.ToString(), "Update", $"User updated: {target.Email}", old, Audited(target));
             return Results.Ok(target.ToDto());
         }
     }
 
-    private static IResult ChangePassword(ChangePasswordRequest request, ClaimsPrincipal user, Store store)
+    private static IResult ChangePassword(ChangePasswordRequest request, HttpContext http, ClaimsPrincipal user, Store store)
     {
         if (request.NewPassword is not { Length: >= 6 }) return Results.Text("The new password must be at least 6 characters.", statusCode: 400);
         lock (store.Sync)
@@ -215,31 +227,40 @@ public static class UserEndpoints
             if (store.Hasher.VerifyHashedPassword(target, target.PasswordHash, request.CurrentPassword ?? "") == PasswordVerificationResult.Failed)
                 return Results.Text("The current password is incorrect.", statusCode: 400);
             target.PasswordHash = store.Hasher.HashPassword(target, request.NewPassword);
+            store.WriteAudit(http, "User", target.Id.ToString(), "Update", $"Password changed: {target.Email}", null, null);
             return Results.Text("Password changed.");
         }
     }
 
     /// <summary>Delete or activate/deactivate a user of the tenant; the seeded administrator is kept as it is.</summary>
-    private static IResult Change(Store store, ClaimsPrincipal user, Guid id, Action<UserRecord> change)
+    private static IResult Change(Store store, HttpContext http, Guid id, Action<UserRecord> change)
     {
+        var user = http.User;
         lock (store.Sync)
         {
             var target = store.Users.FirstOrDefault(u => u.Id == id && u.TenantId == user.TenantId());
             if (target is null) return Results.Text("User not found.", statusCode: 404);
             if (string.Equals(target.Email, Store.AdminEmail, StringComparison.OrdinalIgnoreCase))
                 return Results.Text("The system administrator cannot be deleted or deactivated.", statusCode: 400);
+            var old = Audited(target);
             change(target);
+            var deleted = !store.Users.Contains(target);
+            store.WriteAudit(http, "User", target.Id.ToString(), deleted ? "Delete" : "Update",
+                deleted ? $"User deleted: {target.Email}" : $"User {(target.IsActive ? "activated" : "deactivated")}: {target.Email}", old, deleted ? null : Audited(target));
             return Results.Ok(target.ToDto());
         }
     }
 
-    private static IResult Membership(Store store, ClaimsPrincipal user, string roleName, string email, Action<UserRecord, string> change)
+    private static IResult Membership(Store store, HttpContext http, string roleName, string email, Action<UserRecord, string> change)
     {
+        var user = http.User;
         lock (store.Sync)
         {
             if (store.FindRole(user.TenantId(), roleName) is not { } role) return Results.Text("Role not found.", statusCode: 404);
             if (store.FindUserByEmail(user.TenantId(), email) is not { } member) return Results.Text("User not found.", statusCode: 404);
+            var before = member.Roles.ToList();
             change(member, role.Name);
+            store.WriteAudit(http, "Role", role.Id.ToString(), "Update", $"Members of {role.Name} changed: {member.Email}", new { member.Email, Roles = before }, new { member.Email, member.Roles });
             return Results.Ok(member.ToDto());
         }
     }
@@ -259,6 +280,10 @@ public static class UserEndpoints
     }
 
     private static object Error(string code, string description) => new { code, description };
+
+    /// <summary>What an audit entry keeps of a user (no password hash or picture).</summary>
+    private static object Audited(UserRecord u) =>
+        new { u.Email, u.FirstName, u.LastName, u.Title, u.Department, u.Position, u.ManagerId, u.PhoneNumber, u.IsActive, Roles = u.Roles.ToList() };
 
     private sealed record MemberRequest(string? Email);
 }

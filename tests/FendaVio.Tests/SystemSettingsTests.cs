@@ -176,25 +176,27 @@ public class SystemSettingsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Audit_settings_switch_hold_after_a_reload_and_stop_entries()
+    public async Task Audit_settings_switch_holds_after_a_reload_and_stops_user_entries()
     {
+        var admin = await app.AdminClientAsync();
+        var created = await admin.PostAsJsonAsync("api/users", new RegisterRequest { Email = "audit.subject@company.example", Password = "Secret123!", FirstName = "Audit", LastName = "Subject" });
+        var id = (await created.Content.ReadFromJsonAsync<UserDto>())!.Id;
+        async Task RenameAsync(string lastName) =>
+            (await admin.PutAsJsonAsync($"api/users/{id}", new { LastName = lastName })).EnsureSuccessStatusCode();
         await using var context = app.CreateContext();
         await app.SignInAsync(context);
         var page = context.Render<AuditSettings>();
         page.WaitForAssertion(() => Assert.Equal(6, page.FindAll("input[type=checkbox]").Count), Wait);
-        var admin = await app.AdminClientAsync();
-        async Task ChangeSettingAsync(string value) =>
-            (await admin.PostAsJsonAsync("api/settings/batch", new[] { new SystemSetting { Key = "AuditSwitchTest:Key", Value = value } })).EnsureSuccessStatusCode();
 
-        // SystemSetting is the fifth card.
-        await page.FindAll("input[type=checkbox]")[4].ChangeAsync(new() { Value = false });
-        await ChangeSettingAsync("off");
+        // Users is the first card.
+        await page.FindAll("input[type=checkbox]")[0].ChangeAsync(new() { Value = false });
+        await RenameAsync("Unaudited");
         var reloaded = context.Render<AuditSettings>();
-        reloaded.WaitForAssertion(() => Assert.False(reloaded.FindAll("input[type=checkbox]")[4].HasAttribute("checked")), Wait);
-        await reloaded.FindAll("input[type=checkbox]")[4].ChangeAsync(new() { Value = true });
-        await ChangeSettingAsync("on");
+        reloaded.WaitForAssertion(() => Assert.False(reloaded.FindAll("input[type=checkbox]")[0].HasAttribute("checked")), Wait);
+        await reloaded.FindAll("input[type=checkbox]")[0].ChangeAsync(new() { Value = true });
+        await RenameAsync("Audited");
 
-        var entries = (await AuditAsync("AuditSwitchTest:Key")).Items;
-        Assert.Equal("on", Assert.Single(entries).NewValues);
+        var updates = (await AuditAsync("audit.subject@company.example")).Items.Where(e => e.Action == "Update").ToList();
+        Assert.Contains("\"lastName\": \"Audited\"", Assert.Single(updates).NewValues);
     }
 }
