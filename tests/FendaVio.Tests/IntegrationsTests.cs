@@ -1,0 +1,211 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using AngleSharp.Dom;
+using FendaVio.Api;
+using FendaVio.UI.Pages;
+using FendaVio.UI.Pages.Admin;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+
+namespace FendaVio.Tests;
+
+[Collection(nameof(AppCollection))]
+public class IntegrationsTests(AppFixture app)
+{
+    /// <summary>A page's first load and first dialog can take seconds while a fresh test run warms up.</summary>
+    private static readonly TimeSpan Cold = TimeSpan.FromSeconds(15);
+
+    /// <summary>An HTTP listener on a free loopback port: answers GETs with <c>[{"path": ...}]</c>, records POSTs.</summary>
+    private sealed class Receiver : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public List<(string Path, string? Event, string? Signature, string Body)> Posts { get; } = new();
+        public string Url { get; }
+
+        public Receiver()
+        {
+            Url = $"http://127.0.0.1:{FreePort()}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = await _listener.GetContextAsync();
+                    var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                    if (context.Request.HttpMethod == "POST")
+                        lock (Posts) Posts.Add((context.Request.Url!.PathAndQuery, context.Request.Headers["X-FendaVio-Event"], context.Request.Headers["X-FendaVio-Signature"], body));
+                    else
+                        await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new[] { new { path = context.Request.Url!.PathAndQuery } }));
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static string Sign(string secret, string body) =>
+        "sha256=" + Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(body)));
+
+    private static IElement Button(IRenderedComponent<MudDialogProvider> dialogs, string text) =>
+        dialogs.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains(text));
+
+    private async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs, IRenderedComponent<MudPopoverProvider> Popovers)> SignedInAsync()
+    {
+        var context = app.CreateContext();
+        context.Services.AddCascadingAuthenticationState();
+        await app.SignInAsync(context);
+        var popovers = context.Render<MudPopoverProvider>();
+        return (context, context.Render<MudDialogProvider>(), popovers);
+    }
+
+    [Fact]
+    public async Task Data_sources_page_adds_a_static_source_and_its_test_shows_the_rows()
+    {
+        var (context, dialogs, _) = await SignedInAsync();
+        await using var _ = context;
+        var page = context.Render<DataSources>();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")), Cold);
+
+        page.FindAll("button").First(b => b.TextContent.Contains("add_circle")).Click();
+        dialogs.WaitForElement(".mud-dialog input", Cold).Change("Cities (static)");
+        dialogs.Find(".mud-dialog textarea").Change("""[{"id": 1, "name": "Izmir"}, {"id": 2, "name": "Bursa"}]""");
+        Button(dialogs, "save").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Cities (static)", page.Markup), Cold);
+        page.FindAll("tr").Single(r => r.TextContent.Contains("Cities (static)")).QuerySelector("button")!.Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("Cities (static)", dialogs.Find(".mud-dialog h2").TextContent), Cold);
+        Button(dialogs, "play_arrow").Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("\"name\": \"Bursa\"", dialogs.Find(".mud-dialog pre").TextContent), Cold);
+    }
+
+    [Fact]
+    public async Task Rest_source_gets_base_url_and_path_with_the_parameters()
+    {
+        using var receiver = new Receiver();
+        var admin = await app.AdminClientAsync();
+        (await admin.PostAsJsonAsync("api/datasources", new { id = "rest-cities", name = "Cities (REST)", type = "RestApi", connectionString = receiver.Url + "api/", queryOrPath = "/cities/{{country}}" })).EnsureSuccessStatusCode();
+
+        var rows = await (await admin.PostAsJsonAsync("api/datasources/execute/rest-cities", new { country = "TR", limit = 5 })).Content.ReadFromJsonAsync<List<Dictionary<string, string>>>();
+
+        Assert.Equal("/api/cities/TR?limit=5", Assert.Single(rows!)["path"]);
+    }
+
+    [Fact]
+    public async Task A_failing_source_answers_its_error_as_text()
+    {
+        var admin = await app.AdminClientAsync();
+        (await admin.PostAsJsonAsync("api/datasources", new { id = "pg-down", name = "Orders", type = "PostgreSQL", connectionString = $"Host=127.0.0.1;Port={FreePort()};Username=app;Password=x;Database=erp;Timeout=3", queryOrPath = "select * from orders where customer = @customer" })).EnsureSuccessStatusCode();
+        (await admin.PostAsJsonAsync("api/datasources", new { id = "static-broken", name = "Broken", type = "Static", configurationJson = "[{\"id\": 1," })).EnsureSuccessStatusCode();
+
+        var postgres = await admin.PostAsJsonAsync("api/datasources/execute/pg-down", new { customer = "ACME" });
+        var broken = await admin.PostAsJsonAsync("api/datasources/execute/static-broken", new { });
+
+        Assert.Equal(HttpStatusCode.BadRequest, postgres.StatusCode);
+        Assert.StartsWith("Orders: Failed to connect to 127.0.0.1", await postgres.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
+        Assert.StartsWith("Broken: ", await broken.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Api_token_is_created_once_works_as_bearer_and_is_refused_once_revoked()
+    {
+        var (context, dialogs, _) = await SignedInAsync();
+        await using var _ = context;
+        var page = context.Render<ApiTokens>();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")), Cold);
+
+        page.FindAll("button").First(b => b.TextContent.Contains("add_circle")).Click();
+        dialogs.WaitForElement(".mud-dialog input", Cold).Input("Nightly export");
+        Button(dialogs, "add_circle").Click();
+        var token = dialogs.WaitForElement(".mud-dialog code", Cold).TextContent;
+        dialogs.Find(".mud-dialog-actions button").Click();
+
+        page.WaitForAssertion(() => Assert.Contains(token[..10] + "...", page.Markup), Cold);
+
+        using var caller = new HttpClient { BaseAddress = new Uri(app.ApiAddress) };
+        caller.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        Assert.Equal(HttpStatusCode.OK, (await caller.GetAsync("api/datasources")).StatusCode);
+        var listed = (await caller.GetFromJsonAsync<List<JsonElement>>("api/apitokens"))!.Single(t => t.GetProperty("name").GetString() == "Nightly export");
+        Assert.NotEqual(JsonValueKind.Null, listed.GetProperty("lastUsedAt").ValueKind);
+
+        page.FindAll("tr").Single(r => r.TextContent.Contains("Nightly export")).QuerySelector("button")!.Click();
+        dialogs.WaitForAssertion(() => Assert.Equal(2, dialogs.FindAll(".mud-dialog button").Count), Cold);
+        Button(dialogs, "Revoke").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Nightly export", page.Markup), Cold);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await caller.GetAsync("api/datasources")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Expired_or_unknown_api_tokens_are_refused()
+    {
+        var admin = await app.AdminClientAsync();
+        var expired = await (await admin.PostAsJsonAsync("api/apitokens", new { name = "Old", expiresAt = DateTime.UtcNow.AddMinutes(-1) })).Content.ReadFromJsonAsync<JsonElement>();
+
+        foreach (var token in new[] { expired.GetProperty("token").GetString()!, "fvt_0123456789abcdef" })
+        {
+            using var caller = new HttpClient { BaseAddress = new Uri(app.ApiAddress) };
+            caller.DefaultRequestHeaders.Authorization = new("Bearer", token);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await caller.GetAsync("api/apitokens")).StatusCode);
+        }
+    }
+
+    [Fact]
+    public async Task Webhook_created_on_the_page_gets_its_test_event_signed()
+    {
+        using var receiver = new Receiver();
+        var (context, dialogs, popovers) = await SignedInAsync();
+        await using var _ = context;
+        var page = context.Render<Webhooks>();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")), Cold);
+
+        page.FindAll("button").First(b => b.TextContent.Contains("add_circle")).Click();
+        var inputs = dialogs.WaitForElements(".mud-dialog input", Cold);
+        inputs[0].Change("ERP hook");
+        inputs[1].Change(receiver.Url + "hook");
+        Assert.True(Button(dialogs, "add_circle").HasAttribute("disabled"));
+        dialogs.Find(".mud-dialog .mud-select .mud-input-control").MouseDown();
+        popovers.WaitForElements(".mud-list-item", Cold).Single(i => i.TextContent.Trim() == "workflow.completed").Click();
+        dialogs.WaitForAssertion(() => Assert.False(Button(dialogs, "add_circle").HasAttribute("disabled")), Cold);
+        Button(dialogs, "add_circle").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("ERP hook", page.Markup), Cold);
+        page.FindAll("tr").Single(r => r.TextContent.Contains("ERP hook")).QuerySelector("button")!.Click();
+        page.WaitForAssertion(() => Assert.Single(receiver.Posts), Cold);
+        var post = receiver.Posts[0];
+        Assert.Equal(("/hook", "webhook.test"), (post.Path, post.Event));
+        Assert.StartsWith("sha256=", post.Signature);
+    }
+
+    [Fact]
+    public async Task Raised_events_reach_only_the_tenants_webhooks_subscribed_to_them()
+    {
+        using var receiver = new Receiver();
+        var store = new Store();
+        store.Webhooks.Add(new WebhookRecord { TenantId = Store.DemoTenantId, Url = receiver.Url + "completed", Events = { "workflow.completed" }, Secret = "s1" });
+        store.Webhooks.Add(new WebhookRecord { TenantId = Store.DemoTenantId, Url = receiver.Url + "all", Events = { "*" }, Secret = "s2" });
+        store.Webhooks.Add(new WebhookRecord { TenantId = Store.DemoTenantId, Url = receiver.Url + "started", Events = { "workflow.started" }, Secret = "s3" });
+        store.Webhooks.Add(new WebhookRecord { TenantId = Guid.NewGuid(), Url = receiver.Url + "other-tenant", Events = { "*" }, Secret = "s4" });
+
+        await store.RaiseWebhookEvent(Store.DemoTenantId, "workflow.completed", new { instanceId = Guid.NewGuid(), status = "Completed" });
+
+        Assert.Equal(new[] { "/all", "/completed" }, receiver.Posts.Select(p => p.Path).Order());
+        var post = receiver.Posts.Single(p => p.Path == "/completed");
+        Assert.Equal(Sign("s1", post.Body), post.Signature);
+        Assert.Equal("Completed", JsonDocument.Parse(post.Body).RootElement.GetProperty("data").GetProperty("status").GetString());
+    }
+}
