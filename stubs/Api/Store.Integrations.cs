@@ -21,15 +21,15 @@ public sealed partial class Store
     /// <summary>
     /// Delivers an event to every active webhook of the tenant that subscribed to it (or to "*"): POSTs
     /// <c>{event, timestamp, tenantId, data}</c> signed in <c>X-FendaVio-Signature: sha256=&lt;hex HMAC of the body&gt;</c>.
-    /// Safe to call inside <c>lock (Sync)</c>: it only reads the subscriptions there and sends in the background;
-    /// the task ends when every delivery has been answered (a failed delivery is not retried and never throws).
+    /// Safe to call inside <c>lock (Sync)</c>: the payload is serialized at once (a snapshot of it), the POSTs go on in
+    /// the background; the task ends when every delivery has been answered (a failed one is not retried, never throws).
     /// </summary>
     public Task RaiseWebhookEvent(Guid tenantId, string eventName, object? data)
     {
         List<WebhookRecord> targets;
         lock (Sync)
             targets = Webhooks.Where(w => w.TenantId == tenantId && w.IsActive && (w.Events.Contains("*") || w.Events.Contains(eventName))).ToList();
-        return Task.WhenAll(targets.Select(w => Task.Run(() => DeliverWebhook(w, eventName, tenantId, data))));
+        return Task.WhenAll(targets.Select(w => DeliverWebhook(w, eventName, tenantId, data)));
     }
 
     /// <summary>POSTs one signed event to one webhook; answers the receiver's status, or null when it could not be reached.</summary>
