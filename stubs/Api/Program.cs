@@ -35,6 +35,10 @@ app.MapNotificationEndpoints();
 app.MapApplicationEndpoints();
 app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
+app.MapTenantEndpoints();
+app.MapUserEndpoints();
+app.MapSystemEndpoints();
 app.MapIntegrationEndpoints();
+app.MapDesignerEndpoints();
 
 app.Run();
