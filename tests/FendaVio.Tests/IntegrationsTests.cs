@@ -16,9 +16,6 @@ namespace FendaVio.Tests;
 [Collection(nameof(AppCollection))]
 public class IntegrationsTests(AppFixture app)
 {
-    /// <summary>A page's first load and first dialog can take seconds while a fresh test run warms up.</summary>
-    private static readonly TimeSpan Cold = TimeSpan.FromSeconds(15);
-
     /// <summary>An HTTP listener on a free loopback port: answers GETs with <c>[{"path": ...}]</c>, records POSTs.</summary>
     private sealed class Receiver : IDisposable
     {
@@ -79,18 +76,18 @@ public class IntegrationsTests(AppFixture app)
         var (context, dialogs, _) = await SignedInAsync();
         await using var _ = context;
         var page = context.Render<DataSources>();
-        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")), Cold);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")));
 
         page.FindAll("button").First(b => b.TextContent.Contains("add_circle")).Click();
-        dialogs.WaitForElement(".mud-dialog input", Cold).Change("Cities (static)");
+        dialogs.WaitForElement(".mud-dialog input").Change("Cities (static)");
         dialogs.Find(".mud-dialog textarea").Change("""[{"id": 1, "name": "Izmir"}, {"id": 2, "name": "Bursa"}]""");
         Button(dialogs, "save").Click();
 
-        page.WaitForAssertion(() => Assert.Contains("Cities (static)", page.Markup), Cold);
+        page.WaitForAssertion(() => Assert.Contains("Cities (static)", page.Markup));
         page.FindAll("tr").Single(r => r.TextContent.Contains("Cities (static)")).QuerySelector("button")!.Click();
-        dialogs.WaitForAssertion(() => Assert.Contains("Cities (static)", dialogs.Find(".mud-dialog h2").TextContent), Cold);
+        dialogs.WaitForAssertion(() => Assert.Contains("Cities (static)", dialogs.Find(".mud-dialog h2").TextContent));
         Button(dialogs, "play_arrow").Click();
-        dialogs.WaitForAssertion(() => Assert.Contains("\"name\": \"Bursa\"", dialogs.Find(".mud-dialog pre").TextContent), Cold);
+        dialogs.WaitForAssertion(() => Assert.Contains("\"name\": \"Bursa\"", dialogs.Find(".mud-dialog pre").TextContent));
     }
 
     [Fact]
@@ -127,15 +124,15 @@ public class IntegrationsTests(AppFixture app)
         var (context, dialogs, _) = await SignedInAsync();
         await using var _ = context;
         var page = context.Render<ApiTokens>();
-        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")), Cold);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")));
 
         page.FindAll("button").First(b => b.TextContent.Contains("add_circle")).Click();
-        dialogs.WaitForElement(".mud-dialog input", Cold).Input("Nightly export");
+        dialogs.WaitForElement(".mud-dialog input").Input("Nightly export");
         Button(dialogs, "add_circle").Click();
-        var token = dialogs.WaitForElement(".mud-dialog code", Cold).TextContent;
+        var token = dialogs.WaitForElement(".mud-dialog code").TextContent;
         dialogs.Find(".mud-dialog-actions button").Click();
 
-        page.WaitForAssertion(() => Assert.Contains(token[..10] + "...", page.Markup), Cold);
+        page.WaitForAssertion(() => Assert.Contains(token[..10] + "...", page.Markup));
 
         using var caller = new HttpClient { BaseAddress = new Uri(app.ApiAddress) };
         caller.DefaultRequestHeaders.Authorization = new("Bearer", token);
@@ -144,9 +141,9 @@ public class IntegrationsTests(AppFixture app)
         Assert.NotEqual(JsonValueKind.Null, listed.GetProperty("lastUsedAt").ValueKind);
 
         page.FindAll("tr").Single(r => r.TextContent.Contains("Nightly export")).QuerySelector("button")!.Click();
-        dialogs.WaitForAssertion(() => Assert.Equal(2, dialogs.FindAll(".mud-dialog button").Count), Cold);
+        dialogs.WaitForAssertion(() => Assert.Equal(2, dialogs.FindAll(".mud-dialog button").Count));
         Button(dialogs, "Revoke").Click();
-        page.WaitForAssertion(() => Assert.DoesNotContain("Nightly export", page.Markup), Cold);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Nightly export", page.Markup));
         Assert.Equal(HttpStatusCode.Unauthorized, (await caller.GetAsync("api/datasources")).StatusCode);
     }
 
@@ -171,21 +168,21 @@ public class IntegrationsTests(AppFixture app)
         var (context, dialogs, popovers) = await SignedInAsync();
         await using var _ = context;
         var page = context.Render<Webhooks>();
-        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")), Cold);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".animate-spin")));
 
         page.FindAll("button").First(b => b.TextContent.Contains("add_circle")).Click();
-        var inputs = dialogs.WaitForElements(".mud-dialog input", Cold);
+        var inputs = dialogs.WaitForElements(".mud-dialog input");
         inputs[0].Change("ERP hook");
         inputs[1].Change(receiver.Url + "hook");
         Assert.True(Button(dialogs, "add_circle").HasAttribute("disabled"));
         dialogs.Find(".mud-dialog .mud-select .mud-input-control").MouseDown();
-        popovers.WaitForElements(".mud-list-item", Cold).Single(i => i.TextContent.Trim() == "workflow.completed").Click();
-        dialogs.WaitForAssertion(() => Assert.False(Button(dialogs, "add_circle").HasAttribute("disabled")), Cold);
+        popovers.WaitForElements(".mud-list-item").Single(i => i.TextContent.Trim() == "workflow.completed").Click();
+        dialogs.WaitForAssertion(() => Assert.False(Button(dialogs, "add_circle").HasAttribute("disabled")));
         Button(dialogs, "add_circle").Click();
 
-        page.WaitForAssertion(() => Assert.Contains("ERP hook", page.Markup), Cold);
+        page.WaitForAssertion(() => Assert.Contains("ERP hook", page.Markup));
         page.FindAll("tr").Single(r => r.TextContent.Contains("ERP hook")).QuerySelector("button")!.Click();
-        page.WaitForAssertion(() => Assert.Single(receiver.Posts), Cold);
+        page.WaitForAssertion(() => Assert.Single(receiver.Posts));
         var post = receiver.Posts[0];
         Assert.Equal(("/hook", "webhook.test"), (post.Path, post.Event));
         Assert.StartsWith("sha256=", post.Signature);
