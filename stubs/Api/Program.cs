@@ -16,6 +16,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     {
         o.MapInboundClaims = false;
         o.TokenValidationParameters = jwt.ValidationParameters();
+        o.Events = new JwtBearerEvents { OnMessageReceived = ApiTokenAuthentication.OnMessageReceived };
     });
 // Every endpoint needs a signed-in caller unless it says AllowAnonymous.
 builder.Services.AddAuthorization(o =>
@@ -34,6 +35,10 @@ app.MapNotificationEndpoints();
 app.MapApplicationEndpoints();
 app.MapWorkflowEndpoints();
 app.MapEmailLogEndpoints();
+app.MapTenantEndpoints();
 app.MapUserEndpoints();
+app.MapSystemEndpoints();
+app.MapIntegrationEndpoints();
+app.MapDesignerEndpoints();
 
 app.Run();
