@@ -13,16 +13,8 @@ namespace FendaVio.Tests;
 
 /// <summary>Users, roles and permissions, organization definitions and the own profile.</summary>
 [Collection(nameof(AppCollection))]
-public class UsersTests
+public class UsersTests(AppFixture app)
 {
-    private readonly AppFixture app;
-
-    public UsersTests(AppFixture app)
-    {
-        this.app = app;
-        // Pages load over HTTP from the API stand-in; give them time on a busy machine.
-        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
-    }
     private static string NewEmail() => $"u{Guid.NewGuid():N}@company.example";
 
     /// <summary>A signed-in context with the providers the dialogs, message boxes and popovers render into.</summary>
