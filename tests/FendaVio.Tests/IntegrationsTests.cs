@@ -103,19 +103,20 @@ public class IntegrationsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task A_failing_source_answers_its_error_as_text()
+    public async Task Postgres_source_runs_its_query_with_the_parameters_and_a_broken_query_answers_its_error()
     {
+        var server = Environment.GetEnvironmentVariable("FENDAVIO_TEST_POSTGRES");
+        Assert.True(!string.IsNullOrEmpty(server), "FENDAVIO_TEST_POSTGRES is not set: run .ci/run (it starts a PostgreSQL server) or set it to a PostgreSQL connection string.");
         var admin = await app.AdminClientAsync();
-        (await admin.PostAsJsonAsync("api/datasources", new { id = "pg-down", name = "Orders", type = "PostgreSQL", connectionString = $"Host=127.0.0.1;Port={FreePort()};Username=app;Password=x;Database=erp;Timeout=3", queryOrPath = "select * from orders where customer = @customer" })).EnsureSuccessStatusCode();
-        (await admin.PostAsJsonAsync("api/datasources", new { id = "static-broken", name = "Broken", type = "Static", configurationJson = "[{\"id\": 1," })).EnsureSuccessStatusCode();
+        (await admin.PostAsJsonAsync("api/datasources", new { id = "pg-cities", name = "Cities (PostgreSQL)", type = "PostgreSQL", connectionString = server, queryOrPath = "select * from (values (1, 'Izmir', 'TR'), (2, 'Berlin', 'DE'), (3, 'Bursa', 'TR')) as c(id, name, country) where country = @country order by id" })).EnsureSuccessStatusCode();
+        (await admin.PostAsJsonAsync("api/datasources", new { id = "pg-broken", name = "Orders", type = "PostgreSQL", connectionString = server, queryOrPath = "select * from orders where customer = @customer" })).EnsureSuccessStatusCode();
 
-        var postgres = await admin.PostAsJsonAsync("api/datasources/execute/pg-down", new { customer = "ACME" });
-        var broken = await admin.PostAsJsonAsync("api/datasources/execute/static-broken", new { });
+        var rows = await (await admin.PostAsJsonAsync("api/datasources/execute/pg-cities", new { country = "TR" })).Content.ReadFromJsonAsync<List<JsonElement>>();
+        var broken = await admin.PostAsJsonAsync("api/datasources/execute/pg-broken", new { customer = "ACME" });
 
-        Assert.Equal(HttpStatusCode.BadRequest, postgres.StatusCode);
-        Assert.StartsWith("Orders: Failed to connect to 127.0.0.1", await postgres.Content.ReadAsStringAsync());
+        Assert.Equal(new[] { "Izmir", "Bursa" }, rows!.Select(r => r.GetProperty("name").GetString()));
         Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
-        Assert.StartsWith("Broken: ", await broken.Content.ReadAsStringAsync());
+        Assert.StartsWith("Orders: 42P01: relation \"orders\" does not exist", await broken.Content.ReadAsStringAsync());
     }
 
     [Fact]
