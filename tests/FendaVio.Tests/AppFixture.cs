@@ -56,6 +56,7 @@ public sealed class AppFixture : IAsyncLifetime
         context.Services.AddSingleton(scope.GetRequiredService<AuthenticationStateProvider>());
         context.Services.AddSingleton(scope.GetRequiredService<IAuthorizationService>());
         context.Services.AddSingleton(scope.GetRequiredService<IAuthorizationPolicyProvider>());
+        context.Services.AddCascadingAuthenticationState();
         context.Services.AddFallbackServiceProvider(scope);
         return context;
     }

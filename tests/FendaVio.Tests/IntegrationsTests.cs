@@ -64,7 +64,6 @@ public class IntegrationsTests(AppFixture app)
     private async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs, IRenderedComponent<MudPopoverProvider> Popovers)> SignedInAsync()
     {
         var context = app.CreateContext();
-        context.Services.AddCascadingAuthenticationState();
         await app.SignInAsync(context);
         var popovers = context.Render<MudPopoverProvider>();
         return (context, context.Render<MudDialogProvider>(), popovers);

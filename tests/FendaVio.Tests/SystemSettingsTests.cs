@@ -60,7 +60,6 @@ public class SystemSettingsTests(AppFixture app)
     public async Task Assistant_answers_about_the_page_and_closing_it_tells_the_layout()
     {
         await using var context = app.CreateContext();
-        context.Services.AddCascadingAuthenticationState();
         await app.SignInAsync(context);
         var open = true;
         var drawer = context.Render<AIAssistantDrawer>(p => p
@@ -86,7 +85,6 @@ public class SystemSettingsTests(AppFixture app)
         (await admin.PostAsync("api/ai/index-codebase", null)).EnsureSuccessStatusCode();
         var chunks = (await admin.GetFromJsonAsync<Dictionary<string, int>>("api/ai/index-status"))!["totalChunks"];
         await using var context = app.CreateContext();
-        context.Services.AddCascadingAuthenticationState();
         await app.SignInAsync(context);
 
         var drawer = context.Render<AIAssistantDrawer>(p => p.Add(d => d.Open, true));

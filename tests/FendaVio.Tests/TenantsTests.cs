@@ -19,7 +19,6 @@ public class TenantsTests(AppFixture app)
     private async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs)> AdminContextAsync()
     {
         var context = app.CreateContext();
-        context.Services.AddCascadingAuthenticationState();
         await app.SignInAsync(context);
         context.Render<MudPopoverProvider>();
         return (context, context.Render<MudDialogProvider>());
