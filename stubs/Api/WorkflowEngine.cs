@@ -132,12 +132,13 @@ public static class WorkflowEngine
     private static async Task Walk(Store store, InstanceRecord instance, GraphData graph, IEnumerable<string> nodeIds, string actor, bool parallel = false)
     {
         var queue = new Queue<(string Id, bool Parallel)>(nodeIds.Select(id => (id, parallel)));
+        NodeData? current = null;
         try
         {
             while (queue.Count > 0 && instance.Status is "Running" or "Suspended")
             {
                 var (id, inParallel) = queue.Dequeue();
-                if (graph.Nodes.FirstOrDefault(n => n.Id == id) is not { } node) continue;
+                if ((current = graph.Nodes.FirstOrDefault(n => n.Id == id)) is not { } node) continue;
                 Script(instance, node.PreScript);
                 switch (node.Type)
                 {
@@ -181,8 +182,7 @@ public static class WorkflowEngine
         }
         catch (Exception ex)
         {
-            instance.Status = "Failed";
-            instance.CompletedAt = DateTime.UtcNow;
+            (instance.Status, instance.CompletedAt, instance.CurrentStep) = ("Failed", DateTime.UtcNow, current?.Id ?? instance.CurrentStep);
             store.LogWorkflowEvent(instance, "Failed", instance.CurrentStep, $"Workflow failed: {ex.InnerException?.Message ?? ex.Message}", actor);
         }
         lock (store.Sync)
@@ -209,7 +209,7 @@ public static class WorkflowEngine
         }
         catch (Exception ex)
         {
-            (instance.Status, instance.CompletedAt) = ("Failed", DateTime.UtcNow);
+            (instance.Status, instance.CompletedAt, instance.CurrentStep) = ("Failed", DateTime.UtcNow, node.Id);
             store.LogWorkflowEvent(instance, "Failed", node.Id, $"Workflow failed: {ex.Message}", actor);
             return;
         }
