@@ -94,7 +94,8 @@ namespace FendaVio.UI.Components.Workflow
                 await JSRuntime.InvokeVoidAsync("eval", @"
                 window.initSignaturePad = (canvasId) => {
                     var canvas = document.getElementById(canvasId);
-                    if(!canvas) return;
+                    if(!canvas || canvas.dataset.ready) return; // once per canvas: resizing it wipes the strokes
+                    canvas.dataset.ready = '1';
                     // Fix resolution
                     var rect = canvas.getBoundingClientRect();
                     canvas.width = rect.width;
@@ -138,7 +139,8 @@ namespace FendaVio.UI.Components.Workflow
                 
                 window.loadSignature = (canvasId, dataUrl) => {
                     var canvas = document.getElementById(canvasId);
-                    if(!canvas) return;
+                    if(!canvas || canvas.dataset.loaded) return; // once: a reload would wipe newer strokes
+                    canvas.dataset.loaded = '1';
                     var ctx = canvas.getContext('2d');
                     var img = new Image();
                     img.onload = function() {
@@ -1526,6 +1528,7 @@ namespace FendaVio.UI.Components.Workflow
                 builder.OpenComponent<MudFileUpload<IReadOnlyList<IBrowserFile>>>(335);
                 builder.AddComponentParameter(336, "Accept", ".pdf,.doc,.docx,.jpg,.png,.jpeg,.xls,.xlsx");
                 builder.AddComponentParameter(337, "FilesChanged", EventCallback.Factory.Create<IReadOnlyList<IBrowserFile>>(this, files => HandleFileUploads(field.Name, files)));
+                builder.AddAttribute(373, "SelectedTemplate", (RenderFragment<IReadOnlyList<IBrowserFile>>)(_ => _ => { })); // listed below from the model
                 builder.AddAttribute(338, "CustomContent", (RenderFragment<MudFileUpload<IReadOnlyList<IBrowserFile>>>)(upload => contentBuilder =>
                 {
                     contentBuilder.OpenElement(339, "div");

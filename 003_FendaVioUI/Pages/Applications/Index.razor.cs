@@ -160,6 +160,7 @@ public partial class Index
             FullWidth = true
         };
 
-        await DialogService.ShowAsync<ApplicationPermissionsDialog>(Loc["AppPerms_Title"], parameters, options);
+        var dialog = await DialogService.ShowAsync<ApplicationPermissionsDialog>(Loc["AppPerms_Title"], parameters, options);
+        if (await dialog.Result is { Canceled: false }) LayoutService.NotifyApplicationsChanged();
     }
 }
