@@ -191,14 +191,15 @@ public class ReportsTests(AppFixture app)
         await DecideAsync(admin, await StartAsync(admin, definitionId, 20), true);
 
         var page = context.Render<DetailedReports>();
-        page.WaitForState(() => page.FindComponents<MudSelect<string>>().Count == 3);
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody tr").Count(r => r.TextContent.Contains(workflow)))); // this month's
         var selects = page.FindComponents<MudSelect<string>>();
         await page.InvokeAsync(() => selects[0].Instance.ValueChanged.InvokeAsync("Running"));
         await page.InvokeAsync(() => selects[1].Instance.ValueChanged.InvokeAsync(definitionId.ToString()));
         Click(page, "Filtrele");
-        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody tr"), r => r.TextContent.Contains(workflow)));
+        page.WaitForAssertion(() => Assert.Equal(workflow, Assert.Single(page.FindAll("tbody tr")).QuerySelector("td")!.TextContent.Trim()));
         Click(page, "CSV İndir");
 
+        page.WaitForAssertion(() => Assert.NotEmpty(context.JSInterop.Invocations["eval"]));
         var script = context.JSInterop.Invocations["eval"].Last().Arguments[0]!.ToString()!;
         var csv = Encoding.UTF8.GetString(Convert.FromBase64String(script.Split("base64,")[1].Split('\'')[0]));
         Assert.Equal("Akış Adı;Başlatan;Başlama;Bitiş;Durum;Mevcut Adım", csv.Split('\n')[0].TrimEnd());
