@@ -100,6 +100,7 @@ public class ReportsTests(AppFixture app)
         var designer = context.Render<ReportDesigner>();
         designer.WaitForElement("#wfDefinitionSelect");
         await designer.InvokeAsync(() => designer.FindComponent<MudSelect<Guid?>>().Instance.ValueChanged.InvokeAsync(definitionId));
+        designer.WaitForState(() => designer.FindAll("button").Any(b => b.TextContent.Contains("Form: Amount"))); // loaded
         foreach (var field in new[] { "Başlangıç Tarihi", "Status", "Form: Amount" }) Click(designer, field);
         designer.FindComponents<MudTextField<string>>().First(f => f.Instance.Label == "Report Name").Find("input").Change(name);
         Click(designer, "Kaydet");
@@ -121,19 +122,22 @@ public class ReportsTests(AppFixture app)
         var admin = await app.AdminClientAsync();
         var (_, member) = await MemberAsync(admin, "Controllers");
         var report = await CreateReportAsync(admin, "Shared " + Guid.NewGuid().ToString("N")[..6]);
+        await admin.PutAsJsonAsync($"api/customreports/{report.Id}/permissions?isPublished=true",
+            new[] { new CustomReportPermissionDto { AccessType = ReportAccessType.User, TargetId = "nobody@company.example" } });
         Assert.DoesNotContain((await member.GetFromJsonAsync<List<CustomReportDto>>("api/customreports"))!, r => r.Id == report.Id);
 
         var page = context.Render<CustomReportsList>();
         page.WaitForAssertion(() => page.FindAll("h3").Single(h => h.TextContent == report.Name)
             .Closest(".group")!.QuerySelector("button[title=Share]")!.Click());
-        dialogs.WaitForElement(".mud-switch input").Change(true);
+        Click(dialogs, "close"); // the dialog loaded the published switch and the user row: remove the row
         dialogs.Find("input[placeholder='Rol Adı veya ID']").Change("Controllers");
         Click(dialogs, "add");
         Click(dialogs, "Kaydet");
         dialogs.WaitForAssertion(() => Assert.Empty(dialogs.FindAll(".mud-dialog")));
 
-        var listed = await member.GetFromJsonAsync<List<CustomReportDto>>("api/customreports");
-        Assert.True(listed!.Single(r => r.Id == report.Id).IsPublished);
+        Assert.Contains((await member.GetFromJsonAsync<List<CustomReportDto>>("api/customreports"))!, r => r.Id == report.Id);
+        var rows = await admin.GetFromJsonAsync<List<CustomReportPermissionDto>>($"api/customreports/{report.Id}/permissions");
+        Assert.Equal((ReportAccessType.Role, "Controllers"), (Assert.Single(rows!).AccessType, rows![0].TargetId));
         Assert.Equal(HttpStatusCode.Forbidden, (await member.DeleteAsync($"api/customreports/{report.Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await member.PostAsJsonAsync($"api/customreports/{report.Id}/execute", new { })).StatusCode);
     }
