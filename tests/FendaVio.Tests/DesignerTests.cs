@@ -27,8 +27,8 @@ public class DesignerTests(AppFixture app)
     private static async Task<IRenderedComponent<WorkflowDesign>> OpenDesignerAsync(BunitContext context, Guid? id = null)
     {
         var page = context.Render<WorkflowDesign>(p => p.Add(x => x.WorkflowId, id));
-        await page.WaitForAssertionAsync(() => Assert.False(page.Find("button[data-node-type=Start]").HasAttribute("disabled")), TimeSpan.FromSeconds(10));
-        if (id != null) await page.WaitForAssertionAsync(() => Assert.NotEmpty(page.FindAll(".diagram-node")), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.False(page.Find("button[data-node-type=Start]").HasAttribute("disabled")));
+        if (id != null) await page.WaitForAssertionAsync(() => Assert.NotEmpty(page.FindAll(".diagram-node")));
         return page;
     }
 
@@ -94,7 +94,7 @@ public class DesignerTests(AppFixture app)
         await SelectAsync(page, "HTTP Request");
         await SetAsync(page, "URL", "https://travel.example/book");
         await ClickAsync(page, "header button", "Save");
-        await page.WaitForAssertionAsync(() => Assert.Matches("/workflows/design/[0-9a-f-]{36}$", navigation.Uri), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Matches("/workflows/design/[0-9a-f-]{36}$", navigation.Uri));
         var id = IdIn(navigation);
 
         // Reload: the page reads the saved design back; then change some values and save over it.
@@ -130,12 +130,12 @@ public class DesignerTests(AppFixture app)
         await using var context = await SignedInAsync();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var page = context.Render<WorkflowDesign>(p => p.Add(x => x.WorkflowId, first));
-        await page.WaitForAssertionAsync(() => Assert.Equal("Expense claim", page.Find("input[placeholder='Workflow name']").GetAttribute("value")), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Equal("Expense claim", page.Find("input[placeholder='Workflow name']").GetAttribute("value")));
         await page.InvokeAsync(() => page.Find("button[data-node-type=End]").Click());
 
         await ClickAsync(page, "header button", "New version");
 
-        await page.WaitForAssertionAsync(() => Assert.NotEqual(first, IdIn(navigation)), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.NotEqual(first, IdIn(navigation)));
         var (version, graph) = await ReadAsync(api, IdIn(navigation));
         Assert.Equal((first, 2), (version.RootId!.Value, version.Version));
         Assert.Single(graph.Nodes);
@@ -152,7 +152,7 @@ public class DesignerTests(AppFixture app)
 
         var page = context.Render<WorkflowDesign>(p => p.Add(x => x.WorkflowId, id));
 
-        await page.WaitForAssertionAsync(() => Assert.Equal("Archived", page.Find("input[placeholder='Workflow name']").GetAttribute("value")), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Equal("Archived", page.Find("input[placeholder='Workflow name']").GetAttribute("value")));
         Assert.All(page.FindAll("header button").Where(b => b.TextContent.Trim() is "Save" or "New version"), b => Assert.True(b.HasAttribute("disabled")));
         Assert.All(page.FindAll("button[data-node-type]"), b => Assert.True(b.HasAttribute("disabled")));
         Assert.True(page.FindComponent<WorkflowDesigner>().Instance.ReadOnly);
@@ -168,11 +168,11 @@ public class DesignerTests(AppFixture app)
 
         await SetAsync(page, "Script before the step", "var total = ;");
         await ClickAsync(page, "aside button", "Validate");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Unexpected token", page.FindAll("aside").Last().TextContent), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Unexpected token", page.FindAll("aside").Last().TextContent));
 
         await SetAsync(page, "Script before the step", "var total = amount * 2;");
         await ClickAsync(page, "aside button", "Validate");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Script is valid", page.FindAll("aside").Last().TextContent), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Script is valid", page.FindAll("aside").Last().TextContent));
     }
 
     [Fact]
@@ -230,17 +230,16 @@ public class DesignerTests(AppFixture app)
         await using var context = await SignedInAsync();
         var dialogs = context.Render<MudDialogProvider>();
         var page = context.Render<DefinitionList>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Leave request", page.Markup), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Leave request", page.Markup));
 
-        page.Find("input[placeholder^='Search name']").Input("leave");
-        var row = Assert.Single(page.FindAll("table > tbody > tr"));
-        Assert.Contains("v2", row.TextContent);
-        row.QuerySelector("button")!.Click();   // the history of older versions
+        await page.InvokeAsync(() => page.Find("input[placeholder^='Search name']").Input("leave"));
+        await page.WaitForAssertionAsync(() => Assert.Contains("v2", Assert.Single(page.FindAll("table > tbody > tr")).TextContent));
+        await page.InvokeAsync(() => page.Find("table > tbody > tr button").Click());   // the history of older versions
         Assert.Contains($"/workflows/design/{root}?readonly=true", page.Markup);
 
-        page.Find("table > tbody > tr div.cursor-pointer").Click();
+        await page.InvokeAsync(() => page.Find("table > tbody > tr div.cursor-pointer").Click());
         await dialogs.WaitForAssertionAsync(() => Assert.NotEmpty(dialogs.FindAll("button")));
-        dialogs.FindAll("button").Last().Click();
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").Last().Click());
 
         await EventuallyAsync(async () =>
             Assert.False((await api.GetFromJsonAsync<WorkflowDefinitionDto>($"api/workflow-definitions/{latest}"))!.IsActive));
@@ -255,18 +254,20 @@ public class DesignerTests(AppFixture app)
         await using var context = await SignedInAsync();
         var dialogs = context.Render<MudDialogProvider>();
         var page = context.Render<Templates>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Onboarding", page.Markup), TimeSpan.FromSeconds(10));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Onboarding", page.Markup));
         var card = (string name) => page.FindAll("div.group").Single(c => c.QuerySelector("h3")!.TextContent == name);
         Assert.Null(card("Simple approval").QuerySelector("button[title='Delete template']"));
 
-        card("Simple approval").QuerySelectorAll("button").Last().Click();
-        await EventuallyAsync(async () => Assert.Contains(
-            await api.GetFromJsonAsync<List<WorkflowDefinitionDto>>("api/workflow-definitions"), d => d.Name == "Simple approval (copy)"));
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("/templates");
+        await page.InvokeAsync(() => card("Simple approval").QuerySelectorAll("button").Last().Click());
+        await page.WaitForAssertionAsync(() => Assert.Equal(navigation.BaseUri, navigation.Uri));   // the page goes home when created
+        Assert.Contains(await api.GetFromJsonAsync<List<WorkflowDefinitionDto>>("api/workflow-definitions"), d => d.Name == "Simple approval (copy)");
 
-        card("Onboarding").QuerySelector("button[title='Delete template']")!.Click();
+        await page.InvokeAsync(() => card("Onboarding").QuerySelector("button[title='Delete template']")!.Click());
         await dialogs.WaitForAssertionAsync(() => Assert.NotEmpty(dialogs.FindAll("button")));
-        dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Delete").Click();
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Onboarding", page.Markup), TimeSpan.FromSeconds(10));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Delete").Click());
+        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Onboarding", page.Markup));
         Assert.DoesNotContain(await api.GetFromJsonAsync<List<WorkflowTemplateDto>>("api/templates"), t => t.Name == "Onboarding");
     }
 }
