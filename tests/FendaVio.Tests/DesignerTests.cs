@@ -32,17 +32,14 @@ public class DesignerTests(AppFixture app)
         return page;
     }
 
-    private static BlazorDiagramOf Diagram(IRenderedComponent<WorkflowDesign> page) => new(page.FindComponent<WorkflowDesigner>().Instance.Diagram);
+    private static Blazor.Diagrams.BlazorDiagram Diagram(IRenderedComponent<WorkflowDesign> page) => page.FindComponent<WorkflowDesigner>().Instance.Diagram;
 
-    private sealed record BlazorDiagramOf(Blazor.Diagrams.BlazorDiagram Value)
-    {
-        public WorkflowNodeModel Node(string type) => Value.Nodes.OfType<WorkflowNodeModel>().First(n => n.NodeType == type);
-    }
+    private static WorkflowNodeModel Node(IRenderedComponent<WorkflowDesign> page, string type) =>
+        Diagram(page).Nodes.OfType<WorkflowNodeModel>().First(n => n.NodeType == type);
 
     private static async Task SelectAsync(IRenderedComponent<WorkflowDesign> page, string type)
     {
-        var diagram = Diagram(page);
-        await page.InvokeAsync(() => diagram.Value.SelectModel(diagram.Node(type), true));
+        await page.InvokeAsync(() => Diagram(page).SelectModel(Node(page, type), true));
         await page.WaitForAssertionAsync(() => Assert.NotEmpty(page.FindComponents<MudTextField<string>>()));
     }
 
@@ -82,8 +79,7 @@ public class DesignerTests(AppFixture app)
         var page = await OpenDesignerAsync(context);
         foreach (var type in new[] { "Start", "Approval", "Timer", "HTTP Request", "End" })
             await page.InvokeAsync(() => page.Find($"button[data-node-type=\"{type}\"]").Click());
-        var diagram = Diagram(page);
-        await page.InvokeAsync(() => diagram.Value.Links.Add(new LinkModel(diagram.Node("Start").Ports[0], diagram.Node("Approval").Ports[0])));
+        await page.InvokeAsync(() => Diagram(page).Links.Add(new LinkModel(Node(page, "Start").Ports[0], Node(page, "Approval").Ports[0])));
         await page.InvokeAsync(() => page.Find("input[placeholder='Workflow name']").Change("Travel request"));
         await page.InvokeAsync(() => page.Find("input[placeholder='Add a description...']").Change("Trips abroad"));
 
