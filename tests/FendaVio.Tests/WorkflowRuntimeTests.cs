@@ -7,7 +7,6 @@ using FendaVio.UI.Layouts;
 using FendaVio.UI.Pages.Tasks;
 using FendaVio.UI.Pages.Workflows;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using ApplicationsPage = FendaVio.UI.Pages.Applications.Index;
@@ -77,7 +76,7 @@ public class WorkflowRuntimeTests(AppFixture app)
         await app.SignInAsync(context);
         context.Render<MudPopoverProvider>();
         var dialogs = context.Render<MudDialogProvider>();
-        var menu = context.Render<CascadingAuthenticationState>(p => p.AddChildContent<NavMenu>());
+        var menu = context.Render<NavMenu>();
         var page = context.Render<ApplicationsPage>();
         var name = "Portal " + Guid.NewGuid().ToString("N")[..6];
 
