@@ -40,18 +40,18 @@ public class DeviceService : IDeviceService
 
     public async Task OpenUrlAsync(string url)
     {
+        var http = _httpClientFactory.CreateClient("identity");
         if (url.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
         {
             await Launcher.Default.OpenAsync(new Uri(SaveDataUrl(url)));
         }
-        else if (Uri.TryCreate(url, UriKind.Absolute, out var absolute) && !url.StartsWith('/'))
+        else if (Uri.TryCreate(url, UriKind.Absolute, out var absolute) && !url.StartsWith('/') && http.BaseAddress?.IsBaseOf(absolute) != true)
         {
             await Launcher.Default.OpenAsync(absolute);
         }
         else
         {
-            // API files such as /api/attachments/{id}: fetched from api_base_address with the bearer token, then opened.
-            var http = _httpClientFactory.CreateClient("identity");
+            // API files such as /api/attachments/{id}, relative or on api_base_address: fetched with the bearer token, then opened.
             using var response = await http.GetAsync(url.TrimStart('/'));
             response.EnsureSuccessStatusCode();
             var disposition = response.Content.Headers.ContentDisposition;

@@ -40,5 +40,6 @@ app.MapUserEndpoints();
 app.MapSystemEndpoints();
 app.MapIntegrationEndpoints();
 app.MapDesignerEndpoints();
+app.MapAttachmentEndpoints();
 
 app.Run();

@@ -11,7 +11,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using FendaVio.Shared.Resources;
 using Microsoft.Extensions.Localization;
-using FendaVio.UI.Resources;
 
 namespace FendaVio.UI.Components.Workflow;
 
@@ -31,6 +30,7 @@ public class WorkflowAttachments : ComponentBase
     [Inject] private FendaVio.UI.Services.ToastService Toast { get; set; } = default!;
     [Inject] private IHttpClientFactory ClientFactory { get; set; } = default!;
     [Inject] private IStringLocalizer<SharedResource> Loc { get; set; } = default!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = default!;
 
     private List<WorkflowAttachmentDto>? Attachments;
     private ConfirmDialog _confirmDialog = default!;
@@ -179,7 +179,8 @@ public class WorkflowAttachments : ComponentBase
 
     private async Task OpenAttachment(Guid fileId)
     {
-        await DeviceService.OpenUrlAsync($"/api/attachments/{fileId}");
+        var client = ClientFactory.CreateClient("workflow");
+        await DeviceService.OpenUrlAsync(new Uri(client.BaseAddress!, $"api/attachments/{fileId}").ToString());
     }
 
     private async Task LoadAttachments()
@@ -214,8 +215,10 @@ public class WorkflowAttachments : ComponentBase
             fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType);
             content.Add(fileContent, "file", file.Name);
 
+            var user = (await AuthStateProvider.GetAuthenticationStateAsync()).User;
+            var email = user.FindFirst(System.Security.Claims.ClaimTypes.Email)?.Value ?? user.Identity?.Name ?? "";
             var client = ClientFactory.CreateClient("workflow");
-            var response = await client.PostAsync($"/api/attachments/instance/{InstanceId}?uploadedBy=User", content);
+            var response = await client.PostAsync($"/api/attachments/instance/{InstanceId}?uploadedBy={Uri.EscapeDataString(email)}", content);
             if (response.IsSuccessStatusCode)
             {
                 Toast.ShowSuccess("Dosya yüklendi.");
