@@ -41,5 +41,6 @@ app.MapSystemEndpoints();
 app.MapIntegrationEndpoints();
 app.MapDesignerEndpoints();
 app.MapAttachmentEndpoints();
+app.MapWorkflowAuditEndpoints();
 
 app.Run();

@@ -156,11 +156,16 @@ public sealed class InstanceRecord
     /// <summary>Nodes waiting on a timer, a child instance or a resume (the engine's open branches besides tasks).</summary>
     public HashSet<string> Waiting { get; } = new();
 
+    /// <summary>The lists show the current step as text, so it is the node's title here (the details keep the node id).</summary>
     public WorkflowInstanceDto ToDto() => new()
     {
-        Id = Id, DefinitionName = DefinitionName, CurrentStep = CurrentStep, Status = Status, StartedAt = StartedAt,
+        Id = Id, DefinitionName = DefinitionName, CurrentStep = CurrentStepTitle(), Status = Status, StartedAt = StartedAt,
         CompletedAt = CompletedAt, CurrentAssignee = CurrentAssignee, CurrentStepStartedAt = CurrentStepStartedAt,
     };
+
+    private string CurrentStepTitle() => string.IsNullOrEmpty(CurrentStep) ? CurrentStep
+        : System.Text.Json.JsonSerializer.Deserialize<GraphData>(DefinitionJson, System.Text.Json.JsonSerializerOptions.Web)?.Nodes
+            .FirstOrDefault(n => n.Id == CurrentStep)?.Title ?? CurrentStep;
 
     public WorkflowInstanceDetailsDto ToDetailsDto() => new()
     {
