@@ -146,11 +146,11 @@ public static class WorkflowEngine
                         CreateTask(store, instance, graph, node, inParallel);
                         continue;
                     case "Timer":
-                        Wait(instance, node.Id, null);
+                        Wait(instance, node.Id);
                         Schedule(Duration(Prop(node, "Duration")), () => Continue(store, instance, node.Id, null, null, "system"));
                         continue;
                     case "Sub-workflow":
-                        Wait(instance, node.Id, null);
+                        Wait(instance, node.Id);
                         WorkflowDefinitionRecord? child;
                         lock (store.Sync)
                             child = Guid.TryParse(Prop(node, "WorkflowId"), out var childId) ? store.FindWorkflowDefinition(instance.TenantId, childId) : null;
@@ -158,7 +158,7 @@ public static class WorkflowEngine
                         await Start(store, child, instance.InitiatorEmail, JsonSerializer.Deserialize<Dictionary<string, object?>>(instance.ContextDataJson), instance, node.Id);
                         continue;
                     case "Webhook":
-                        Wait(instance, node.Id, null);
+                        Wait(instance, node.Id);
                         instance.Status = "Suspended";
                         store.LogWorkflowEvent(instance, "Suspended", node.Id, $"Waiting for an event: {node.Title}", actor);
                         continue;
@@ -281,7 +281,8 @@ public static class WorkflowEngine
     /// </summary>
     private static List<LinkData> Choose(InstanceRecord instance, GraphData graph, NodeData node, string? outcome, bool? approved)
     {
-        var links = Outgoing(graph, node);
+        var all = Outgoing(graph, node);
+        var links = all;
         var labels = links.Select(l => Label(node, l)).Where(l => l != "").Distinct().ToList();
         if (labels.Count > 0 && approved is { } yes)
         {
@@ -289,7 +290,7 @@ public static class WorkflowEngine
             links = links.Where(l => Label(node, l).Equals(label ?? "", Ci)).ToList();
         }
         var chosen = links.Where(l => string.IsNullOrWhiteSpace(l.Condition) || IsTrue(l.Condition, instance.ContextDataJson)).ToList();
-        if (chosen.Count == 0 && Outgoing(graph, node).Count > 0)
+        if (chosen.Count == 0 && all.Count > 0)
             throw new InvalidOperationException($"No path leads on from \"{node.Title}\"" + (outcome is null ? "." : $" for \"{outcome}\"."));
         return chosen;
     }
@@ -308,10 +309,10 @@ public static class WorkflowEngine
         store.LogWorkflowEvent(instance, "StepExecuted", node.Id, $"Step executed: {node.Title}", actor, new { node.Type, node.Title });
     }
 
-    private static void Wait(InstanceRecord instance, string nodeId, string? assignee)
+    private static void Wait(InstanceRecord instance, string nodeId)
     {
         instance.Waiting.Add(nodeId);
-        (instance.CurrentStep, instance.CurrentAssignee, instance.CurrentStepStartedAt) = (nodeId, assignee, DateTime.UtcNow);
+        (instance.CurrentStep, instance.CurrentAssignee, instance.CurrentStepStartedAt) = (nodeId, null, DateTime.UtcNow);
     }
 
     private static async Task CallHttp(InstanceRecord instance, NodeData node)
