@@ -40,5 +40,7 @@ app.MapUserEndpoints();
 app.MapSystemEndpoints();
 app.MapIntegrationEndpoints();
 app.MapDesignerEndpoints();
+app.MapAttachmentEndpoints();
+app.MapWorkflowAuditEndpoints();
 
 app.Run();
