@@ -138,6 +138,38 @@ public class DesignerTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Saving_a_definition_that_instances_use_offers_and_saves_a_new_version_instead()
+    {
+        var graph = new GraphData
+        {
+            Nodes =
+            {
+                new NodeData { Id = "s", Title = "Start", Type = "Start", Ports = new() { new PortData { Id = "s1", Alignment = "Right" } } },
+                new NodeData { Id = "e", Title = "End", Type = "End", X = 300, Ports = new() { new PortData { Id = "e1", Alignment = "Left" } } },
+            },
+            Links = { new LinkData { SourceId = "s", SourcePortId = "s1", TargetId = "e", TargetPortId = "e1" } },
+        };
+        var api = await app.AdminClientAsync();
+        var id = await (await api.PostAsJsonAsync("api/workflow-definitions",
+            new CreateWorkflowDefinitionRequest { Name = "Used", DefinitionJson = JsonSerializer.Serialize(graph) })).Content.ReadFromJsonAsync<Guid>();
+        (await api.PostAsJsonAsync("api/workflow-instances", new StartWorkflowRequest { DefinitionId = id, Inputs = new() })).EnsureSuccessStatusCode();
+        await using var context = await SignedInAsync();
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        var dialogs = context.Render<MudDialogProvider>();
+        var page = await OpenDesignerAsync(context, id);
+        await page.InvokeAsync(() => page.Find("button[data-node-type=Timer]").Click());
+
+        await ClickAsync(page, "header button", "Save");
+        await dialogs.WaitForAssertionAsync(() => Assert.Contains("Workflow in use", dialogs.Markup));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Save as new version").Click());
+
+        await page.WaitForAssertionAsync(() => Assert.NotEqual(id, IdIn(navigation)));
+        var (version, saved) = await ReadAsync(api, IdIn(navigation));
+        Assert.Equal((id, 2, 3), (version.RootId!.Value, version.Version, saved.Nodes.Count));
+        Assert.Equal(2, (await ReadAsync(api, id)).Graph.Nodes.Count);   // the version in use is left as it was
+    }
+
+    [Fact]
     public async Task An_old_version_opened_with_readonly_cannot_be_edited_or_saved()
     {
         var api = await app.AdminClientAsync();
