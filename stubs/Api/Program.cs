@@ -41,5 +41,7 @@ app.MapSystemEndpoints();
 app.MapIntegrationEndpoints();
 app.MapDesignerEndpoints();
 app.MapReportEndpoints();
+app.MapAttachmentEndpoints();
+app.MapWorkflowAuditEndpoints();
 
 app.Run();

@@ -204,8 +204,7 @@ public static class ReportEndpoints
                     {
                         InstanceId = i.Id, WorkflowName = i.DefinitionName, InitiatorName = store.DisplayName(i.TenantId, i.InitiatorEmail),
                         StartedAt = Store.Utc(i.StartedAt), CompletedAt = i.CompletedAt is { } c ? Store.Utc(c) : null,
-                        Status = i.Status, // CurrentStep holds the node id: the open task's step name reads better
-                        CurrentStep = store.Tasks.FirstOrDefault(t => t.WorkflowInstanceId == i.Id && t.Status == "Pending")?.StepName ?? i.CurrentStep,
+                        Status = i.Status, CurrentStep = i.ToDto().CurrentStep, // the step's title, as the other lists show it
                     }).ToList();
             }
         });
