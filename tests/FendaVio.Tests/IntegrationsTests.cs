@@ -5,11 +5,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using AngleSharp.Dom;
-using FendaVio.Api;
 using FendaVio.UI.Pages;
 using FendaVio.UI.Pages.Admin;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
+using static FendaVio.Tests.WorkflowRuntimeTests;
 
 namespace FendaVio.Tests;
 
@@ -189,20 +189,27 @@ public class IntegrationsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Raised_events_reach_only_the_tenants_webhooks_subscribed_to_them()
+    public async Task Starting_a_workflow_posts_it_signed_only_to_the_webhooks_of_workflow_started()
     {
         using var receiver = new Receiver();
-        var store = new Store();
-        store.Webhooks.Add(new WebhookRecord { TenantId = Store.DemoTenantId, Url = receiver.Url + "completed", Events = { "workflow.completed" }, Secret = "s1" });
-        store.Webhooks.Add(new WebhookRecord { TenantId = Store.DemoTenantId, Url = receiver.Url + "all", Events = { "*" }, Secret = "s2" });
-        store.Webhooks.Add(new WebhookRecord { TenantId = Store.DemoTenantId, Url = receiver.Url + "started", Events = { "workflow.started" }, Secret = "s3" });
-        store.Webhooks.Add(new WebhookRecord { TenantId = Guid.NewGuid(), Url = receiver.Url + "other-tenant", Events = { "*" }, Secret = "s4" });
+        var admin = await app.AdminClientAsync();
+        async Task<string> SubscribeAsync(string path, string @event) =>
+            (await (await admin.PostAsJsonAsync("api/webhooks", new { name = "ERP " + path, url = receiver.Url + path, events = new[] { @event } }))
+                .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("secret").GetString()!;
+        var secret = await SubscribeAsync("started", "workflow.started");
+        await SubscribeAsync("completed", "workflow.completed");
+        var (definitionId, _) = await DefineAsync(admin, Graph([Node("end", "End")], Link("start", "end")));
 
-        await store.RaiseWebhookEvent(Store.DemoTenantId, "workflow.completed", new { instanceId = Guid.NewGuid(), status = "Completed" });
+        var instance = await StartAsync(admin, definitionId);
 
-        Assert.Equal(new[] { "/all", "/completed" }, receiver.Posts.Select(p => p.Path).Order());
-        var post = receiver.Posts.Single(p => p.Path == "/completed");
-        Assert.Equal(Sign("s1", post.Body), post.Signature);
-        Assert.Equal("Completed", JsonDocument.Parse(post.Body).RootElement.GetProperty("data").GetProperty("status").GetString());
+        for (var i = 0; receiver.Posts.Count < 2; i++)
+        {
+            Assert.True(i < 50, "the events were not delivered");
+            await Task.Delay(100);
+        }
+        Assert.Equal([("/completed", "workflow.completed"), ("/started", "workflow.started")], receiver.Posts.Select(p => (p.Path, p.Event)).Order());
+        var started = receiver.Posts.Single(p => p.Path == "/started");
+        Assert.Equal(Sign(secret, started.Body), started.Signature);
+        Assert.Equal(instance.Id, JsonDocument.Parse(started.Body).RootElement.GetProperty("data").GetProperty("instanceId").GetGuid());
     }
 }

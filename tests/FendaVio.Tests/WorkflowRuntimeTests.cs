@@ -19,17 +19,17 @@ public class WorkflowRuntimeTests(AppFixture app)
 {
     private static readonly string[] ApprovalPorts = ["Onay", "Red"];
 
-    private static NodeData Node(string id, string type, string? approver = null, Dictionary<string, object>? props = null, params string[] outputs) => new()
+    internal static NodeData Node(string id, string type, string? approver = null, Dictionary<string, object>? props = null, params string[] outputs) => new()
     {
         Id = id, Title = id, Type = type, Approver = approver, Properties = props,
         Ports = outputs.Select((label, i) => new PortData { Id = $"{id}-{i}", Alignment = "Right", Label = label }).ToList(),
     };
 
-    private static LinkData Link(string from, string to, int? port = null) =>
+    internal static LinkData Link(string from, string to, int? port = null) =>
         new() { SourceId = from, TargetId = to, SourcePortId = port is { } p ? $"{from}-{p}" : null };
 
     /// <summary>Start (its initiator form holds a required Text field "title") → the given nodes.</summary>
-    private static GraphData Graph(IEnumerable<NodeData> nodes, params LinkData[] links)
+    internal static GraphData Graph(IEnumerable<NodeData> nodes, params LinkData[] links)
     {
         var fields = new List<FormField> { new() { Id = "f1", Name = "title", Label = "Title", Type = "Text", IsRequired = true } };
         var start = Node("start", "Start", props: new() { ["InitiatorFormIds"] = JsonSerializer.Serialize(new[] { "form" }) });
@@ -37,14 +37,14 @@ public class WorkflowRuntimeTests(AppFixture app)
         return new GraphData { Nodes = [start, form, .. nodes], Links = [.. links] };
     }
 
-    private static async Task<(Guid Id, string Name)> DefineAsync(HttpClient admin, GraphData graph)
+    internal static async Task<(Guid Id, string Name)> DefineAsync(HttpClient admin, GraphData graph)
     {
         var name = "Flow " + Guid.NewGuid().ToString("N")[..8];
         var response = await admin.PostAsJsonAsync("api/workflow-definitions", new { name, definitionJson = JsonSerializer.Serialize(graph) });
         return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<Guid>(), name);
     }
 
-    private static async Task<WorkflowInstanceDetailsDto> StartAsync(HttpClient client, Guid definitionId, object? inputs = null)
+    internal static async Task<WorkflowInstanceDetailsDto> StartAsync(HttpClient client, Guid definitionId, object? inputs = null)
     {
         var response = await client.PostAsJsonAsync("api/workflow-instances", new { definitionId, inputs = inputs ?? new { title = "t" } });
         var id = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("instanceId").GetGuid();
