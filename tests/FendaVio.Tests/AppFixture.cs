@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
+using MudBlazor;
 using MudBlazor.Services;
 
 namespace FendaVio.Tests;
@@ -67,6 +68,15 @@ public sealed class AppFixture : IAsyncLifetime
         var provider = context.Services.GetRequiredService<MauiAuthenticationStateProvider>();
         Assert.Null(await provider.LoginAsync(AdminEmail, AdminPassword));
         return provider;
+    }
+
+    /// <summary>A signed-in admin's context with the providers that the pages' dialogs and popovers render into.</summary>
+    public async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs)> SignedInContextAsync()
+    {
+        var context = CreateContext();
+        await SignInAsync(context);
+        context.Render<MudPopoverProvider>();
+        return (context, context.Render<MudDialogProvider>());
     }
 
     /// <summary>An HttpClient on the API stand-in, signed in as the admin.</summary>

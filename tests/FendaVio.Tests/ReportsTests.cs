@@ -16,14 +16,6 @@ namespace FendaVio.Tests;
 [Collection(nameof(AppCollection))]
 public class ReportsTests(AppFixture app)
 {
-    private async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs)> OpenAsync()
-    {
-        var context = app.CreateContext();
-        await app.SignInAsync(context);
-        context.Render<MudPopoverProvider>();
-        return (context, context.Render<MudDialogProvider>());
-    }
-
     /// <summary>Clicks the button whose text ends with `text` (after its icon's name) or whose title is `text`.</summary>
     private static void Click(IRenderedComponent<IComponent> host, string text)
     {
@@ -90,7 +82,7 @@ public class ReportsTests(AppFixture app)
     [Fact]
     public async Task Designer_saves_a_workflow_report_that_the_viewer_runs()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var (definitionId, _) = await DefinitionAsync(admin, AppFixture.AdminEmail);
@@ -117,7 +109,7 @@ public class ReportsTests(AppFixture app)
     [Fact]
     public async Task Sharing_a_report_with_a_role_lists_it_for_members_who_cannot_delete_it()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var (_, member) = await MemberAsync(admin, "Controllers");
@@ -159,7 +151,7 @@ public class ReportsTests(AppFixture app)
     [Fact]
     public async Task Statistics_and_user_performance_count_the_decided_instances()
     {
-        var (context, _) = await OpenAsync();
+        var (context, _) = await app.SignedInContextAsync();
         await using var _c = context;
         var (workflow, approver) = await DecidedSetAsync(await app.AdminClientAsync());
 
@@ -187,7 +179,7 @@ public class ReportsTests(AppFixture app)
     [Fact]
     public async Task Details_filter_by_status_and_date_and_export_csv()
     {
-        var (context, _) = await OpenAsync();
+        var (context, _) = await app.SignedInContextAsync();
         await using var _c = context;
         var admin = await app.AdminClientAsync();
         var (definitionId, workflow) = await DefinitionAsync(admin, AppFixture.AdminEmail);

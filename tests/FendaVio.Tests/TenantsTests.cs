@@ -15,15 +15,6 @@ namespace FendaVio.Tests;
 [Collection(nameof(AppCollection))]
 public class TenantsTests(AppFixture app)
 {
-    /// <summary>A signed-in admin's context with the providers the pages' dialogs and popovers render into.</summary>
-    private async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs)> AdminContextAsync()
-    {
-        var context = app.CreateContext();
-        await app.SignInAsync(context);
-        context.Render<MudPopoverProvider>();
-        return (context, context.Render<MudDialogProvider>());
-    }
-
     private static IElement Button<T>(IRenderedComponent<T> part, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
         part.FindAll("button").Single(b => b.TextContent.Contains(text));
 
@@ -43,7 +34,7 @@ public class TenantsTests(AppFixture app)
     [Fact]
     public async Task Tenants_page_creates_a_tenant_and_renames_it_keeping_its_user_limit()
     {
-        var (context, dialogs) = await AdminContextAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var name = "Northwind " + Guid.NewGuid().ToString("N")[..6];
@@ -68,7 +59,7 @@ public class TenantsTests(AppFixture app)
     [Fact]
     public async Task User_limit_set_on_the_saas_dashboard_refuses_a_user_past_it()
     {
-        var (context, dialogs) = await AdminContextAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var users = (await admin.GetFromJsonAsync<List<UserDto>>("api/users"))!.Count;
@@ -104,7 +95,7 @@ public class TenantsTests(AppFixture app)
         var email = $"theme-{Guid.NewGuid():N}@company.example";
         (await admin.PostAsJsonAsync("api/users", new RegisterRequest { Email = email, Password = "Secret123!", FirstName = "Theme", LastName = "User" }))
             .EnsureSuccessStatusCode();
-        var (context, _) = await AdminContextAsync();
+        var (context, _) = await app.SignedInContextAsync();
         await using (context)
         {
             var page = context.Render<ThemeSettings>();
@@ -132,7 +123,7 @@ public class TenantsTests(AppFixture app)
     [Fact]
     public async Task Admin_uploads_and_deletes_the_logo_and_a_file_over_2_MB_is_refused()
     {
-        var (context, _) = await AdminContextAsync();
+        var (context, _) = await app.SignedInContextAsync();
         await using var __ = context;
         var layout = context.Services.GetRequiredService<LayoutService>();
         var snackbar = context.Services.GetRequiredService<ISnackbar>();

@@ -17,15 +17,6 @@ public class UsersTests(AppFixture app)
 {
     private static string NewEmail() => $"u{Guid.NewGuid():N}@company.example";
 
-    /// <summary>A signed-in context with the providers the dialogs, message boxes and popovers render into.</summary>
-    private async Task<(BunitContext Context, IRenderedComponent<MudDialogProvider> Dialogs)> OpenAsync()
-    {
-        var context = app.CreateContext();
-        await app.SignInAsync(context);
-        context.Render<MudPopoverProvider>();
-        return (context, context.Render<MudDialogProvider>());
-    }
-
     private static void Type(IRenderedComponent<IComponent> host, string label, string value)
     {
         host.WaitForState(() => host.FindComponents<MudTextField<string>>().Any(f => f.Instance.Label == label));
@@ -69,7 +60,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Users_page_creates_a_user_with_the_dialog()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var email = NewEmail();
         var page = UsersPage(context, email);
@@ -91,7 +82,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Users_page_edits_a_user()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var email = NewEmail();
@@ -110,7 +101,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Users_page_deactivates_a_user()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var email = NewEmail();
@@ -129,7 +120,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Users_page_deletes_a_user()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var email = NewEmail();
@@ -146,7 +137,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Seeded_admin_has_neither_deactivate_nor_delete()
     {
-        var (context, _) = await OpenAsync();
+        var (context, _) = await app.SignedInContextAsync();
         await using var __ = context;
         var page = UsersPage(context, AppFixture.AdminEmail);
 
@@ -159,7 +150,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task User_dialog_refuses_a_missing_field_and_a_duplicate_email_and_says_why()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var email = NewEmail();
@@ -183,7 +174,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task User_dialog_refuses_a_user_over_the_tenant_limit()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var filler = new List<string>();
@@ -215,7 +206,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Roles_page_adds_a_role()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var role = "Role" + Guid.NewGuid().ToString("N")[..8];
         var page = context.Render<Roles>();
@@ -232,7 +223,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Roles_page_grants_a_permission_and_adds_a_member_whose_permissions_follow()
     {
-        var (context, _) = await OpenAsync();
+        var (context, _) = await app.SignedInContextAsync();
         await using var __ = context;
         var admin = await app.AdminClientAsync();
         var role = "Role" + Guid.NewGuid().ToString("N")[..8];
@@ -263,7 +254,7 @@ public class UsersTests(AppFixture app)
     [Fact]
     public async Task Definitions_page_adds_a_department_under_a_parent()
     {
-        var (context, dialogs) = await OpenAsync();
+        var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
         var parent = "Dept " + Guid.NewGuid().ToString("N")[..6];
