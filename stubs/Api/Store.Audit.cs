@@ -2,6 +2,7 @@
 // The audit log: every create/update/delete the stand-in performs writes an entry here through WriteAudit,
 // unless the tenant switched auditing of that entity off (setting `Audit:<Entity>` = "False").
 using System.Security.Claims;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using FendaVio.Shared.Models;
 
@@ -9,7 +10,7 @@ namespace FendaVio.Api;
 
 public sealed partial class Store
 {
-    private static readonly JsonSerializerOptions AuditJson = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions AuditJson = new(JsonSerializerDefaults.Web) { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public List<AuditLog> AuditLogs { get; } = new();
 

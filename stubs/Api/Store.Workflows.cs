@@ -41,7 +41,7 @@ public sealed partial class Store
                 new NodeData
                 {
                     Id = "approval", Title = "Approval", Type = "Approval", X = 360, Y = 140, Approver = "role:Admin",
-                    Properties = new() { ["AssignmentType"] = "Fixed", ["SlaMinutes"] = 1440 },
+                    Properties = new() { ["AssignmentType"] = "Role", ["SlaMinutes"] = 1440 },
                     Ports = new()
                     {
                         new PortData { Id = "approval-in", Alignment = "Left" },

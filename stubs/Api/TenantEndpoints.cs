@@ -15,6 +15,7 @@ public static class TenantEndpoints
     {
         var tenants = app.MapGroup("api/identity/tenants").RequireAuthorization(Policies.Admin);
         tenants.MapGet("", ListTenants);
+        tenants.MapGet("stats", Stats);
         tenants.MapPost("", CreateTenant);
         tenants.MapPut("{id:guid}", UpdateTenant);
         tenants.MapDelete("{id:guid}", DeleteTenant);
@@ -36,6 +37,18 @@ public static class TenantEndpoints
     {
         lock (store.Sync)
             return store.Tenants.Where(t => IsSuperAdmin(user) || t.Id == user.TenantId()).OrderBy(t => t.CreatedAt).ToList();
+    }
+
+    /// <summary>The SaaS dashboard's figures over the tenants the caller sees: active tenants and their active users.</summary>
+    private static DashboardStats Stats(ClaimsPrincipal user, Store store)
+    {
+        var visible = ListTenants(user, store);
+        lock (store.Sync)
+            return new DashboardStats
+            {
+                ActiveTenants = visible.Count(t => t.IsActive),
+                TotalUsers = store.Users.Count(u => u.IsActive && visible.Any(t => t.Id == u.TenantId)),
+            };
     }
 
     private static IResult CreateTenant(Tenant request, HttpContext http, ClaimsPrincipal user, Store store)

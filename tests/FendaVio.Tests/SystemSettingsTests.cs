@@ -192,9 +192,9 @@ public class SystemSettingsTests(AppFixture app)
         var reloaded = context.Render<AuditSettings>();
         reloaded.WaitForAssertion(() => Assert.False(reloaded.FindAll("input[type=checkbox]")[0].HasAttribute("checked")), Wait);
         await reloaded.FindAll("input[type=checkbox]")[0].ChangeAsync(new() { Value = true });
-        await RenameAsync("Audited");
+        await RenameAsync("Öztürk+");
 
         var updates = (await AuditAsync("audit.subject@company.example")).Items.Where(e => e.Action == "Update").ToList();
-        Assert.Contains("\"lastName\": \"Audited\"", Assert.Single(updates).NewValues);
+        Assert.Contains("\"lastName\": \"Öztürk+\"", Assert.Single(updates).NewValues);
     }
 }

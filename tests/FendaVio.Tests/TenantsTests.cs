@@ -57,14 +57,22 @@ public class TenantsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task User_limit_set_on_the_saas_dashboard_refuses_a_user_past_it()
+    public async Task Saas_dashboard_counts_active_users_and_its_user_limit_refuses_a_user_past_it()
     {
         var (context, dialogs) = await app.SignedInContextAsync();
         await using var _ = context;
         var admin = await app.AdminClientAsync();
-        var users = (await admin.GetFromJsonAsync<List<UserDto>>("api/users"))!.Count;
+        var deactivated = await admin.PostAsJsonAsync("api/users", new RegisterRequest
+        {
+            Email = $"inactive-{Guid.NewGuid():N}@company.example", Password = "Secret123!", FirstName = "In", LastName = "Active",
+        });
+        (await admin.PutAsync($"api/users/{(await deactivated.Content.ReadFromJsonAsync<UserDto>())!.Id}/toggle-status", null)).EnsureSuccessStatusCode();
+        var all = (await admin.GetFromJsonAsync<List<UserDto>>("api/users"))!;
+        var users = all.Count;
         var page = context.Render<SaasDashboard>();
         page.WaitForAssertion(() => Row(page, "FendaVio Demo"));
+        var activeUsers = page.FindAll("span").Single(s => s.TextContent == "Active users").NextElementSibling!;
+        Assert.Equal(all.Count(u => u.IsActive).ToString(), activeUsers.TextContent);
         try
         {
             Row(page, "FendaVio Demo").QuerySelector("button")!.Click();

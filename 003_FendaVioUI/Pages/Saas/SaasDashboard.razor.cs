@@ -253,6 +253,8 @@ public class SaasDashboard : ComponentBase
             var client = ClientFactory.CreateClient("identity");
             var data = await client.GetFromJsonAsync<List<Tenant>>("api/identity/tenants");
             if (data != null) Tenants = data;
+            var stats = await client.GetFromJsonAsync<DashboardStats>("api/identity/tenants/stats");
+            if (stats != null) TotalActiveUsers = stats.TotalUsers;
         }
         catch (Exception ex)
         {
