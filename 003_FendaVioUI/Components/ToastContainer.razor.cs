@@ -70,15 +70,14 @@ public class ToastContainer : ComponentBase, IDisposable
 
     private void HandleToast(ToastMessage toast)
     {
-        _toasts.Add(toast);
-        InvokeAsync(StateHasChanged);
+        InvokeAsync(() => { _toasts.Add(toast); StateHasChanged(); });
 
         // Otomatik kapat (5 saniye sonra)
-        _ = Task.Delay(5000).ContinueWith(_ =>
+        _ = Task.Delay(5000).ContinueWith(_ => InvokeAsync(() =>
         {
             _toasts.Remove(toast);
-            InvokeAsync(StateHasChanged);
-        });
+            StateHasChanged();
+        }));
     }
 
     private void RemoveToast(ToastMessage toast)

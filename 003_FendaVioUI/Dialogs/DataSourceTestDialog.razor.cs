@@ -140,7 +140,7 @@ namespace FendaVio.UI.Dialogs
                     var json = await response.Content.ReadAsStringAsync();
                     try
                     {
-                        var jsonDoc = System.Text.Json.JsonDocument.Parse(json);
+                        using var jsonDoc = System.Text.Json.JsonDocument.Parse(json);
                         _testResult = System.Text.Json.JsonSerializer.Serialize(jsonDoc, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                     }
                     catch { _testResult = json; }

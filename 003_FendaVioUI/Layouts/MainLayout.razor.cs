@@ -180,9 +180,11 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
             var client = HttpClientFactory.CreateClient("workflow");
             var notifications = await client.GetFromJsonAsync<List<SystemNotificationDto>>($"api/notifications?userEmail={email}") ?? new List<SystemNotificationDto>();
-            UnreadCount = notifications.Count(n => !n.IsRead);
-
-            await InvokeAsync(StateHasChanged);
+            await InvokeAsync(() =>
+            {
+                UnreadCount = notifications.Count(n => !n.IsRead);
+                StateHasChanged();
+            });
         }
         catch { }
     }

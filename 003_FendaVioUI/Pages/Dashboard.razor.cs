@@ -29,6 +29,7 @@ public class Dashboard : ComponentBase, IDisposable
     [Inject] AuthenticationStateProvider AuthStateProvider { get; set; } = default!;
     [Inject] IHttpClientFactory ClientFactory { get; set; } = default!;
     [Inject] IStringLocalizer<SharedResource> Loc { get; set; } = default!;
+    [Inject] MudBlazor.ISnackbar Snackbar { get; set; } = default!;
 
     private string CurrentUserEmail = "";
     private string[] UserRoles = [];
@@ -295,6 +296,8 @@ public class Dashboard : ComponentBase, IDisposable
         catch (Exception ex)
         {
             Console.WriteLine($"Dashboard load error: {ex.Message}");
+            PendingTasks ??= [];
+            Snackbar.Add(string.Format(Loc["Common_DataLoadError"].Value, ex.Message), MudBlazor.Severity.Error);
         }
     }
 

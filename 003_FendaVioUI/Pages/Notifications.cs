@@ -239,8 +239,8 @@ public class Notifications : ComponentBase, IDisposable
             try
             {
                 var client = HttpClientFactory.CreateClient("workflow");
-                await client.PostAsync($"api/notifications/{notification.Id}/read", null);
-                notification.IsRead = true;
+                using var response = await client.PostAsync($"api/notifications/{notification.Id}/read", null);
+                notification.IsRead = response.IsSuccessStatusCode;
             }
             catch
             {

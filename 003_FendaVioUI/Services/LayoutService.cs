@@ -503,6 +503,8 @@ namespace FendaVio.UI.Services
                     {
                         _tenantBranding = branding;
                         _logoUrl = branding.LogoUrl;
+                        if (!await HasUserCustomThemeAsync(jsRuntime)) ApplyBrandingColors(branding);
+                        OnMajorUpdate?.Invoke();
                     }
                 }
             }

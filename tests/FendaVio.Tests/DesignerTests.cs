@@ -118,6 +118,21 @@ public class DesignerTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Saving_a_new_workflow_the_server_refuses_says_why_and_stays()
+    {
+        await using var context = await SignedInAsync();
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        var page = await OpenDesignerAsync(context);
+        var start = navigation.Uri;
+        await page.InvokeAsync(() => page.Find("input[placeholder='Workflow name']").Change(""));
+        await ClickAsync(page, "header button", "Save");
+
+        page.WaitForAssertion(() => Assert.Contains(context.Services.GetRequiredService<ISnackbar>().ShownSnackbars,
+            s => s.Message == "The workflow could not be saved: Name is required."));
+        Assert.Equal(start, navigation.Uri);
+    }
+
+    [Fact]
     public async Task New_version_saves_a_copy_under_the_same_root_and_opens_it()
     {
         var api = await app.AdminClientAsync();

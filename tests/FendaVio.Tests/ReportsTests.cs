@@ -107,6 +107,22 @@ public class ReportsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Viewer_and_designer_leave_a_report_that_cannot_be_loaded_for_the_list_and_say_why()
+    {
+        var (context, _) = await app.SignedInContextAsync();
+        await using var __ = context;
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        var snackbar = context.Services.GetRequiredService<ISnackbar>();
+
+        var viewer = context.Render<ReportViewer>(p => p.Add(v => v.Id, Guid.NewGuid()));
+        viewer.WaitForAssertion(() => Assert.EndsWith("/reports/custom", navigation.Uri));
+        Assert.Contains(snackbar.ShownSnackbars, s => s.Message!.Contains("404"));
+        navigation.NavigateTo("/reports/designer");
+        var designer = context.Render<ReportDesigner>(p => p.Add(v => v.Id, Guid.NewGuid()));
+        designer.WaitForAssertion(() => Assert.EndsWith("/reports/custom", navigation.Uri));
+    }
+
+    [Fact]
     public async Task Sharing_a_report_with_a_role_lists_it_for_members_who_cannot_delete_it()
     {
         var (context, dialogs) = await app.SignedInContextAsync();

@@ -149,6 +149,24 @@ public class SystemSettingsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Email_log_shows_a_body_without_the_script_that_a_workflow_name_brought()
+    {
+        var admin = await app.AdminClientAsync();
+        var graph = new GraphData { Nodes = [new() { Id = "s", Type = "Start" }, new() { Id = "e", Type = "End" }], Links = [new() { SourceId = "s", TargetId = "e" }] };
+        var name = "Trip <img src=\"x\" onerror=\"alert(1)\"> form";
+        var created = await admin.PostAsJsonAsync("api/workflow-definitions", new { name, definitionJson = System.Text.Json.JsonSerializer.Serialize(graph) });
+        (await admin.PostAsJsonAsync("api/workflow-instances", new { definitionId = await created.Content.ReadFromJsonAsync<Guid>(), inputs = new { } })).EnsureSuccessStatusCode();
+        var (context, dialogs) = await app.SignedInContextAsync();
+        await using var _ = context;
+        var page = context.Render<EmailLogs>();
+
+        page.WaitForAssertion(() => Assert.Contains("Workflow completed", page.Find("tbody tr").TextContent), Wait);
+        await page.Find("tbody tr button").ClickAsync(new());
+        dialogs.WaitForAssertion(() => Assert.Contains("Trip", dialogs.Find(".mud-dialog").TextContent), Wait);
+        Assert.Empty(dialogs.FindAll("[onerror]"));
+    }
+
+    [Fact]
     public async Task Audit_log_pages_searches_and_shows_old_and_new_values()
     {
         var admin = await app.AdminClientAsync();

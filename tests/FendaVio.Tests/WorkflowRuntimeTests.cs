@@ -135,6 +135,53 @@ public class WorkflowRuntimeTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Start_form_keeps_the_latest_typing_when_an_earlier_field_script_answers_last()
+    {
+        var admin = await app.AdminClientAsync();
+        // The script takes longer for a short title, so the first keystroke's answer comes back last.
+        var script = "if (title.length < 3) { var t = Date.now(); while (Date.now() - t < 800) {} } model.code = title.toUpperCase();";
+        var fields = new List<FormField> { new() { Id = "f1", Name = "title", Label = "Title", Type = "Text", OnChangeScript = script } };
+        var graph = Graph([Node("end", "End")], Link("start", "end"));
+        graph.Nodes.Single(n => n.Id == "form").Properties!["FormFields"] = JsonSerializer.Serialize(fields);
+        var (definitionId, _) = await DefineAsync(admin, graph);
+        await using var context = app.CreateContext();
+        await app.SignInAsync(context);
+        var page = context.Render<StartWorkflow>(p => p.Add(x => x.DefinitionId, definitionId));
+
+        page.WaitForElement("input").Input("ab");
+        page.Find("input").Input("abc");
+        var form = page.FindComponent<FendaVio.UI.Components.Workflow.FormRenderer>().Instance;
+        page.WaitForAssertion(() => Assert.Equal("ABC", form.Model.GetValueOrDefault("code")?.ToString()));
+        await Task.Delay(1500);
+        Assert.Equal(("abc", "ABC"), (form.Model["title"].ToString(), form.Model["code"].ToString()));
+    }
+
+    [Fact]
+    public async Task Task_form_table_sorts_rows_that_lack_a_column_beside_an_added_row()
+    {
+        var admin = await app.AdminClientAsync();
+        var table = new FormField
+        {
+            Name = "items", Label = "Items", Type = "Table",
+            Columns = [new() { Name = "name", Title = "Item" }, new() { Name = "qty", Title = "Qty", Type = "Number" }],
+        };
+        var graph = ApprovalGraph();
+        graph.Nodes.Single(n => n.Id == "form").Properties!["FormFields"] = JsonSerializer.Serialize(new[] { table });
+        var instance = await StartAsync(admin, (await DefineAsync(admin, graph)).Id,
+            new { title = "t", items = new object[] { new { name = "paper", qty = 3 }, new { name = "pens" } } });
+        var task = (await TasksAsync(admin, instance.Id, AppFixture.AdminEmail)).Single();
+        await using var context = app.CreateContext();
+        await app.SignInAsync(context);
+        var page = context.Render<TaskDetail>(p => p.Add(x => x.TaskId, task.Id));
+
+        page.WaitForState(() => page.FindAll("tbody tr").Count == 2);
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Satır Ekle")).Click());
+        await page.InvokeAsync(() => page.FindAll(".mud-table-sort-label").First(l => l.TextContent.Contains("Qty")).Click());
+
+        page.WaitForAssertion(() => Assert.Contains("paper", page.FindAll(".mud-table-body tr").Last().TextContent));
+    }
+
+    [Fact]
     public async Task Task_detail_approves_and_the_instance_completes()
     {
         var admin = await app.AdminClientAsync();

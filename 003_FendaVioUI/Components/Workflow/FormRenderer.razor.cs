@@ -41,6 +41,7 @@ namespace FendaVio.UI.Components.Workflow
         [Parameter] public List<FormView>? Views { get; set; }
 
         private Dictionary<string, Dictionary<string, string>> UIProperties = new(StringComparer.OrdinalIgnoreCase);
+        private int _scriptRun; // the latest field script run; an older run's answer is stale
         
         private FormView? GetActiveView()
         {
@@ -594,6 +595,7 @@ namespace FendaVio.UI.Components.Workflow
 
         private async Task RunScriptAsync(string script)
         {
+             var run = ++_scriptRun;
              try
             {
                 var client = ClientFactory.CreateClient("account");
@@ -602,7 +604,7 @@ namespace FendaVio.UI.Components.Workflow
                 if (response.IsSuccessStatusCode)
                 {
                     var result = await response.Content.ReadFromJsonAsync<ScriptResponse>();
-                    if (result != null && result.Success)
+                    if (result != null && result.Success && run == _scriptRun)
                     {
                         // Update model with all returned values
                         foreach (var kv in result.Model)
@@ -1368,7 +1370,7 @@ namespace FendaVio.UI.Components.Workflow
                         headerBuilder.AddAttribute(263, "ChildContent", (RenderFragment)(thBuilder =>
                         {
                             thBuilder.OpenComponent<MudTableSortLabel<Dictionary<string, object>>>(264);
-                            thBuilder.AddComponentParameter(265, "SortBy", new Func<Dictionary<string, object>, object>(x => x[col.Name]));
+                            thBuilder.AddComponentParameter(265, "SortBy", new Func<Dictionary<string, object>, object>(x => col.Type switch { "Number" => GetRowNumber(x, col.Name) ?? 0, "Date" => GetRowDate(x, col.Name) ?? DateTime.MinValue, _ => GetRowString(x, col.Name) }));
                             thBuilder.AddAttribute(266, "ChildContent", (RenderFragment)(labelBuilder => labelBuilder.AddContent(267, col.Title)));
                             thBuilder.CloseComponent();
                         }));

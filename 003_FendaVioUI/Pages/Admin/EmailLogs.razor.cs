@@ -263,7 +263,7 @@ public class EmailLogs : ComponentBase
         b.AddAttribute(1, "class", "p-6");
         b.OpenElement(2, "div");
         b.AddAttribute(3, "class", "max-h-[500px] overflow-y-auto p-5 bg-surface-container-lowest dark:bg-[#1a1a1a] rounded-2xl border border-outline-variant/10 shadow-sm leading-relaxed text-sm text-on-surface");
-        b.AddContent(4, (MarkupString)(SelectedLog?.Body ?? ""));
+        b.AddContent(4, (MarkupString)new Ganss.Xss.HtmlSanitizer().Sanitize(SelectedLog?.Body ?? ""));
         b.CloseElement();
         b.CloseElement();
     }

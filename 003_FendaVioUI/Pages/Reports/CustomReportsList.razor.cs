@@ -216,6 +216,7 @@ namespace FendaVio.UI.Pages.Reports
             {
                 Console.WriteLine("Error loading reports: " + ex.Message);
                 reports = new List<CustomReportDto>();
+                Snackbar.Add(string.Format(Loc["Common_DataLoadError"], ex.Message), Severity.Error);
             }
         }
 

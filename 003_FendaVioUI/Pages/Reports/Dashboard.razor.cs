@@ -25,6 +25,7 @@ public partial class Dashboard
     private List<ChartSeries<double>> Series = new();
     private string[] XAxisLabels = Array.Empty<string>();
     private bool _loading = true;
+    private int _loadRun; // the latest load; an older one's answer is stale
     private bool isSuperAdmin = false;
     private List<Tenant> Tenants = new();
     private Tenant? _selectedTenant;
@@ -76,6 +77,7 @@ public partial class Dashboard
 
     private async Task LoadAllData()
     {
+        var run = ++_loadRun;
         _loading = true;
         StateHasChanged();
 
@@ -88,6 +90,12 @@ public partial class Dashboard
             var perfTask = client.GetFromJsonAsync<List<WorkflowPerformanceDto>>($"/api/reports/performance{tenantQuery}");
 
             await Task.WhenAll(summaryTask, trendsTask, perfTask);
+            if (run != _loadRun) return;
+            // The charts show this tenant's data only: what it lacks stays empty.
+            _donutSeries = new();
+            Series = new();
+            XAxisLabels = Array.Empty<string>();
+            Performance = new();
 
             Summary = await summaryTask;
             if (Summary != null)
@@ -124,8 +132,11 @@ public partial class Dashboard
         }
         finally
         {
-            _loading = false;
-            StateHasChanged();
+            if (run == _loadRun)
+            {
+                _loading = false;
+                StateHasChanged();
+            }
         }
     }
 

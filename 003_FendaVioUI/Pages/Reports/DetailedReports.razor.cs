@@ -564,9 +564,10 @@ namespace FendaVio.UI.Pages.Reports
             sb.AppendLine("Akış Adı;Başlatan;Başlama;Bitiş;Durum;Mevcut Adım");
             foreach (var item in ReportItems)
             {
-                sb.AppendLine($"{item.WorkflowName};{item.InitiatorName};{item.StartedAt:dd.MM.yyyy HH:mm};{item.CompletedAt?.ToString("dd.MM.yyyy HH:mm") ?? ""};{GetStatusText(item.Status)};{item.CurrentStep}");
+                sb.AppendLine($"{Csv(item.WorkflowName)};{Csv(item.InitiatorName)};{item.StartedAt:dd.MM.yyyy HH:mm};{item.CompletedAt?.ToString("dd.MM.yyyy HH:mm") ?? ""};{GetStatusText(item.Status)};{Csv(item.CurrentStep)}");
             }
             var csvContent = sb.ToString();
+            static string Csv(string? value) => value?.IndexOfAny([';', '"', '\r', '\n']) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value ?? "";
             var bytes = System.Text.Encoding.UTF8.GetBytes(csvContent);
             var base64 = Convert.ToBase64String(bytes);
 

@@ -64,6 +64,9 @@ public partial class ReportDesigner : ComponentBase
         {
              Console.WriteLine("Error loading workflows: " + ex.Message);
              workflows = new();
+             Snackbar.Add(string.Format(Loc["Common_DataLoadError"].Value, ex.Message), Severity.Error);
+             // Without the workflows an existing report's form fields would be dropped on save.
+             if (Id.HasValue) { Navigation.NavigateTo("/reports/custom"); return; }
         }
 
         if (Id.HasValue)
@@ -94,6 +97,9 @@ public partial class ReportDesigner : ComponentBase
             catch (Exception ex)
             {
                 Console.WriteLine($"Error loading report {Id}: {ex.Message}");
+                Snackbar.Add(string.Format(Loc["Common_DataLoadError"].Value, ex.Message), Severity.Error);
+                Navigation.NavigateTo("/reports/custom");
+                return;
             }
         }
         UpdateAvailableFields();

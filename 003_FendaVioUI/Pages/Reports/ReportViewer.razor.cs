@@ -308,7 +308,15 @@ namespace FendaVio.UI.Pages.Reports
         protected override async Task OnInitializedAsync()
         {
             var client = ClientFactory.CreateClient("reporting");
-            report = await client.GetFromJsonAsync<CustomReportDto>($"/api/customreports/{Id}");
+            try
+            {
+                report = await client.GetFromJsonAsync<CustomReportDto>($"/api/customreports/{Id}");
+            }
+            catch (Exception ex)
+            {
+                Snackbar.Add(string.Format(Loc["Common_DataLoadError"].Value, ex.Message), Severity.Error);
+                Navigation.NavigateTo("/reports/custom");
+            }
             if (report != null)
             {
                 BuildColumnLabelMap();
@@ -358,10 +366,17 @@ namespace FendaVio.UI.Pages.Reports
                     var data = await res.Content.ReadFromJsonAsync<List<Dictionary<string, JsonElement>>>();
                     reportData = data;
                 }
+                else
+                {
+                    reportData ??= new();
+                    Snackbar.Add(string.Format(Loc["Common_DataLoadError"].Value, await res.Content.ReadAsStringAsync()), Severity.Error);
+                }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error executing report: " + ex.Message);
+                reportData ??= new();
+                Snackbar.Add(string.Format(Loc["Common_DataLoadError"].Value, ex.Message), Severity.Error);
             }
         }
 

@@ -26,6 +26,7 @@ namespace FendaVio.UI.Pages.Reports
         // --- State Variables ---
         private List<SlaReportDto> Items = new();
         private bool _loading = true;
+        private int _loadRun; // the latest load; an older one's answer is stale
         private bool isSuperAdmin;
         
         // Chart data
@@ -328,6 +329,7 @@ namespace FendaVio.UI.Pages.Reports
         // --- Business Logic ---
         private async Task LoadData()
         {
+            var run = ++_loadRun;
             _loading = true;
             StateHasChanged();
 
@@ -337,6 +339,7 @@ namespace FendaVio.UI.Pages.Reports
                 var query = SelectedTenant != null ? $"?tenantId={SelectedTenant.Id}" : "";
                 var result = await client.GetFromJsonAsync<List<SlaReportDto>>(
                     $"/api/reports/sla{query}");
+                if (run != _loadRun) return;
                 Items = result ?? new List<SlaReportDto>();
 
                 if (Items.Any())
@@ -376,8 +379,11 @@ namespace FendaVio.UI.Pages.Reports
             }
             finally
             {
-                _loading = false;
-                StateHasChanged();
+                if (run == _loadRun)
+                {
+                    _loading = false;
+                    StateHasChanged();
+                }
             }
         }
 

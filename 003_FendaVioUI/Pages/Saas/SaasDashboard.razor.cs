@@ -274,17 +274,24 @@ public class SaasDashboard : ComponentBase
 
         if (result != null && !result.Canceled)
         {
-            var client = ClientFactory.CreateClient("identity");
-            var response = await client.PutAsJsonAsync($"api/identity/tenants/{tenant.Id}", tenant);
+            try
+            {
+                var client = ClientFactory.CreateClient("identity");
+                var response = await client.PutAsJsonAsync($"api/identity/tenants/{tenant.Id}", tenant);
 
-            if (response.IsSuccessStatusCode)
-            {
-                Snackbar.Add(Loc["SaasDashboard_TenantUpdated"], Severity.Success);
-                await LoadData();
+                if (response.IsSuccessStatusCode)
+                {
+                    Snackbar.Add(Loc["SaasDashboard_TenantUpdated"], Severity.Success);
+                    await LoadData();
+                }
+                else
+                {
+                    Snackbar.Add(Loc["SaasDashboard_UpdateFailed"], Severity.Error);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                Snackbar.Add(Loc["SaasDashboard_UpdateFailed"], Severity.Error);
+                Snackbar.Add($"{Loc["SaasDashboard_UpdateFailed"]} {ex.Message}", Severity.Error);
             }
         }
         else

@@ -126,6 +126,9 @@ namespace FendaVio.UI.Pages.Users;
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                // An empty set saved over the role would wipe its permissions: the role is let go.
+                SelectedRole = null;
+                Snackbar.Add(string.Format(Loc["Common_DataLoadError"].ToString(), ex.Message), Severity.Error);
             }
             finally
             {

@@ -717,16 +717,15 @@ public class List : ComponentBase
             case "FileUpload":
                 builder.OpenComponent<MudFileUpload<IBrowserFile>>(70);
                 builder.AddComponentParameter(71, "FilesChanged", EventCallback.Factory.Create<IBrowserFile>(this, file => OnFileSelected(field.Name, file)));
-                builder.AddAttribute(72, "ChildContent", (RenderFragment)(upload =>
+                builder.AddAttribute(72, "CustomContent", (RenderFragment<MudFileUpload<IBrowserFile>>)(fileUpload => upload =>
                 {
-                    upload.OpenElement(0, "ActivatorContent");
                     upload.OpenComponent<MudButton>(1);
                     upload.AddComponentParameter(2, "Variant", Variant.Outlined);
                     upload.AddComponentParameter(3, "Color", SelectedFiles.ContainsKey(field.Name) ? Color.Success : Color.Primary);
                     upload.AddComponentParameter(4, "StartIcon", Icons.Material.Filled.CloudUpload);
                     upload.AddAttribute(5, "ChildContent", TextFragment(SelectedFiles.ContainsKey(field.Name) ? SelectedFiles[field.Name].Name : label));
+                    upload.AddComponentParameter(6, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, fileUpload.OpenFilePickerAsync));
                     upload.CloseComponent();
-                    upload.CloseElement();
                 }));
                 builder.CloseComponent();
                 if (SelectedFiles.ContainsKey(field.Name))
@@ -1118,7 +1117,7 @@ public class List : ComponentBase
                 try
                 {
                     var jsonStr = await response.Content.ReadAsStringAsync();
-                    var doc = System.Text.Json.JsonDocument.Parse(jsonStr);
+                    using var doc = System.Text.Json.JsonDocument.Parse(jsonStr);
                     System.Text.Json.JsonElement idElem;
                     if (doc.RootElement.TryGetProperty("instanceId", out idElem) || doc.RootElement.TryGetProperty("InstanceId", out idElem))
                     {
@@ -1206,16 +1205,19 @@ public class List : ComponentBase
             {
                 var file = selection.Value;
                 var client = ClientFactory.CreateClient("workflow");
-                var content = new MultipartFormDataContent();
+                using var content = new MultipartFormDataContent();
                 var fileContent = new StreamContent(file.OpenReadStream(10 * 1024 * 1024)); // 10 MB max
-                fileContent.Headers.ContentType = new MediaTypeHeaderValue(file.ContentType);
+                fileContent.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(file.ContentType) ? "application/octet-stream" : file.ContentType);
 
                 content.Add(fileContent, "file", file.Name);
-                await client.PostAsync($"/api/attachments/instance/{instanceId}?uploadedBy={Uri.EscapeDataString(CurrentUserEmail)}", content);
+                using var response = await client.PostAsync($"/api/attachments/instance/{instanceId}?uploadedBy={Uri.EscapeDataString(CurrentUserEmail)}", content);
+                if (!response.IsSuccessStatusCode)
+                    Snackbar.Add(string.Format(Loc["WorkflowsList_FileUploadError"].ToString(), file.Name, await response.Content.ReadAsStringAsync()), Severity.Error);
             }
             catch (Exception fileEx)
             {
                 Console.WriteLine("File upload error: " + fileEx.Message);
+                Snackbar.Add(string.Format(Loc["WorkflowsList_FileUploadError"].ToString(), selection.Value.Name, fileEx.Message), Severity.Error);
             }
         }
         SelectedFiles.Clear();

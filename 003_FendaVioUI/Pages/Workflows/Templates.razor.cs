@@ -174,10 +174,11 @@ public class Templates : ComponentBase
         {
             var client = ClientFactory.CreateClient("workflow");
             var result = await client.GetFromJsonAsync<List<WorkflowTemplateDto>>("/api/templates");
-            TemplateList = result;
+            TemplateList = result ?? new();
         }
         catch (Exception ex)
         {
+            TemplateList ??= new();
             Snackbar.Add(string.Format(Loc["Templates_LoadError"].ToString(), ex.Message), Severity.Error);
         }
     }

@@ -549,6 +549,10 @@ public class WorkflowDesign : ComponentBase
                  // Redirect to Design mode for this new ID so "Update" works
                  Navigation.NavigateTo($"/workflows/design/{newId}", forceLoad: false);
              }
+             else
+             {
+                 Snackbar.Add(string.Format(Loc["WorkflowDesign_Err_Save"].ToString(), await response.Content.ReadAsStringAsync()), Severity.Error);
+             }
         }
         catch(Exception ex) { Console.WriteLine(ex.Message); Snackbar.Add(string.Format(Loc["WorkflowDesign_Err_Save"].ToString(), ex.Message), Severity.Error); }
     }
