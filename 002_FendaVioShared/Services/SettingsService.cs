@@ -92,10 +92,12 @@ public class SettingsService : ISettingsService
         
         try
         {
-            return (T)Convert.ChangeType(val, typeof(T));
+            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            return (T)(type.IsEnum ? Enum.Parse(type, val) : type == typeof(Guid) ? Guid.Parse(val) : Convert.ChangeType(val, type));
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogWarning(ex, "Setting {Key} could not be read as {Type}", key, typeof(T).Name);
             return defaultValue;
         }
     }
@@ -134,7 +136,7 @@ public class SettingsService : ISettingsService
         {
             try 
             {
-                await auditService.LogAsync("Update", "SystemSetting", key, description: $"Setting updated: {key}", newValues: value); 
+                await auditService.LogAsync("Update", "SystemSetting", key, description: $"Setting updated: {key}", newValues: key.Contains("Password") ? "******" : value); 
             }
             catch (Exception ex)
             {
@@ -142,10 +144,9 @@ public class SettingsService : ISettingsService
             }
         }
 
-        var currentTenantId = _tenantService.GetTenantId();
         try
         {
-            await _cache.RemoveAsync($"{CacheKeyPrefix}{currentTenantId}_{key}");
+            await _cache.RemoveAsync($"{CacheKeyPrefix}{targetTenantId}_{key}");
         }
         catch(Exception ex)
         {
@@ -213,7 +214,7 @@ public class SettingsService : ISettingsService
                 EntityName = "SystemSetting",
                 EntityId = key,
                 Description = $"Setting updated: {key}",
-                NewValues = value
+                NewValues = key.Contains("Password") ? "******" : value
             });
 
             try
