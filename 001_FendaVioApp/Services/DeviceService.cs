@@ -43,7 +43,7 @@ public class DeviceService : IDeviceService
         var http = _httpClientFactory.CreateClient("identity");
         if (url.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
         {
-            await Launcher.Default.OpenAsync(new Uri(SaveDataUrl(url)));
+            await Launcher.Default.OpenAsync(new OpenFileRequest(string.Empty, new ReadOnlyFile(SaveDataUrl(url))));
         }
         else if (Uri.TryCreate(url, UriKind.Absolute, out var absolute) && !url.StartsWith('/') && http.BaseAddress?.IsBaseOf(absolute) != true)
         {
@@ -57,7 +57,7 @@ public class DeviceService : IDeviceService
             var disposition = response.Content.Headers.ContentDisposition;
             var path = TempFile((disposition?.FileNameStar ?? disposition?.FileName)?.Trim('"'), response.Content.Headers.ContentType?.MediaType);
             await File.WriteAllBytesAsync(path, await response.Content.ReadAsByteArrayAsync());
-            await Launcher.Default.OpenAsync(new Uri(path));
+            await Launcher.Default.OpenAsync(new OpenFileRequest(Path.GetFileName(path), new ReadOnlyFile(path)));
         }
     }
 
