@@ -179,7 +179,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             if (string.IsNullOrEmpty(email)) return;
 
             var client = HttpClientFactory.CreateClient("workflow");
-            var notifications = await client.GetFromJsonAsync<List<SystemNotificationDto>>($"api/notifications?userEmail={email}") ?? new List<SystemNotificationDto>();
+            var notifications = await client.GetFromJsonAsync<List<SystemNotificationDto>>($"api/notifications?userEmail={Uri.EscapeDataString(email)}") ?? new List<SystemNotificationDto>();
             await InvokeAsync(() =>
             {
                 UnreadCount = notifications.Count(n => !n.IsRead);
@@ -559,8 +559,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
                     if (emailClaim != null) email = emailClaim.Value;
 
                     var workflowClient = HttpClientFactory.CreateClient("workflow");
-                    var tasks = await workflowClient.GetFromJsonAsync<List<UserTaskDto>>($"/api/user-tasks?userEmail={email}");
-                    var instances = await workflowClient.GetFromJsonAsync<List<WorkflowInstanceDto>>($"/api/workflow-instances?userEmail={email}");
+                    var tasks = await workflowClient.GetFromJsonAsync<List<UserTaskDto>>($"/api/user-tasks?userEmail={Uri.EscapeDataString(email)}");
+                    var instances = await workflowClient.GetFromJsonAsync<List<WorkflowInstanceDto>>($"/api/workflow-instances?userEmail={Uri.EscapeDataString(email)}");
 
                     if (tasks != null && instances != null)
                     {

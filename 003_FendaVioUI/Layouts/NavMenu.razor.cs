@@ -76,7 +76,7 @@ public class NavMenu : ComponentBase, IDisposable
         RenderLink(builder, 9, "audit-logs", "receipt_long", "Menu_AuditLogs");
 
         RenderSectionHeader(builder, 10, "Menu_SystemSettings");
-        RenderLink(builder, 11, "admin/audit-settings", "settings_accessibility", "Menu_GeneralSettings");
+        RenderLink(builder, 11, "admin/audit-settings", "settings_accessibility", "Menu_AuditSettings");
         RenderLink(builder, 12, "admin/settings/ai", "smart_toy", "Menu_AISettings");
         RenderLink(builder, 13, "admin/settings/email", "mail", "Menu_EmailSettings");
         RenderLink(builder, 14, "admin/settings/ldap", "dns", "Menu_LDAPSettings");

@@ -367,7 +367,7 @@ public partial class Viewer : ComponentBase, IDisposable
                 JsonValueKind.True => Loc["Common_Yes"].ToString(),
                 JsonValueKind.False => Loc["Common_No"].ToString(),
                 JsonValueKind.Null => "-",
-                JsonValueKind.Number => je.GetDouble().ToString("N2"),
+                JsonValueKind.Number => je.TryGetInt64(out var whole) ? whole.ToString() : je.GetDouble().ToString("N2"),
                 JsonValueKind.Array => $"[{je.GetArrayLength()} öğe]",
                 JsonValueKind.Object => "{...}",
                 JsonValueKind.String => je.GetString() ?? str,
