@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -24,7 +22,7 @@ public class Routes : ComponentBase
     {
         builder.OpenComponent<Router>(2);
         builder.AddComponentParameter(3, "AppAssembly", typeof(MauiProgram).Assembly);
-        builder.AddComponentParameter(4, "AdditionalAssemblies", (IEnumerable<Assembly>)new[] { typeof(ToastService).Assembly });
+        builder.AddComponentParameter(4, "AdditionalAssemblies", new[] { typeof(ToastService).Assembly });
         builder.AddAttribute(5, "Found", (RenderFragment<RouteData>)RenderFound);
         builder.AddAttribute(18, "NotFound", (RenderFragment)RenderNotFound);
         builder.CloseComponent();
