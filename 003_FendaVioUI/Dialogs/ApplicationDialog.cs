@@ -285,7 +285,7 @@ public class ApplicationDialog : ComponentBase
         if (Application.Id == Guid.Empty) 
         {
              // Set a default app icon
-             Application.Icon = """<path d="M0 0h24v24H0z" fill="none"/><path d="M10 16.5l6-4.5-6-4.5v9zM12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm0 18c-4.41 0-8-3.59-8-8s3.59-8 8-8 8 3.59 8 8-3.59 8-8 8z"/>""";
+             Application.Icon = Icons.Material.Filled.PlayCircleOutline;
         }
         await LoadWorkflows();
         LoadIcons();
@@ -357,7 +357,7 @@ public class ApplicationDialog : ComponentBase
                   
                   // Set Url to point to instantiation
                   Application.Url = $"applications/{wf.Id}";
-                  Application.Icon = """<path d="M0 0h24v24H0z" fill="none"/><path d="M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-2 14.5v-9l6 4.5-6 4.5z"/>""";
+                  Application.Icon = Icons.Material.Filled.PlayCircleFilled;
              }
         }
     }

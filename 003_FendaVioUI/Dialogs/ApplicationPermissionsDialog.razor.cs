@@ -16,8 +16,8 @@ namespace FendaVio.UI.Dialogs
     [Authorize]
     public class ApplicationPermissionsDialog : ComponentBase
     {
-        private const string RolesIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M16 11c1.66 0 2.99-1.34 2.99-3S17.66 5 16 5c-1.66 0-3 1.34-3 3s1.34 3 3 3zm-8 0c1.66 0 2.99-1.34 2.99-3S9.66 5 8 5C6.34 5 5 6.34 5 8s1.34 3 3 3zm0 2c-2.33 0-7 1.17-7 3.5V19h14v-2.5c0-2.33-4.67-3.5-7-3.5zm8 0c-.29 0-.62.02-.97.05 1.16.84 1.970 1.97 1.97 3.45V19h6v-2.5c0-2.33-4.67-3.5-7-3.5z\"/>";
-        private const string UsersIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 12c2.21 0 4-1.79 4-4s-1.79-4-4-4-4 1.79-4 4 1.79 4 4 4zm0 2c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>";
+        private const string RolesIcon = Icons.Material.Filled.Group;
+        private const string UsersIcon = Icons.Material.Filled.Person;
         private const string HeaderRowClass = "bg-surface-container dark:bg-[#121212] border-b border-outline-variant/10 text-[10px] uppercase tracking-wider font-bold text-on-surface-variant/70";
         private const string TableClass = "w-full text-left border-collapse text-xs text-on-surface-variant";
         private const string BodyRowClass = "hover:bg-surface-container-low dark:hover:bg-[#1e1e1e] transition-colors";

@@ -19,9 +19,9 @@ public class WorkflowAttachments : ComponentBase
 {
     private const long MaxFileSize = 10 * 1024 * 1024;
 
-    private const string UploadIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19.35 10.04C18.67 6.59 15.64 4 12 4 9.11 4 6.6 5.64 5.35 8.04 2.34 8.36 0 10.91 0 14c0 3.31 2.69 6 6 6h13c2.76 0 5-2.24 5-5 0-2.64-2.05-4.78-4.65-4.96zM14 13v4h-4v-4H7l5-5 5 5h-3z\"/>";
-    private const string FileIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 2c-1.1 0-1.99.9-1.99 2L4 20c0 1.1.89 2 1.99 2H18c1.1 0 2-.9 2-2V8l-6-6H6zm7 7V3.5L18.5 9H13z\"/>";
-    private const string DeleteIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>";
+    private const string UploadIcon = Icons.Material.Filled.CloudUpload;
+    private const string FileIcon = Icons.Material.Filled.InsertDriveFile;
+    private const string DeleteIcon = Icons.Material.Filled.Delete;
 
     [Parameter] public Guid InstanceId { get; set; }
     [Parameter] public string Style { get; set; } = "max-height: 300px;";
