@@ -256,13 +256,13 @@ public class Dashboard : ComponentBase, IDisposable
         
         if (authState.User != null)
         {
-            var emailClaim = authState.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+            var emailClaim = authState.User.FindFirst(ClaimTypes.Email);
             if (emailClaim != null)
             {
                 CurrentUserEmail = emailClaim.Value;
             }
 
-            UserRoles = authState.User.FindAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role").Select(c => c.Value).ToArray();
+            UserRoles = authState.User.FindAll(ClaimTypes.Role).Select(c => c.Value).ToArray();
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -311,7 +312,7 @@ public class Notifications : ComponentBase, IDisposable
                 return;
             }
 
-            var userRoles = user.FindAll(c => c.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role").Select(c => c.Value).ToArray();
+            var userRoles = user.FindAll(c => c.Type == ClaimTypes.Role).Select(c => c.Value).ToArray();
 
             bool isForMe = targetKey == userEmail;
             bool isForMyRole = targetKey.StartsWith("role:") && userRoles.Contains(targetKey.Substring(5));

@@ -600,7 +600,7 @@ public class DefinitionList : ComponentBase
         CurrentUserEmail = authState.User?.Identity?.Name ?? "";
         if (authState.User != null)
         {
-            var emailClaim = authState.User.FindFirst(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+            var emailClaim = authState.User.FindFirst(c => c.Type == ClaimTypes.Email);
             if (emailClaim != null && !string.IsNullOrEmpty(emailClaim.Value))
             {
                 CurrentUserEmail = emailClaim.Value;

@@ -12,6 +12,7 @@ using FendaVio.Shared.Resources;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Security.Claims;
 
 namespace FendaVio.UI.Pages.Workflows;
 
@@ -765,7 +766,7 @@ public class List : ComponentBase
         CurrentUserEmail = authState.User?.Identity?.Name ?? "";
         if (authState.User is not null)
         {
-            var claim = authState.User.FindFirst(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+            var claim = authState.User.FindFirst(c => c.Type == ClaimTypes.Email);
             if (claim is not null && !string.IsNullOrEmpty(claim.Value))
             {
                 CurrentUserEmail = claim.Value;
