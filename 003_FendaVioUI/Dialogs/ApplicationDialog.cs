@@ -129,7 +129,7 @@ public class ApplicationDialog : ComponentBase
                 foreach (var wf in Workflows)
                 {
                     itemBuilder.OpenComponent<MudSelectItem<Guid?>>(0);
-                    itemBuilder.AddComponentParameter(1, "Value", (Guid?)wf.Id);
+                    itemBuilder.AddComponentParameter(1, "Value", wf.Id);
                     itemBuilder.AddAttribute(2, "ChildContent", (RenderFragment)(textBuilder =>
                     {
                         textBuilder.AddContent(0, wf.Name);
@@ -194,7 +194,7 @@ public class ApplicationDialog : ComponentBase
         {
             itemBuilder.OpenComponent<MudStack>(0);
             itemBuilder.AddComponentParameter(1, "Row", true);
-            itemBuilder.AddComponentParameter(2, "AlignItems", (AlignItems?)AlignItems.Center);
+            itemBuilder.AddComponentParameter(2, "AlignItems", AlignItems.Center);
             itemBuilder.AddAttribute(3, "ChildContent", (RenderFragment)(stackBuilder =>
             {
                 stackBuilder.OpenComponent<MudIcon>(0);

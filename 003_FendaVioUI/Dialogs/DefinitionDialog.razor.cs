@@ -143,7 +143,7 @@ namespace FendaVio.UI.Dialogs
                 foreach (var def in AllDefinitions.Where(d => d.Type == Type && d.Id != Definition.Id).OrderBy(d => d.Name))
                 {
                     builder.OpenComponent<MudSelectItem<int?>>(3);
-                    builder.AddComponentParameter(4, "Value", (int?)def.Id);
+                    builder.AddComponentParameter(4, "Value", def.Id);
                     builder.AddComponentParameter(5, "ChildContent", (RenderFragment)(b => b.AddContent(0, def.Name)));
                     builder.CloseComponent();
                 }

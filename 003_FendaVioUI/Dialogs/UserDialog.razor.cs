@@ -351,7 +351,7 @@ public class UserDialog : ComponentBase, IAsyncDisposable
                 item.AddComponentParameter(213, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<string>>>(SearchDept));
                 item.AddComponentParameter(214, "Clearable", true);
                 item.AddComponentParameter(215, "Dense", true);
-                item.AddComponentParameter(216, "MaxItems", (int?)50);
+                item.AddComponentParameter(216, "MaxItems", 50);
                 item.AddComponentParameter(217, "Value", User.Department);
                 item.AddComponentParameter(218, "ValueChanged", EventCallback.Factory.Create<string>(this, value => User.Department = value));
                 item.CloseComponent();
@@ -370,7 +370,7 @@ public class UserDialog : ComponentBase, IAsyncDisposable
                 item.AddComponentParameter(228, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<string>>>(SearchTitle));
                 item.AddComponentParameter(229, "Clearable", true);
                 item.AddComponentParameter(230, "Dense", true);
-                item.AddComponentParameter(231, "MaxItems", (int?)50);
+                item.AddComponentParameter(231, "MaxItems", 50);
                 item.AddComponentParameter(232, "Value", User.Title);
                 item.AddComponentParameter(233, "ValueChanged", EventCallback.Factory.Create<string>(this, value => User.Title = value));
                 item.CloseComponent();
@@ -389,7 +389,7 @@ public class UserDialog : ComponentBase, IAsyncDisposable
                 item.AddComponentParameter(243, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<string>>>(SearchPosition));
                 item.AddComponentParameter(244, "Clearable", true);
                 item.AddComponentParameter(245, "Dense", true);
-                item.AddComponentParameter(246, "MaxItems", (int?)50);
+                item.AddComponentParameter(246, "MaxItems", 50);
                 item.AddComponentParameter(247, "Value", User.Position);
                 item.AddComponentParameter(248, "ValueChanged", EventCallback.Factory.Create<string>(this, value => User.Position = value));
                 item.CloseComponent();
@@ -421,7 +421,7 @@ public class UserDialog : ComponentBase, IAsyncDisposable
         {
             option.OpenComponent<MudStack>(265);
             option.AddComponentParameter(266, "Row", true);
-            option.AddComponentParameter(267, "AlignItems", (AlignItems?)AlignItems.Center);
+            option.AddComponentParameter(267, "AlignItems", AlignItems.Center);
             option.AddAttribute(268, "ChildContent", (RenderFragment)(row =>
             {
                 if (u.ProfilePicture != null && u.ProfilePicture.Length > 0)

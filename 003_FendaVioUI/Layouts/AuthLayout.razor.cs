@@ -46,7 +46,7 @@ namespace FendaVio.UI.Layouts
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<global::MudBlazor.MudThemeProvider>(0);
-            __builder.AddComponentParameter(1, "Theme", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.MudTheme>(this._currentTheme));
+            __builder.AddComponentParameter(1, "Theme", this._currentTheme);
             __builder.CloseComponent();
             __builder.AddMarkupContent(2, "\r\n");
             __builder.OpenComponent<global::MudBlazor.MudDialogProvider>(3);

@@ -34,7 +34,7 @@ public class Definitions : ComponentBase
         builder.OpenComponent<PageTitle>(0);
         builder.AddAttribute(1, "ChildContent", (RenderFragment)(title =>
         {
-            title.AddContent(2, (string)Loc["Definitions_PageTitle"]);
+            title.AddContent(2, Loc["Definitions_PageTitle"]);
         }));
         builder.CloseComponent();
 
@@ -50,12 +50,12 @@ public class Definitions : ComponentBase
         builder.AddMarkupContent(11, "<div class=\"w-8 h-8 rounded-lg bg-primary/10 flex items-center justify-center text-primary\"><span class=\"material-symbols-outlined text-[18px]\">corporate_fare</span></div>");
         builder.OpenElement(12, "h1");
         builder.AddAttribute(13, "class", "font-headline text-3xl font-bold text-on-surface tracking-tight truncate max-w-2xl");
-        builder.AddContent(14, (string)Loc["Definitions_PageHeader"]);
+        builder.AddContent(14, Loc["Definitions_PageHeader"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.OpenElement(16, "p");
         builder.AddAttribute(17, "class", "text-sm text-on-surface-variant mt-2 font-medium ml-11");
-        builder.AddContent(18, (string)Loc["Definitions_PageDesc"]);
+        builder.AddContent(18, Loc["Definitions_PageDesc"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -168,7 +168,7 @@ public class Definitions : ComponentBase
         builder.AddMarkupContent(56, "<span class=\"material-symbols-outlined text-primary text-[20px]\">toc</span>");
         builder.OpenElement(57, "h3");
         builder.AddAttribute(58, "class", "font-headline text-sm font-bold text-on-surface uppercase tracking-wider");
-        builder.AddContent(59, string.Format((string)Loc["Definitions_ListTitle"], GetTabName(type)));
+        builder.AddContent(59, string.Format(Loc["Definitions_ListTitle"], GetTabName(type)));
         builder.CloseElement();
         builder.CloseElement();
         builder.OpenElement(61, "button");
@@ -176,7 +176,7 @@ public class Definitions : ComponentBase
         builder.AddAttribute(63, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenCreateDialog(type)));
         builder.AddMarkupContent(64, "<span class=\"material-symbols-outlined text-[18px]\">add</span>");
         builder.OpenElement(65, "span");
-        builder.AddContent(66, string.Format((string)Loc["Definitions_NewBtn"], GetTabName(type)));
+        builder.AddContent(66, string.Format(Loc["Definitions_NewBtn"], GetTabName(type)));
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -198,7 +198,7 @@ public class Definitions : ComponentBase
                 builder.AddMarkupContent(73, "<span class=\"material-symbols-outlined text-3xl\">info</span>");
                 builder.OpenElement(74, "span");
                 builder.AddAttribute(75, "class", "text-xs font-bold uppercase tracking-widest");
-                builder.AddContent(76, string.Format((string)Loc["Definitions_NoData"], GetTabName(type).ToLower()));
+                builder.AddContent(76, string.Format(Loc["Definitions_NoData"], GetTabName(type).ToLower()));
                 builder.CloseElement();
                 builder.CloseElement();
             }
@@ -214,7 +214,7 @@ public class Definitions : ComponentBase
                 builder.OpenElement(83, "tr");
                 builder.OpenElement(84, "th");
                 builder.AddAttribute(85, "class", "px-6 py-4");
-                builder.AddContent(86, (string)Loc["Definitions_ColName"]);
+                builder.AddContent(86, Loc["Definitions_ColName"]);
                 builder.CloseElement();
                 if (type != "Title")
                 {
@@ -227,12 +227,12 @@ public class Definitions : ComponentBase
                 {
                     builder.OpenElement(90, "th");
                     builder.AddAttribute(91, "class", "px-6 py-4");
-                    builder.AddContent(92, (string)Loc["Definitions_ColManager"]);
+                    builder.AddContent(92, Loc["Definitions_ColManager"]);
                     builder.CloseElement();
                 }
                 builder.OpenElement(93, "th");
                 builder.AddAttribute(94, "class", "px-6 py-4 text-right");
-                builder.AddContent(95, (string)Loc["Definitions_ColActions"]);
+                builder.AddContent(95, Loc["Definitions_ColActions"]);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.CloseElement();
@@ -294,14 +294,14 @@ public class Definitions : ComponentBase
                     builder.OpenElement(121, "button");
                     builder.AddAttribute(122, "class", "w-7 h-7 rounded-xl hover:bg-surface-container-highest dark:hover:bg-[#2c2c2c] flex items-center justify-center transition-all text-primary hover:scale-105 active:scale-95");
                     builder.AddAttribute(123, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenEditDialog(context)));
-                    builder.AddAttribute(124, "title", (string)Loc["Definitions_EditTooltip"]);
+                    builder.AddAttribute(124, "title", Loc["Definitions_EditTooltip"]);
                     builder.AddMarkupContent(125, "<span class=\"material-symbols-outlined text-[16px]\">edit</span>");
                     builder.CloseElement();
 
                     builder.OpenElement(127, "button");
                     builder.AddAttribute(128, "class", "w-7 h-7 rounded-xl hover:bg-error/10 flex items-center justify-center transition-all text-error hover:scale-105 active:scale-95");
                     builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteDefinition(context)));
-                    builder.AddAttribute(130, "title", (string)Loc["Definitions_DeleteTooltip"]);
+                    builder.AddAttribute(130, "title", Loc["Definitions_DeleteTooltip"]);
                     builder.AddMarkupContent(131, "<span class=\"material-symbols-outlined text-[16px]\">delete</span>");
                     builder.CloseElement();
 
@@ -339,7 +339,7 @@ public class Definitions : ComponentBase
             FullWidth = true,
         };
 
-        await DialogService.ShowAsync<DefinitionDialog>(string.Format((string)Loc["Definitions_NewDialogTitle"], GetTabName(type)), parameters, options);
+        await DialogService.ShowAsync<DefinitionDialog>(string.Format(Loc["Definitions_NewDialogTitle"], GetTabName(type)), parameters, options);
     }
 
     private async Task OpenEditDialog(OrganizationDefinitionDto def)
@@ -371,14 +371,14 @@ public class Definitions : ComponentBase
             FullWidth = true,
         };
 
-        await DialogService.ShowAsync<DefinitionDialog>(string.Format((string)Loc["Definitions_EditDialogTitle"], GetTabName(def.Type)), parameters, options);
+        await DialogService.ShowAsync<DefinitionDialog>(string.Format(Loc["Definitions_EditDialogTitle"], GetTabName(def.Type)), parameters, options);
     }
 
     private async Task DeleteDefinition(OrganizationDefinitionDto def)
     {
         var result = await DialogService.ShowMessageBoxAsync(
             Loc["Definitions_DeleteDialogTitle"],
-            string.Format((string)Loc["Definitions_DeleteDialogBody"], def.Name),
+            string.Format(Loc["Definitions_DeleteDialogBody"], def.Name),
             yesText: Loc["Definitions_BtnDelete"],
             cancelText: Loc["Definitions_BtnCancel"]
         );

@@ -37,7 +37,7 @@ public class Notifications : ComponentBase, IDisposable
         builder.OpenComponent<PageTitle>(0);
         builder.AddAttribute(1, "ChildContent", (RenderFragment)(titleBuilder =>
         {
-            titleBuilder.AddContent(2, (string)Loc["Page_Notifications_Title"]);
+            titleBuilder.AddContent(2, Loc["Page_Notifications_Title"]);
         }));
         builder.CloseComponent();
 
@@ -50,11 +50,11 @@ public class Notifications : ComponentBase, IDisposable
         builder.OpenElement(7, "div");
         builder.OpenElement(8, "h1");
         builder.AddAttribute(9, "class", "font-headline text-3xl font-bold text-on-surface tracking-tight");
-        builder.AddContent(10, (string)Loc["Notifications_MyNotifications"]);
+        builder.AddContent(10, Loc["Notifications_MyNotifications"]);
         builder.CloseElement();
         builder.OpenElement(11, "p");
         builder.AddAttribute(12, "class", "text-sm text-on-surface-variant mt-1 font-medium");
-        builder.AddContent(13, (string)Loc["Notifications_Description"]);
+        builder.AddContent(13, Loc["Notifications_Description"]);
         builder.CloseElement();
         builder.CloseElement();
 
@@ -65,14 +65,14 @@ public class Notifications : ComponentBase, IDisposable
         builder.AddAttribute(17, "class", "px-4 py-2 bg-surface-container-lowest text-on-surface border border-outline-variant/10 hover:bg-surface-container-low rounded-lg text-sm font-semibold flex items-center transition-all shadow-sm");
         builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, MarkAllAsRead));
         builder.AddAttribute(19, "disabled", !NotificationList.Any(n => !n.IsRead));
-        builder.AddContent(20, (string)Loc["Notifications_MarkAllAsRead"]);
+        builder.AddContent(20, Loc["Notifications_MarkAllAsRead"]);
         builder.CloseElement();
 
         builder.OpenElement(21, "button");
         builder.AddAttribute(22, "class", "px-4 py-2 bg-gradient-to-br from-primary to-primary-container text-on-primary rounded-lg text-sm font-semibold flex items-center shadow-lg transition-all duration-300 scale-95 active:scale-90");
         builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadNotifications));
         builder.AddMarkupContent(24, "<span class=\"material-symbols-outlined mr-2\">refresh</span>\r\n                ");
-        builder.AddContent(25, (string)Loc["Btn_Refresh"]);
+        builder.AddContent(25, Loc["Btn_Refresh"]);
         builder.CloseElement();
 
         builder.CloseElement();
@@ -89,7 +89,7 @@ public class Notifications : ComponentBase, IDisposable
             builder.AddMarkupContent(29, "<span class=\"material-symbols-outlined text-6xl mb-4\">notifications_off</span>");
             builder.OpenElement(30, "h4");
             builder.AddAttribute(31, "class", "text-lg font-bold");
-            builder.AddContent(32, (string)Loc["Notifications_Empty"]);
+            builder.AddContent(32, Loc["Notifications_Empty"]);
             builder.CloseElement();
             builder.CloseElement();
         }

@@ -46,7 +46,7 @@ public class Webhooks : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<PageTitle>(0);
-        builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddContent(0, (string)Loc["Webhooks_PageTitle"])));
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddContent(0, Loc["Webhooks_PageTitle"])));
         builder.CloseComponent();
 
         builder.OpenElement(2, "div");
@@ -61,11 +61,11 @@ public class Webhooks : ComponentBase
         builder.OpenElement(9, "div");
         builder.OpenElement(10, "h1");
         builder.AddAttribute(11, "class", "font-headline text-2xl font-black text-on-surface tracking-tight");
-        builder.AddContent(12, (string)Loc["Webhooks_PageHeader"]);
+        builder.AddContent(12, Loc["Webhooks_PageHeader"]);
         builder.CloseElement();
         builder.OpenElement(13, "p");
         builder.AddAttribute(14, "class", "text-xs text-on-surface-variant mt-1 font-semibold tracking-wide uppercase opacity-75");
-        builder.AddContent(15, (string)Loc["Webhooks_PageDesc"]);
+        builder.AddContent(15, Loc["Webhooks_PageDesc"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -76,7 +76,7 @@ public class Webhooks : ComponentBase
         builder.AddAttribute(19, "class", PrimaryButtonClass);
         builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenCreateDialog));
         builder.AddMarkupContent(21, "<span class=\"material-symbols-outlined text-[16px]\">add_circle</span>");
-        builder.AddContent(22, (string)Loc["Webhooks_NewBtn"]);
+        builder.AddContent(22, Loc["Webhooks_NewBtn"]);
         builder.CloseElement();
         builder.CloseElement();
 
@@ -93,17 +93,17 @@ public class Webhooks : ComponentBase
             builder.AddMarkupContent(26, "<div class=\"w-16 h-16 rounded-full bg-primary/10 text-primary flex items-center justify-center mb-4\"><span class=\"material-symbols-outlined text-[32px]\">webhook</span></div>");
             builder.OpenElement(27, "h3");
             builder.AddAttribute(28, "class", "font-headline text-lg font-bold text-on-surface mb-2");
-            builder.AddContent(29, (string)Loc["Webhooks_NoWebhookTitle"]);
+            builder.AddContent(29, Loc["Webhooks_NoWebhookTitle"]);
             builder.CloseElement();
             builder.OpenElement(30, "p");
             builder.AddAttribute(31, "class", "text-xs text-on-surface-variant mb-6 leading-relaxed max-w-sm");
-            builder.AddContent(32, (string)Loc["Webhooks_NoWebhookDesc"]);
+            builder.AddContent(32, Loc["Webhooks_NoWebhookDesc"]);
             builder.CloseElement();
             builder.OpenElement(33, "button");
             builder.AddAttribute(34, "class", PrimaryButtonClass);
             builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenCreateDialog));
             builder.AddMarkupContent(36, "<span class=\"material-symbols-outlined text-[16px]\">add_circle</span>");
-            builder.AddContent(37, (string)Loc["Webhooks_CreateFirstBtn"]);
+            builder.AddContent(37, Loc["Webhooks_CreateFirstBtn"]);
             builder.CloseElement();
             builder.CloseElement();
         }
@@ -140,7 +140,7 @@ public class Webhooks : ComponentBase
     {
         builder.OpenComponent<MudTh>(0);
         builder.AddComponentParameter(1, "Class", cssClass);
-        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, (string)Loc[key])));
+        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, Loc[key])));
         builder.CloseComponent();
     }
 
@@ -177,7 +177,7 @@ public class Webhooks : ComponentBase
             {
                 cell.OpenElement(2, "span");
                 cell.AddAttribute(3, "class", "inline-flex items-center px-2 py-0.5 rounded-full text-[9px] font-bold uppercase tracking-wider bg-surface-container-highest dark:bg-[#121212] text-on-surface-variant border border-outline-variant/10");
-                cell.AddContent(4, (string)Loc["Webhooks_AllEvents"]);
+                cell.AddContent(4, Loc["Webhooks_AllEvents"]);
                 cell.CloseElement();
             }
             else
@@ -207,14 +207,14 @@ public class Webhooks : ComponentBase
             {
                 cell.OpenElement(0, "span");
                 cell.AddAttribute(1, "class", "inline-flex items-center px-2.5 py-0.5 rounded-full text-[10px] font-bold uppercase tracking-wide bg-success/10 text-success border border-success/20");
-                cell.AddContent(2, (string)Loc["Webhooks_StatusActive"]);
+                cell.AddContent(2, Loc["Webhooks_StatusActive"]);
                 cell.CloseElement();
             }
             else
             {
                 cell.OpenElement(3, "span");
                 cell.AddAttribute(4, "class", "inline-flex items-center px-2.5 py-0.5 rounded-full text-[10px] font-bold uppercase tracking-wide bg-error/10 text-error border border-error/20");
-                cell.AddContent(5, (string)Loc["Webhooks_StatusInactive"]);
+                cell.AddContent(5, Loc["Webhooks_StatusInactive"]);
                 cell.CloseElement();
             }
         });
@@ -229,14 +229,14 @@ public class Webhooks : ComponentBase
             cell.OpenElement(2, "button");
             cell.AddAttribute(3, "class", "inline-flex items-center justify-center w-8 h-8 rounded-xl bg-primary/10 text-primary hover:bg-primary hover:text-white transition-all duration-300 hover:scale-105 active:scale-95 shadow-sm");
             cell.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => TestWebhook(webhook)));
-            cell.AddAttribute(5, "title", (string)Loc["Webhooks_TestTooltip"]);
+            cell.AddAttribute(5, "title", Loc["Webhooks_TestTooltip"]);
             cell.AddMarkupContent(6, "<span class=\"material-symbols-outlined text-[16px]\">send</span>");
             cell.CloseElement();
 
             cell.OpenElement(7, "button");
             cell.AddAttribute(8, "class", "inline-flex items-center justify-center w-8 h-8 rounded-xl bg-error/10 text-error hover:bg-error hover:text-white transition-all duration-300 hover:scale-105 active:scale-95 shadow-sm");
             cell.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteWebhook(webhook)));
-            cell.AddAttribute(10, "title", (string)Loc["Webhooks_DeleteTooltip"]);
+            cell.AddAttribute(10, "title", Loc["Webhooks_DeleteTooltip"]);
             cell.AddMarkupContent(11, "<span class=\"material-symbols-outlined text-[16px]\">delete</span>");
             cell.CloseElement();
 

@@ -515,8 +515,8 @@ namespace FendaVio.UI.Components.Workflow
             if (!Model.ContainsKey(key)) return null;
             var val = Model[key];
             if (val is double d) return d;
-            if (val is int i) return (double)i;
-            if (val is float f) return (double)f;
+            if (val is int i) return i;
+            if (val is float f) return f;
             if (val is decimal m) return (double)m;
             if (val is System.Text.Json.JsonElement jp && jp.ValueKind == System.Text.Json.JsonValueKind.Number) return jp.GetDouble();
             if (val is System.Text.Json.JsonElement jpStr && jpStr.ValueKind == System.Text.Json.JsonValueKind.String)
@@ -749,8 +749,8 @@ namespace FendaVio.UI.Components.Workflow
             var val = GetRowValue(row, colName);
             if (val == null) return null;
             if (val is double d) return d;
-            if (val is int i) return (double)i;
-            if (val is float f) return (double)f;
+            if (val is int i) return i;
+            if (val is float f) return f;
             if (val is decimal m) return (double)m;
             if (val is System.Text.Json.JsonElement jp && jp.ValueKind == System.Text.Json.JsonValueKind.Number) return jp.GetDouble();
             if (val is System.Text.Json.JsonElement jpStr && jpStr.ValueKind == System.Text.Json.JsonValueKind.String)

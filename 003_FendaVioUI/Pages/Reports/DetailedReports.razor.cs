@@ -229,7 +229,7 @@ namespace FendaVio.UI.Pages.Reports
             builder.OpenElement(101, "div");
             builder.AddAttribute(102, "class", "bg-surface-container-low dark:bg-[#1e1e1e] rounded-3xl border border-outline-variant/10 shadow-[0_12px_40px_rgba(0,0,0,0.03)] dark:shadow-[0_12px_40px_rgba(0,0,0,0.25)] overflow-hidden");
             builder.OpenComponent<MudDataGrid<DetailedReportItemDto>>(103);
-            builder.AddComponentParameter(104, "Items", (IEnumerable<DetailedReportItemDto>)ReportItems);
+            builder.AddComponentParameter(104, "Items", ReportItems);
             builder.AddComponentParameter(105, "Filterable", true);
             builder.AddComponentParameter(106, "Loading", _loading);
             builder.AddComponentParameter(107, "Hover", true);

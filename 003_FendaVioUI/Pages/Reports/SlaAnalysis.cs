@@ -188,7 +188,7 @@ namespace FendaVio.UI.Pages.Reports
                 builder.OpenElement(92, "div");
                 builder.AddAttribute(93, "class", "overflow-x-auto");
                 builder.OpenComponent<MudDataGrid<SlaReportDto>>(94);
-                builder.AddComponentParameter(95, "Items", (IEnumerable<SlaReportDto>)Items);
+                builder.AddComponentParameter(95, "Items", Items);
                 builder.AddComponentParameter(96, "Hover", true);
                 builder.AddComponentParameter(97, "Dense", true);
                 builder.AddComponentParameter(98, "Filterable", true);

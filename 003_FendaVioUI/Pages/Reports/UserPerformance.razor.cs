@@ -199,7 +199,7 @@ public class UserPerformance : ComponentBase
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "overflow-x-auto");
         builder.OpenComponent<MudDataGrid<UserPerformanceDto>>(5);
-        builder.AddComponentParameter(6, "Items", (IEnumerable<UserPerformanceDto>)Items);
+        builder.AddComponentParameter(6, "Items", Items);
         builder.AddComponentParameter(7, "Hover", true);
         builder.AddComponentParameter(8, "Dense", true);
         builder.AddComponentParameter(9, "Filterable", true);

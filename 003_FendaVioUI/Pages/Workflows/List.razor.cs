@@ -51,7 +51,7 @@ public class List : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<PageTitle>(0);
-        builder.AddAttribute(1, "ChildContent", TextFragment((string)Loc["Page_WorkflowsList_Title"]));
+        builder.AddAttribute(1, "ChildContent", TextFragment(Loc["Page_WorkflowsList_Title"]));
         builder.CloseComponent();
 
         builder.OpenElement(2, "div");
@@ -63,11 +63,11 @@ public class List : ComponentBase
         builder.OpenElement(6, "div");
         builder.OpenElement(7, "h1");
         builder.AddAttribute(8, "class", "font-headline text-3xl font-bold text-on-surface tracking-tight");
-        builder.AddContent(9, (string)Loc["WorkflowsList_Header"]);
+        builder.AddContent(9, Loc["WorkflowsList_Header"]);
         builder.CloseElement();
         builder.OpenElement(10, "p");
         builder.AddAttribute(11, "class", "text-sm text-on-surface-variant mt-1 font-medium");
-        builder.AddContent(12, (string)Loc["WorkflowsList_Desc"]);
+        builder.AddContent(12, Loc["WorkflowsList_Desc"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -116,7 +116,7 @@ public class List : ComponentBase
         builder.AddMarkupContent(30, "<span class=\"material-symbols-outlined absolute left-3.5 top-1/2 -translate-y-1/2 text-on-surface-variant/40 text-sm shrink-0\">search</span>");
         builder.OpenElement(31, "input");
         builder.AddAttribute(32, "class", "w-full bg-surface-container-low dark:bg-white/5 text-on-surface border border-outline-variant/10 focus:ring-2 focus:ring-primary/20 pl-10 pr-4 py-2.5 text-xs transition-all rounded-xl placeholder:text-on-surface-variant/40");
-        builder.AddAttribute(33, "placeholder", (string)Loc["WorkflowsList_SearchPlaceholder"]);
+        builder.AddAttribute(33, "placeholder", Loc["WorkflowsList_SearchPlaceholder"]);
         builder.AddAttribute(34, "type", "text");
         builder.AddAttribute(35, "value", _searchQuery);
         builder.AddAttribute(36, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnSearchChanged));
@@ -152,7 +152,7 @@ public class List : ComponentBase
         builder.AddAttribute(4, "class", "min-w-0");
         builder.OpenElement(5, "span");
         builder.AddAttribute(6, "class", "text-[10px] font-bold text-on-surface-variant opacity-60 block uppercase tracking-wider");
-        builder.AddContent(7, (string)Loc[labelKey]);
+        builder.AddContent(7, Loc[labelKey]);
         builder.CloseElement();
         builder.OpenElement(8, "span");
         builder.AddAttribute(9, "class", "text-xl font-black text-on-surface block mt-0.5");
@@ -167,7 +167,7 @@ public class List : ComponentBase
         builder.OpenElement(0, "button");
         builder.AddAttribute(1, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _selectedTab = tab));
         builder.AddAttribute(2, "class", "px-4 py-2 rounded-lg text-xs font-bold transition-all " + (_selectedTab == tab ? activeClass : "text-on-surface-variant hover:bg-surface-container-high dark:hover:bg-white/5"));
-        builder.AddContent(3, (string)Loc[labelKey]);
+        builder.AddContent(3, Loc[labelKey]);
         builder.CloseElement();
     }
 
@@ -178,7 +178,7 @@ public class List : ComponentBase
         builder.AddMarkupContent(2, "<div class=\"w-6 h-6 border-2 border-primary border-t-transparent rounded-full animate-spin\"></div>");
         builder.OpenElement(3, "span");
         builder.AddAttribute(4, "class", "text-xs font-semibold");
-        builder.AddContent(5, (string)Loc["Common_LoadingData"]);
+        builder.AddContent(5, Loc["Common_LoadingData"]);
         builder.CloseElement();
         builder.CloseElement();
     }
@@ -188,7 +188,7 @@ public class List : ComponentBase
         builder.AddMarkupContent(0, "<span class=\"material-symbols-outlined text-3xl mb-2 block\">search_off</span>");
         builder.OpenElement(1, "p");
         builder.AddAttribute(2, "class", "text-xs font-bold");
-        builder.AddContent(3, (string)Loc["WorkflowsList_NoData"]);
+        builder.AddContent(3, Loc["WorkflowsList_NoData"]);
         builder.CloseElement();
     }
 
@@ -217,14 +217,14 @@ public class List : ComponentBase
         builder.CloseRegion();
         builder.OpenElement(13, "th");
         builder.AddAttribute(14, "class", "px-6 py-4");
-        builder.AddContent(15, (string)Loc["WorkflowsList_Col_WaitTime"]);
+        builder.AddContent(15, Loc["WorkflowsList_Col_WaitTime"]);
         builder.CloseElement();
         builder.OpenRegion(16);
         RenderSortableHeader(builder, "StartedAt", "WorkflowsList_Col_StartedAt");
         builder.CloseRegion();
         builder.OpenElement(17, "th");
         builder.AddAttribute(18, "class", "px-6 py-4 text-right");
-        builder.AddContent(19, (string)Loc["WorkflowsList_Col_Action"]);
+        builder.AddContent(19, Loc["WorkflowsList_Col_Action"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -278,7 +278,7 @@ public class List : ComponentBase
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "flex items-center gap-1");
         builder.OpenElement(5, "span");
-        builder.AddContent(6, (string)Loc[labelKey]);
+        builder.AddContent(6, Loc[labelKey]);
         builder.CloseElement();
         if (_sortBy == column)
         {
@@ -415,7 +415,7 @@ public class List : ComponentBase
     {
         builder.OpenElement(0, "span");
         builder.AddAttribute(1, "class", "text-[10px] font-semibold text-on-surface-variant opacity-50 block mb-1");
-        builder.AddContent(2, (string)Loc[labelKey]);
+        builder.AddContent(2, Loc[labelKey]);
         builder.CloseElement();
     }
 
@@ -515,7 +515,7 @@ public class List : ComponentBase
         builder.AddAttribute(52, "class", "inline-flex items-center gap-2 px-4 py-2 rounded-xl bg-primary text-on-primary text-xs font-bold hover:bg-primary-container hover:text-on-primary-container transition-all shadow-sm");
         builder.AddMarkupContent(53, "<span class=\"material-symbols-outlined text-sm\">visibility</span>");
         builder.OpenElement(54, "span");
-        builder.AddContent(55, (string)Loc["WorkflowsList_ViewDetails"]);
+        builder.AddContent(55, Loc["WorkflowsList_ViewDetails"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -549,13 +549,13 @@ public class List : ComponentBase
         {
             actions.OpenComponent<MudButton>(0);
             actions.AddComponentParameter(1, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelStart));
-            actions.AddAttribute(2, "ChildContent", TextFragment((string)Loc["Btn_Cancel"]));
+            actions.AddAttribute(2, "ChildContent", TextFragment(Loc["Btn_Cancel"]));
             actions.CloseComponent();
             actions.OpenComponent<MudButton>(3);
             actions.AddComponentParameter(4, "Color", Color.Primary);
             actions.AddComponentParameter(5, "Variant", Variant.Filled);
             actions.AddComponentParameter(6, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ConfirmStart));
-            actions.AddAttribute(7, "ChildContent", TextFragment((string)Loc["Btn_Start"]));
+            actions.AddAttribute(7, "ChildContent", TextFragment(Loc["Btn_Start"]));
             actions.CloseComponent();
         }));
         builder.CloseComponent();
@@ -568,7 +568,7 @@ public class List : ComponentBase
         builder.OpenComponent<MudText>(2);
         builder.AddComponentParameter(3, "Typo", Typo.body2);
         builder.AddComponentParameter(4, "Class", "mb-3");
-        builder.AddAttribute(5, "ChildContent", TextFragment((string)Loc["WorkflowsList_EnterStartData"]));
+        builder.AddAttribute(5, "ChildContent", TextFragment(Loc["WorkflowsList_EnterStartData"]));
         builder.CloseComponent();
         builder.OpenComponent<MudGrid>(6);
         builder.AddAttribute(7, "ChildContent", (RenderFragment)RenderFormFields);
@@ -599,7 +599,7 @@ public class List : ComponentBase
                 item.OpenComponent<MudText>(0);
                 item.AddComponentParameter(1, "Typo", Typo.body2);
                 item.AddComponentParameter(2, "Color", Color.Secondary);
-                item.AddAttribute(3, "ChildContent", TextFragment((string)Loc["WorkflowsList_NoExtraData"]));
+                item.AddAttribute(3, "ChildContent", TextFragment(Loc["WorkflowsList_NoExtraData"]));
                 item.CloseComponent();
             }));
             builder.CloseComponent();
@@ -620,8 +620,8 @@ public class List : ComponentBase
                 builder.AddComponentParameter(4, "Required", field.IsRequired);
                 builder.AddComponentParameter(5, "Variant", Variant.Outlined);
                 builder.AddComponentParameter(6, "Margin", Margin.Dense);
-                builder.AddComponentParameter(7, "Min", (double?)(field.MinValue ?? 0));
-                builder.AddComponentParameter(8, "Max", (double?)(field.MaxValue ?? double.MaxValue));
+                builder.AddComponentParameter(7, "Min", field.MinValue ?? 0);
+                builder.AddComponentParameter(8, "Max", field.MaxValue ?? double.MaxValue);
                 builder.CloseComponent();
                 break;
 
@@ -686,7 +686,7 @@ public class List : ComponentBase
                 {
                     options.OpenComponent<MudSelectItem<string>>(0);
                     options.AddComponentParameter(1, "Value", "");
-                    options.AddAttribute(2, "ChildContent", TextFragment((string)Loc["Common_Select"]));
+                    options.AddAttribute(2, "ChildContent", TextFragment(Loc["Common_Select"]));
                     options.CloseComponent();
                     if (field.Options != null)
                     {
@@ -938,10 +938,10 @@ public class List : ComponentBase
 
         var span = DateTime.UtcNow - utcTime;
 
-        if (span.TotalSeconds < 0) return (string)Loc["WorkflowsList_JustNow"];
+        if (span.TotalSeconds < 0) return Loc["WorkflowsList_JustNow"];
         
         if (span.TotalMinutes < 1) 
-            return (string)Loc["WorkflowsList_JustNow"];
+            return Loc["WorkflowsList_JustNow"];
         
         if (span.TotalHours < 1) 
             return $"{Math.Floor(span.TotalMinutes)} {Loc["WorkflowsList_Mins"]}";
