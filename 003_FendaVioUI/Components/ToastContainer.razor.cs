@@ -23,42 +23,38 @@ public class ToastContainer : ComponentBase, IDisposable
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "toast-container position-fixed top-0 end-0 p-3");
         __builder.AddAttribute(2, "style", "z-index: 1100;");
-        using (List<ToastMessage>.Enumerator enumerator = _toasts.GetEnumerator())
+        foreach (var toast in _toasts)
         {
-            while (enumerator.MoveNext())
-            {
-                ToastMessage toast = enumerator.Current;
-                __builder.OpenElement(3, "div");
-                __builder.AddAttribute(4, "class", "toast show");
-                __builder.AddAttribute(5, "role", "alert");
-                __builder.OpenElement(6, "div");
-                __builder.AddAttribute(7, "class", "toast-header " + GetHeaderClass(toast.Type));
-                __builder.OpenElement(8, "i");
-                __builder.AddAttribute(9, "class", "bi " + GetIcon(toast.Type) + " me-2");
-                __builder.CloseElement();
-                __builder.AddMarkupContent(10, "\r\n                ");
-                __builder.OpenElement(11, "strong");
-                __builder.AddAttribute(12, "class", "me-auto");
-                __builder.AddContent(13, GetTitle(toast.Type));
-                __builder.CloseElement();
-                __builder.AddMarkupContent(14, "\r\n                ");
-                __builder.OpenElement(15, "small");
-                __builder.AddContent(16, toast.Time.ToString("HH:mm"));
-                __builder.CloseElement();
-                __builder.AddMarkupContent(17, "\r\n                ");
-                __builder.OpenElement(18, "button");
-                __builder.AddAttribute(19, "type", "button");
-                __builder.AddAttribute(20, "class", "btn-close " + GetCloseClass(toast.Type));
-                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(21, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RemoveToast(toast)));
-                __builder.CloseElement();
-                __builder.CloseElement();
-                __builder.AddMarkupContent(22, "\r\n            ");
-                __builder.OpenElement(23, "div");
-                __builder.AddAttribute(24, "class", "toast-body");
-                __builder.AddContent(25, toast.Message);
-                __builder.CloseElement();
-                __builder.CloseElement();
-            }
+            __builder.OpenElement(3, "div");
+            __builder.AddAttribute(4, "class", "toast show");
+            __builder.AddAttribute(5, "role", "alert");
+            __builder.OpenElement(6, "div");
+            __builder.AddAttribute(7, "class", "toast-header " + GetHeaderClass(toast.Type));
+            __builder.OpenElement(8, "i");
+            __builder.AddAttribute(9, "class", "bi " + GetIcon(toast.Type) + " me-2");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(10, "\r\n                ");
+            __builder.OpenElement(11, "strong");
+            __builder.AddAttribute(12, "class", "me-auto");
+            __builder.AddContent(13, GetTitle(toast.Type));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(14, "\r\n                ");
+            __builder.OpenElement(15, "small");
+            __builder.AddContent(16, toast.Time.ToString("HH:mm"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(17, "\r\n                ");
+            __builder.OpenElement(18, "button");
+            __builder.AddAttribute(19, "type", "button");
+            __builder.AddAttribute(20, "class", "btn-close " + GetCloseClass(toast.Type));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(21, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RemoveToast(toast)));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(22, "\r\n            ");
+            __builder.OpenElement(23, "div");
+            __builder.AddAttribute(24, "class", "toast-body");
+            __builder.AddContent(25, toast.Message);
+            __builder.CloseElement();
+            __builder.CloseElement();
         }
         __builder.CloseElement();
     }
