@@ -198,8 +198,7 @@ public class NavMenu : ComponentBase, IDisposable
         try
         {
             var client = ClientFactory.CreateClient("identity");
-            var response = await client.GetFromJsonAsync<List<ApplicationDefinition>>("/api/applications/menu");
-            UserApplications = response;
+            UserApplications = await client.GetFromJsonAsync<List<ApplicationDefinition>>("/api/applications/menu");
         }
         catch (Exception ex)
         {

@@ -54,8 +54,7 @@ public partial class ApiTokens : ComponentBase
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
 
-            var data = await client.GetFromJsonAsync<List<ApiTokenDto>>("/api/apitokens");
-            tokens = data;
+            tokens = await client.GetFromJsonAsync<List<ApiTokenDto>>("/api/apitokens");
         }
         catch (Exception ex)
         {

@@ -110,8 +110,7 @@ public class Definitions : ComponentBase
         try
         {
             var client = ClientFactory.CreateClient("identity");
-            var result = await client.GetFromJsonAsync<List<OrganizationDefinitionDto>>("/api/definitions");
-            DefinitionList = result;
+            DefinitionList = await client.GetFromJsonAsync<List<OrganizationDefinitionDto>>("/api/definitions");
         }
         catch (Exception ex)
         {
@@ -124,8 +123,7 @@ public class Definitions : ComponentBase
         try
         {
             var client = ClientFactory.CreateClient("identity");
-            var result = await client.GetFromJsonAsync<List<UserDto>>("/api/users");
-            UserList = result;
+            UserList = await client.GetFromJsonAsync<List<UserDto>>("/api/users");
         }
         catch (Exception ex)
         {

@@ -331,8 +331,7 @@ public class Profile : ComponentBase, IAsyncDisposable
         try
         {
             var client = ClientFactory.CreateClient("identity");
-            var u = await client.GetFromJsonAsync<UserDto>($"/api/users/by-email?email={Uri.EscapeDataString(CurrentUserEmail)}");
-            User = u;
+            User = await client.GetFromJsonAsync<UserDto>($"/api/users/by-email?email={Uri.EscapeDataString(CurrentUserEmail)}");
         }
         catch (Exception ex)
         {

@@ -363,8 +363,7 @@ namespace FendaVio.UI.Pages.Reports
 
                 if (res.IsSuccessStatusCode)
                 {
-                    var data = await res.Content.ReadFromJsonAsync<List<Dictionary<string, JsonElement>>>();
-                    reportData = data;
+                    reportData = await res.Content.ReadFromJsonAsync<List<Dictionary<string, JsonElement>>>();
                 }
                 else
                 {

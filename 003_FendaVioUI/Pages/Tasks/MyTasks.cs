@@ -530,8 +530,7 @@ public class MyTasks : ComponentBase, IDisposable
                 queryParams += $"&roles={Uri.EscapeDataString(role)}";
             }
 
-            var loadedTasks = await httpClient.GetFromJsonAsync<List<UserTaskDto>>(queryParams);
-            Tasks = loadedTasks;
+            Tasks = await httpClient.GetFromJsonAsync<List<UserTaskDto>>(queryParams);
         }
         catch (Exception ex)
         {

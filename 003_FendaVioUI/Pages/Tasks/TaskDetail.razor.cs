@@ -97,8 +97,7 @@ public partial class TaskDetail : ComponentBase
             var http = ClientFactory.CreateClient("workflow");
 
             // 1. Get Task Details
-            var task = await http.GetFromJsonAsync<UserTaskDto>($"/api/user-tasks/{TaskId}");
-            _task = task;
+            _task = await http.GetFromJsonAsync<UserTaskDto>($"/api/user-tasks/{TaskId}");
 
             if (_task != null)
             {
@@ -113,8 +112,7 @@ public partial class TaskDetail : ComponentBase
                 }
 
                 // 3. Get Instance Details (For Definition)
-                var instance = await http.GetFromJsonAsync<WorkflowInstanceDetailsDto>($"/api/workflow-instances/{_task.WorkflowInstanceId}");
-                _instanceDetails = instance;
+                _instanceDetails = await http.GetFromJsonAsync<WorkflowInstanceDetailsDto>($"/api/workflow-instances/{_task.WorkflowInstanceId}");
 
                 if (_instanceDetails != null && !string.IsNullOrEmpty(_instanceDetails.DefinitionJson))
                 {

@@ -144,8 +144,7 @@ namespace FendaVio.UI.Pages.Users;
             try
             {
                 var identityClient = ClientFactory.CreateClient("identity");
-                var users = await identityClient.GetFromJsonAsync<List<UserDto>>($"/api/roles/{SelectedRole.Name}/users");
-                UsersInRole = users;
+                UsersInRole = await identityClient.GetFromJsonAsync<List<UserDto>>($"/api/roles/{SelectedRole.Name}/users");
             }
             catch (Exception ex)
             {

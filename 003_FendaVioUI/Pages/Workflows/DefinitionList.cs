@@ -651,7 +651,7 @@ public class DefinitionList : ComponentBase
         }
         catch (Exception ex)
         {
-            Snackbar.Add($"{"Veri yükleme hatası: "}{ex.Message}", Severity.Error);
+            Snackbar.Add($"Veri yükleme hatası: {ex.Message}", Severity.Error);
             WorkflowGroups = new List<WorkflowGroup>();
         }
     }

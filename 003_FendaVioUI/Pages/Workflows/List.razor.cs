@@ -789,14 +789,12 @@ public class List : ComponentBase
         try
         {
             var client = ClientFactory.CreateClient("workflow");
-            var instances = await client.GetFromJsonAsync<List<WorkflowInstanceDto>>("/api/workflow-instances?userEmail=" + Uri.EscapeDataString(CurrentUserEmail));
-            Instances = instances;
+            Instances = await client.GetFromJsonAsync<List<WorkflowInstanceDto>>("/api/workflow-instances?userEmail=" + Uri.EscapeDataString(CurrentUserEmail));
 
             try
             {
                 var idClient = ClientFactory.CreateClient("identity");
-                var users = await idClient.GetFromJsonAsync<List<UserDto>>("/api/users");
-                UserList = users;
+                UserList = await idClient.GetFromJsonAsync<List<UserDto>>("/api/users");
             }
             catch (Exception ex)
             {

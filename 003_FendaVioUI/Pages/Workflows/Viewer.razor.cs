@@ -127,12 +127,10 @@ public partial class Viewer : ComponentBase, IDisposable
             var http = ClientFactory.CreateClient("workflow");
             
             // 1. İş detayını yükle
-            var instanceResult = await http.GetFromJsonAsync<WorkflowInstanceDetailsDto>($"/api/workflow-instances/{InstanceId}");
-            Instance = instanceResult;
+            Instance = await http.GetFromJsonAsync<WorkflowInstanceDetailsDto>($"/api/workflow-instances/{InstanceId}");
             
             // 2. Audit logları yükle
-            var auditResult = await http.GetFromJsonAsync<List<WorkflowAuditLogDto>>($"/api/workflow-audit/{InstanceId}");
-            AuditLogs = auditResult;
+            AuditLogs = await http.GetFromJsonAsync<List<WorkflowAuditLogDto>>($"/api/workflow-audit/{InstanceId}");
             
             // 3. Context verisini deserialize et
             if (Instance != null && !string.IsNullOrEmpty(Instance.ContextDataJson))

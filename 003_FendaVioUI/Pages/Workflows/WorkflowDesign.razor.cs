@@ -158,7 +158,6 @@ public class WorkflowDesign : ComponentBase
                 
                 // Track type
                 var typeStr = nodeData.Type;
-                typeStr = nodeData.Type;
                 NodeTypes[node.Id] = typeStr;
                 
                 // Restore Ports from data if available, or create default
