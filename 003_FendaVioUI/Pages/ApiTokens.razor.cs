@@ -90,11 +90,11 @@ public partial class ApiTokens : ComponentBase
             try
             {
                 var authState = await AuthenticationStateTask;
-                var mntToken = authState.User.FindFirst("FendaVioToken")?.Value;
+                var userToken = authState.User.FindFirst("FendaVioToken")?.Value;
                 var client = ClientFactory.CreateClient("identity");
-                if (!string.IsNullOrEmpty(mntToken))
+                if (!string.IsNullOrEmpty(userToken))
                 {
-                    client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", mntToken);
+                    client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", userToken);
                 }
 
                 var response = await client.DeleteAsync($"/api/apitokens/{token.Id}");

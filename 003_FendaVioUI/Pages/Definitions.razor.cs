@@ -237,26 +237,26 @@ public class Definitions : ComponentBase
 
                 builder.OpenElement(97, "tbody");
                 builder.AddAttribute(98, "class", "divide-y divide-outline-variant/5");
-                foreach (var context in filtered)
+                foreach (var definition in filtered)
                 {
                     builder.OpenElement(99, "tr");
                     builder.AddAttribute(100, "class", "hover:bg-surface-container-low dark:hover:bg-[#1e1e1e] transition-colors");
 
                     builder.OpenElement(101, "td");
                     builder.AddAttribute(102, "class", "px-6 py-4 font-semibold text-on-surface");
-                    builder.AddContent(103, context.Name);
+                    builder.AddContent(103, definition.Name);
                     builder.CloseElement();
 
                     if (type != "Title")
                     {
                         builder.OpenElement(104, "td");
                         builder.AddAttribute(105, "class", "px-6 py-4");
-                        if (!string.IsNullOrEmpty(context.ParentName))
+                        if (!string.IsNullOrEmpty(definition.ParentName))
                         {
                             builder.OpenElement(106, "div");
                             builder.AddAttribute(107, "class", "flex items-center text-xs");
                             builder.AddMarkupContent(108, "<span class=\"material-symbols-outlined text-[14px] text-on-surface-variant/50 mr-1\">subdirectory_arrow_right</span>");
-                            builder.AddContent(109, context.ParentName);
+                            builder.AddContent(109, definition.ParentName);
                             builder.CloseElement();
                         }
                         else
@@ -270,11 +270,11 @@ public class Definitions : ComponentBase
                     {
                         builder.OpenElement(111, "td");
                         builder.AddAttribute(112, "class", "px-6 py-4");
-                        if (!string.IsNullOrEmpty(context.ManagerId))
+                        if (!string.IsNullOrEmpty(definition.ManagerId))
                         {
                             builder.OpenElement(113, "span");
                             builder.AddAttribute(114, "class", "inline-flex items-center px-2.5 py-0.5 rounded-full text-[9px] font-bold bg-surface-container-highest text-on-surface-variant border border-outline-variant/10");
-                            builder.AddContent(115, context.ManagerId);
+                            builder.AddContent(115, definition.ManagerId);
                             builder.CloseElement();
                         }
                         else
@@ -291,14 +291,14 @@ public class Definitions : ComponentBase
 
                     builder.OpenElement(121, "button");
                     builder.AddAttribute(122, "class", "w-7 h-7 rounded-xl hover:bg-surface-container-highest dark:hover:bg-[#2c2c2c] flex items-center justify-center transition-all text-primary hover:scale-105 active:scale-95");
-                    builder.AddAttribute(123, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenEditDialog(context)));
+                    builder.AddAttribute(123, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenEditDialog(definition)));
                     builder.AddAttribute(124, "title", Loc["Definitions_EditTooltip"]);
                     builder.AddMarkupContent(125, "<span class=\"material-symbols-outlined text-[16px]\">edit</span>");
                     builder.CloseElement();
 
                     builder.OpenElement(127, "button");
                     builder.AddAttribute(128, "class", "w-7 h-7 rounded-xl hover:bg-error/10 flex items-center justify-center transition-all text-error hover:scale-105 active:scale-95");
-                    builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteDefinition(context)));
+                    builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteDefinition(definition)));
                     builder.AddAttribute(130, "title", Loc["Definitions_DeleteTooltip"]);
                     builder.AddMarkupContent(131, "<span class=\"material-symbols-outlined text-[16px]\">delete</span>");
                     builder.CloseElement();

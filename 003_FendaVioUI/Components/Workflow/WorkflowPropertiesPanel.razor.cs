@@ -117,8 +117,8 @@ public partial class WorkflowPropertiesPanel : ComponentBase
         try
         {
             var client = ClientFactory.CreateClient("identity");
-            var definitions = await client.GetFromJsonAsync<List<string>>("api/organization/departments");
-            _departments = definitions ?? new List<string>();
+            var departments = await client.GetFromJsonAsync<List<string>>("api/organization/departments");
+            _departments = departments ?? new List<string>();
         }
         catch (Exception ex)
         {

@@ -61,8 +61,8 @@ public partial class Dashboard
             try
             {
                 var idClient = ClientFactory.CreateClient("identity");
-                var tren = await idClient.GetFromJsonAsync<List<Tenant>>("/api/identity/tenants");
-                Tenants = tren ?? new List<Tenant>();
+                var tenants = await idClient.GetFromJsonAsync<List<Tenant>>("/api/identity/tenants");
+                Tenants = tenants ?? new List<Tenant>();
             } catch { /* ignore */ }
         }
 

@@ -1271,7 +1271,7 @@ public class List : ComponentBase
                 if (double.TryParse(actualStr, out var a) && double.TryParse(expectedValue, out var b)) return a < b;
             }
             
-            if (val is bool b2) return b2;
+            if (val is bool boolValue) return boolValue;
 
             return true;
         }
